@@ -55,7 +55,7 @@ namespace TelroLia
                 this.portname = port.ToString();
 
                 General.WriteConsole("POS Channel Started");
-                FDUtils.Utils.LogMsg("======================================================== POS CHANNEL STARTED", logfile);
+                General.LogMsg("======================================================== POS CHANNEL STARTED", logfile);
 
                 //Listen on specified port number for client connection.
                 tcpListener = new TcpListener(IPAddress.Any, port);
@@ -64,7 +64,7 @@ namespace TelroLia
             }
             catch (Exception ex)
             {
-                FDUtils.Utils.LogMsg("POSChannel", logfile, ex);
+                General.LogMsg("POSChannel", logfile, ex);
             }
         }
 
@@ -86,19 +86,19 @@ namespace TelroLia
                         string cport = string.Empty;
                         cip = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
                         cport = ((IPEndPoint)client.Client.RemoteEndPoint).Port.ToString();
-                        FDUtils.Utils.LogMsg("Client Connected " + cip + ":" + cport, logfile);
+                        General.LogMsg("Client Connected " + cip + ":" + cport, logfile);
                     }
                     catch (Exception) { }
                     Thread pt = new Thread(new ParameterizedThreadStart(HandleClientComm));
                     HandleClientCommParameters pm = new HandleClientCommParameters(client, pt.ManagedThreadId);
                     pt.Start(pm);
                     this.activethreads.Add(pt);
-                    try { FDUtils.Utils.LogMsg("Active Thread Count: " + this.activethreads.Count.ToString(), logfile); }
+                    try { General.LogMsg("Active Thread Count: " + this.activethreads.Count.ToString(), logfile); }
                     catch { }
                 }
                 catch (Exception ex)
                 {
-                    try { FDUtils.Utils.LogMsg("ListenForClients", logfile, ex); } catch (Exception) { }
+                    try { General.LogMsg("ListenForClients", logfile, ex); } catch (Exception) { }
                 }
             }
 
@@ -158,7 +158,7 @@ namespace TelroLia
                     }
                     catch (Exception ex)
                     {
-                        try { FDUtils.Utils.LogMsg("HandleClientComm-Read", logfile, ex); }
+                        try { General.LogMsg("HandleClientComm-Read", logfile, ex); }
                         catch (Exception) { }
                         tcpClient.Close();
                         step = "005";
@@ -188,13 +188,13 @@ namespace TelroLia
                     {
                         //client tcp connection has timed out
                         step = "019";
-                        try { FDUtils.Utils.LogMsg("(" + cip + ":" + cport + ") Ending thread and closing network socket [" + pm.tid.ToString() + "] ", logfile); }
+                        try { General.LogMsg("(" + cip + ":" + cport + ") Ending thread and closing network socket [" + pm.tid.ToString() + "] ", logfile); }
                         catch (Exception) { }
                         stayalive = false; //close thread
                         tcpClient.Close();
                         try { this.activethreads.RemoveAll(item => (item.ManagedThreadId == pm.tid)); }
-                        catch (Exception ex) { FDUtils.Utils.LogMsg("Exception while removing unactive threads", logfile, ex); }
-                        try { FDUtils.Utils.LogMsg("Active Thread Count: " + this.activethreads.Count.ToString(), logfile); }
+                        catch (Exception ex) { General.LogMsg("Exception while removing unactive threads", logfile, ex); }
+                        try { General.LogMsg("Active Thread Count: " + this.activethreads.Count.ToString(), logfile); }
                         catch { }
                         step = "020";
                     }
@@ -205,7 +205,7 @@ namespace TelroLia
             catch (Exception exe)
             {
                 //Error management - log errors
-                try { FDUtils.Utils.LogMsg("HandleClientComm - " + step, logfile, exe); }
+                try { General.LogMsg("HandleClientComm - " + step, logfile, exe); }
                 catch (Exception) { }
 
             }

@@ -102,6 +102,50 @@ namespace TelroLia
        public const string szUNITEC_E4000 = "UniTec E4000";
        public const string szUNITEC_ENTERLINK = "UniTec Enterlink";
 
+       // Unitec interface
+       public const int CWC_COMMAND_GET_STATUS = CW_GET_STATUS;
+       public const int CWC_COMMAND_PROCESS = CW_PROCESS_COMMAND;
+       public const int CWC_COMMAND_PROCESS_WASH_CODE_SALE = CW_GET_CODE;
+       public const int CWC_COMMAND_PROCESS_WASH_CODE_VOID = CW_CANCEL_CODE;
+       public const int CWC_COMMAND_PROCESS_WASH_CODE_IN_STATUS = CW_GET_CODE_STAUS;
+       public const int CWC_COMMAND_LOAD_PRICE_DATA = CW_GET_PRICE_DATA;
+       public const int CWC_COMMAND_UPDATE_PRICE_DATA = CW_SET_PRICE_DATA;
+       public const int CWC_COMMAND_LOAD_AUDIT_REPORT = CW_GET_REPORT_DATA;
+       public const int CWC_COMMAND_PROCESS_WASH_CODE_SALE_RETURN_ACK = CW_COMMAND_BASE + 13;
+       public const int CWC_COMMAND_PROCESS_WASH_CODE_ACK = CW_COMMAND_BASE + 14;
+       public const int CWC_COMMAND_WASH_CODE_ACK = CW_COMMAND_BASE + 15;
+       public const int CWC_COMMAND_WASH_CODE_ONLY_ACK = CW_COMMAND_BASE + 16;
+       public const int CWC_COMMAND_LOAD_PROMOTION_PRICE_DATA = CW_COMMAND_BASE + 26;
+       public const int CWC_COMMAND_LOAD_HARDWARE_CONFIGURATION = CW_COMMAND_BASE + 27;
+       public const int CWC_RETURN_ACK_NAA = CW_IO_DATA_READY;
+
+       public const int ERR_NO_ERROR = 0;
+       public const int ERR_IGNORE = 0;
+       public const int ERR_COMMAND_NOT_SUPPORTED = 1;
+       public const int ERR_CRC32 = 0x1F5;
+       public const int ERR_PORT = 0x1F8;
+       public const int ERR_GENERAL = -1;
+
+       public const int NULL = 0;
+       public const int SPACE = 0x20;
+       public const int DECIMAL = 0x30;
+       public const int DECIMAL9 = 0x39;
+       public const int DECIMAL_TO_CHAR = 7;
+       public const int CRC_SIZE = 4;
+       public const int ITEM_NAME_SIZE = 20;
+       public const int MAX_REPORT_BUFFER_SIZE = REPORT_BUFFER_SIZE;
+       public const int DATABITS = 8;
+       public const int TIMEOUT = 2000;
+       public enum PortSpeeds { UNITEC = 9600 }
+
+       public const int NO_ERROR = 0;
+       public const int TIMEOUT_ERROR = 1;
+       public const int STX_ERROR = 2;
+       public const int READ_ERROR = 3;
+       public const int CRC_ERROR1 = 4;
+       public const int CRC_ERROR2 = 5;
+       public const int CRC_ERROR = 6;
+
        public struct CarWashOptionStruct
        {
            public UInt32 Option;

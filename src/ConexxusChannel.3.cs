@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace TelroLia
 {
-	public class ConexxusChannel
+	public partial class ConexxusChannel
 	{
 		private void SetupContactlessReader (ref ConexxusChannel.TerminalData tData)
 		{

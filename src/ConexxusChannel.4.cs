@@ -345,7 +345,7 @@ namespace TelroLia
             packdata.CAPDU = CAPDU; //for debugging
             LocalLockQueLock(ref tData);
             tData.PendingAPDUCommands.Add(packdata);
-            LocalLockQueLock(ref tData);
+            LocalUnlockQueLock(ref tData);
             //the CAPDU is what we get from EMV Kernel this must be processed by the chip
             
             string xmlstr = "<ChipCardProcessAPDUCommand SequenceNumber=\"" + tData.sq.ToString() + "\" CAPDU=\"" + CAPDU + "\"/>";
@@ -361,7 +361,7 @@ namespace TelroLia
             packdata.PINBlock = PINBlock; //for debugging
             LocalLockQueLock(ref tData);
             tData.PendingPINBlockCommands.Add(packdata);
-            LocalLockQueLock(ref tData);
+            LocalUnlockQueLock(ref tData);
 
             //the PIN Block is what we get from EMV Kernel this must be processed by the keypad device
             string xmlstr = "<ValidatePINBlockCommand SequenceNumber=\"" + tData.sq.ToString() + "\" PINBlock=\"" + PINBlock + "\"/>";

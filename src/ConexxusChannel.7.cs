@@ -410,7 +410,7 @@ namespace TelroLia
 
                 foreach (EMVApplicationData appD in SentAppDataList)
                 {
-                    this.SentApplicationData.Add(appD);
+                    SentApplicationData.Add(appD);
                 }
 
                 EMVAppDataLock.Release();

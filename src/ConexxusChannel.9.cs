@@ -446,7 +446,7 @@ namespace TelroLia
                                                     string profile = "";
                                                     string nameCode = "";
 
-                                                    string[] tagsB = SeperateEMVTags(newDataElements);
+                                                    List<string> tagsB = SeperateEMVTags(newDataElements);
                                                     foreach (string tag in tagsB)
                                                     {
                                                         string b2 = tag.Substring(0, 2).ToUpper();

@@ -13,6 +13,212 @@ namespace TelroLia
 {
     public partial class ConexxusChannel
     {
+        #region Definitions
+
+        public const int READER_COUNT = 16;
+        public const int RECV_LEN = 8192;
+        public const long HEARTBEAT_TIMEOUT_MS = 60000;
+        public const int MAX_SEQUENCE_NUMBER = 32000;
+        public const bool AUTO_COMPLETE_EMV_TRANSACTIONS = false;
+
+        public enum CNX_ModelType
+        {
+            NONE = 0,
+            WAYNE,
+            BENNETT
+        }
+
+        //per reader settings from the configuration
+        public struct ReaderConfigData
+        {
+            public CNX_ModelType model;
+            public bool contactless;
+            public bool is_quickchip;
+        }
+
+        public struct EMVApplicationData
+        {
+            public int ReaderID;
+            public string Rid, Name, Pix, Version, TAC_Default, TAC_Denial, TAC_Online, DDOL, TDOL, SelectionIndicator,
+                FloorLimit, ThresholdValue, TargetPercentage, MaxPercentage, TermCap,
+                SignAlgorithm, Exponent, Number, HashAlgorithm, HashValue, Modulus;
+            public bool PinBypass;
+
+            //compares the data, not the reader it belongs to
+            public bool Matches(EMVApplicationData o)
+            {
+                return Rid == o.Rid && Name == o.Name && Pix == o.Pix && Version == o.Version && TAC_Default == o.TAC_Default
+                    && TAC_Denial == o.TAC_Denial && TAC_Online == o.TAC_Online && DDOL == o.DDOL && TDOL == o.TDOL
+                    && SelectionIndicator == o.SelectionIndicator && FloorLimit == o.FloorLimit && ThresholdValue == o.ThresholdValue
+                    && TargetPercentage == o.TargetPercentage && MaxPercentage == o.MaxPercentage && TermCap == o.TermCap
+                    && SignAlgorithm == o.SignAlgorithm && Exponent == o.Exponent && Number == o.Number
+                    && HashAlgorithm == o.HashAlgorithm && HashValue == o.HashValue && Modulus == o.Modulus && PinBypass == o.PinBypass;
+            }
+        }
+
+        public struct TerminalData
+        {
+            public int TerminalID, sq, rxsq, TransactionFlowBits, PrintCapabilities, TimeoutValue, AppDataSentCount, PublicKeySentCount;
+            public object stream;
+            public string IP, port;
+            public CNX_ModelType model;
+            public DateTime lastnetworkactivity;
+            public Queue<string> messagequeue;
+            public List<int> SupportedTerminals;
+            public List<string> SupportedDisplayLanguages, DisplayFonts, PrinterFonts;
+            public string[] TrackData;
+            public string[] SoftKeyStrings;
+            public List<GeneralReaderManager.APDUDataStruct> PendingAPDUCommands;
+            public List<GeneralReaderManager.PINBlockDataStruct> PendingPINBlockCommands;
+            public Semaphore IOLock, LogLock, QueLock;
+            public string OperationalState, TerminalState, DisplayStatus, MagStripeStatus, PrinterStatus, PaperStatus, KeypadStatus,
+                CurrentDisplayLanguage, EMVStatus, EMVPosition, EMV_AtrData, CardPosition, BatteryState, DeviceManufacturer, DeviceType,
+                PackageVersion, KeypadType, AIDFilterListStr, PrintHeader, PrintFooter, PrintBody;
+            public bool isStartingUp, isLoggedOn, waitingOnHeartbeat, rxTimedOut, MagStripeOpen, EMVOpen, EMVOpenedAtStartup, AskedForPIN,
+                BuiltAIDFilterListStr, contactless_enabled, MagStripeFallbackAllowed;
+            public bool DEBUG_CARD_OPEN_CHECK, DEBUG_CARD_ENABLE, DEBUG_BEEP_TEST, DEBUG_PRINT_TEST, DEBUG_PROMPT_LIST, DEBUG_DISPLAY_TEST,
+                DEBUG_DISPLAY_TEST2, DEBUG_SECURE_PROMPT_TEST, DEBUG_FUNC_KEY_TEST, DEBUG_DOWNLOAD_EMV_KEY_TEST, DEBUG_DOWNLOAD_EMV_APP_TEST,
+                DEBUG_EMV_DEACTIVATE, DEBUG_EMV_ENABLE, DEBUG_EMV_OPEN_CHECK, DEBUG_GET_MSG_WIN_PROPERTIES, DEBUG_ENABLE_SOFT_KEYS,
+                DEBUG_ENABLE_BARCODE, DEBUG_GET_SKH, DEBUG_SET_CAPABILITIES, DEBUG_SET_TIMOUT;
+
+            public TerminalData(int terminalid)
+            {
+                this = default(TerminalData);
+                TerminalID = terminalid;
+                sq = 1;
+                lastnetworkactivity = DateTime.Now;
+                messagequeue = new Queue<string>();
+                SupportedTerminals = new List<int>();
+                SupportedDisplayLanguages = new List<string>();
+                DisplayFonts = new List<string>();
+                PrinterFonts = new List<string>();
+                TrackData = new string[3];
+                SoftKeyStrings = new string[8];
+                for (int i = 0; i < SoftKeyStrings.Length; i++) SoftKeyStrings[i] = "";
+                PendingAPDUCommands = new List<GeneralReaderManager.APDUDataStruct>();
+                PendingPINBlockCommands = new List<GeneralReaderManager.PINBlockDataStruct>();
+                IOLock = new Semaphore(1, 1);
+                LogLock = new Semaphore(1, 1);
+                QueLock = new Semaphore(1, 1);
+                OperationalState = TerminalState = DisplayStatus = MagStripeStatus = PrinterStatus = PaperStatus = KeypadStatus = "";
+                CurrentDisplayLanguage = EMVStatus = EMVPosition = EMV_AtrData = CardPosition = BatteryState = DeviceManufacturer = DeviceType = "";
+                PackageVersion = KeypadType = AIDFilterListStr = PrintHeader = PrintFooter = PrintBody = "";
+                isStartingUp = true;
+                DEBUG_CARD_ENABLE = true;
+                DEBUG_EMV_ENABLE = true;
+            }
+        }
+
+        bool USING_SSL_STREAM = false;
+        X509Certificate serverCertificate = null;
+        bool keeplistening = true;
+        GeneralReaderManager GRM;
+        List<GeneralReader> GeneralReaders;
+        Semaphore ChannelCommandLock = new Semaphore(1, 1);
+        TerminalData[] ReaderData = new TerminalData[READER_COUNT];
+        Semaphore ReaderDataLock = new Semaphore(1, 1);
+        ReaderConfigData[] XMLData = new ReaderConfigData[READER_COUNT];
+        TcpListener tcpListener;
+        string logfile;
+
+        static Semaphore EMVAppDataLock = new Semaphore(1, 1);
+        static Semaphore EMVSaveFileLock = new Semaphore(1, 1);
+        static List<EMVApplicationData> LoadedAppData = new List<EMVApplicationData>();
+        static List<EMVApplicationData> LoadedPubKeys = new List<EMVApplicationData>();
+        static List<EMVApplicationData> SentApplicationData = new List<EMVApplicationData>();
+        static List<EMVApplicationData> SentPublicKeys = new List<EMVApplicationData>();
+        static bool IsLoadingEMVFile = true, IsSavingEMVFile, IsSavingSentEMVFile, HasLoadedSentEMVFile, UseEMVAppDefaults,
+            NewEMVDataReceivedFromPOS, HasStartedSendingAppData;
+        static int TerminalsSendingAppData, TerminalsSendingPubKeys, SentTxnAmt_Loaded, SentTxnAmt_ToSave;
+        int PresetAmount;
+        bool GotFinalPresetAmount;
+
+        //terminal results, taken by the POS through GeneralReaderManager
+        Semaphore QueLock = new Semaphore(1, 1);
+        public List<GeneralReaderManager.CardTrackEntryStruct> CardQue = new List<GeneralReaderManager.CardTrackEntryStruct>();
+        public List<GeneralReaderManager.CardKeyEntryStruct> KeyQue = new List<GeneralReaderManager.CardKeyEntryStruct>();
+        public List<GeneralReaderManager.PINEntry_Struct> PINEntryQue = new List<GeneralReaderManager.PINEntry_Struct>();
+        public List<GeneralReaderManager.BarcodeEntryStruct> BarcodeQue = new List<GeneralReaderManager.BarcodeEntryStruct>();
+        public List<GeneralReaderManager.APDUDataStruct> APDUQue = new List<GeneralReaderManager.APDUDataStruct>();
+        public List<GeneralReaderManager.PINBlockDataStruct> PINBlockQue = new List<GeneralReaderManager.PINBlockDataStruct>();
+        public List<GeneralReaderManager.EMVDataStruct> EMVApplicationSelectedQue = new List<GeneralReaderManager.EMVDataStruct>();
+        public List<GeneralReaderManager.EMVDataStruct> EMVOnlineApprovalRequestQue = new List<GeneralReaderManager.EMVDataStruct>();
+        public List<GeneralReaderManager.EMVDataStruct> EMVTransactionResultQue = new List<GeneralReaderManager.EMVDataStruct>();
+
+        public ConexxusChannel(int port, GeneralReaderManager GRM, List<GeneralReader> GeneralReaders, ReaderConfigData[] XMLData, X509Certificate serverCertificate)
+        {
+            this.GRM = GRM;
+            this.GeneralReaders = GeneralReaders;
+            this.XMLData = XMLData;
+            this.serverCertificate = serverCertificate;
+            this.USING_SSL_STREAM = serverCertificate != null;
+            this.logfile = "CNX-" + port.ToString() + ".txt";
+            for (int i = 0; i < READER_COUNT; i++) ReaderData[i] = new TerminalData(0);
+
+            LoadAppDataAndPubKeys();
+            LoadSentAppDataAndPubKeys();
+
+            tcpListener = new TcpListener(IPAddress.Any, port);
+            tcpListener.Start();
+            new Thread(ListenForClients).Start();
+        }
+
+        private void ListenForClients()
+        {
+            while (keeplistening)
+            {
+                try
+                {
+                    TcpClient client = tcpListener.AcceptTcpClient();
+                    new Thread(HandleClientComm).Start(client);
+                }
+                catch (Exception e)
+                {
+                    General.LogMsg("Conexxus ListenForClients", logfile, e);
+                }
+            }
+        }
+
+        internal void LockQueLock() { QueLock.WaitOne(); }
+        internal void UnlockQueLock() { QueLock.Release(); }
+        void LocalLockQueLock(ref TerminalData tData) { tData.QueLock.WaitOne(); }
+        void LocalUnlockQueLock(ref TerminalData tData) { tData.QueLock.Release(); }
+
+        string GetPLMByTypeAndNumber(char type, int num)
+        {
+            return GRM.GetPLM(type, num);
+        }
+
+        void LogComm(int terminalId, string text)
+        {
+            General.LogMsg("[" + terminalId.ToString() + "] " + text, logfile);
+        }
+
+        //splits the received bytes into its [4 byte length][BOM + XML] frames, one char per byte
+        Queue<string> EnqueueReceivedData(byte[] frame)
+        {
+            Queue<string> msgs = new Queue<string>();
+            int pos = 0;
+            while (pos + 4 <= frame.Length)
+            {
+                int len = (frame[pos] << 24) | (frame[pos + 1] << 16) | (frame[pos + 2] << 8) | frame[pos + 3];
+                pos += 4;
+                if (len <= 0 || pos + len > frame.Length) break;
+                msgs.Enqueue(System.Text.Encoding.Latin1.GetString(frame, pos, len));
+                pos += len;
+            }
+            return msgs;
+        }
+
+        GeneralReaderManager.BarcodeSymbology GetBarcodeSymbologyEnum(string symbology)
+        {
+            GeneralReaderManager.BarcodeSymbology rv;
+            if (Enum.TryParse(symbology, true, out rv)) return rv;
+            return GeneralReaderManager.BarcodeSymbology.Unknown;
+        }
+
+        #endregion
+
         #region Communication Threads
 
         /// <summary>

@@ -182,6 +182,8 @@ namespace TelroLia
                 Task.Run(() =>
                 {
                     LogLock.WaitOne();
+                    try
+                    {
                     if (File.Exists(file))
                     {
                         FileInfo f = new FileInfo(file);
@@ -201,7 +203,8 @@ namespace TelroLia
                       + "StackTrace: " + exc.StackTrace + Environment.NewLine
                       + "Source: " + exc.Source + Environment.NewLine;
                     File.AppendAllText(file, sMsg);
-                    LogLock.Release();
+                    }
+                    finally { LogLock.Release(); }
                 });
             }
             catch (Exception e)

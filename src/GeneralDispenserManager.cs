@@ -421,7 +421,7 @@ namespace TelroLia
                                     string portnoip = "";
                                     if (commtype.ToUpper() == "SERIAL")
                                     {
-                                        string portstr = node2["Port"].InnerText.Trim().ToUpper();
+                                        string portstr = node2["Port"].InnerText.Trim();
                                         portnoip = portstr;
                                     }
                                     else
@@ -455,7 +455,7 @@ namespace TelroLia
                     string file2 = file.Substring(2);
                     if (file2.Contains(".disp") && file2.Substring(0, 1).ToUpper() == "D" && !file2.Contains(".prev"))
                     {
-                        int dispenserid = General.parseint(file2.Substring(1, 2));
+                        int dispenserid = General.parseint(file2.Substring(1, file2.IndexOf(".disp") - 1));
                         if (dispenserid > 0)
                         {
                             if (File.Exists("D" + dispenserid.ToString("00") + ".disp"))
@@ -820,7 +820,7 @@ namespace TelroLia
                     if (g.Authorized != 0)
                         return false;
                     int ctier = 0;
-                    if (tier == 1)
+                    if (tier == 1 || tier == 2)
                     {
                         ctier = tier;
                     }

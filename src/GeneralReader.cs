@@ -2,6 +2,13 @@ namespace TelroLia
 {
     public class GeneralReader
     {
+        public enum keyType
+        {
+            KEYTYPE_CLEAR = 0,
+            KEYTYPE_MINIMAL_ENCRYPTION = 1,
+            KEYTYPE_TRIPLE_DES_ENCRYPTION = 2     //3 is the soft keys
+        }
+
         public System.Threading.Semaphore StatusLock;
 
         public int exists;

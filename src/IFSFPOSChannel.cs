@@ -58,6 +58,7 @@ namespace TelroLia
             logfile = "POS-IFSF-" + port.ToString() + ".txt";
             logfilehex = "POS-IFSF-" + port.ToString() + "-HEX.txt";
             logfileunsent = "POS-IFSF-" + port.ToString() + "-unsent.txt";
+            logfileempty = "POS-IFSF-" + port.ToString() + "-invalid.txt";
 
             this.ifsfpassphrase = ifsfpassphrase;
             this.ifsfcountrycode = ifsfcountrycode;
@@ -75,7 +76,7 @@ namespace TelroLia
             this.port = port;
             tcpListener = new TcpListener(System.Net.IPAddress.Any, port);
             listenThread = new Thread(new ThreadStart(ListenForClients));
-            listenThread.Start();
+            if (port > 0) listenThread.Start();   //port 0: processing only, for POSChannel's IFSF route
 
             General.WriteConsole("POS Channel Started");
             General.LogMsg("======================================================== POS CHANNEL STARTED", logfile);
@@ -394,6 +395,18 @@ namespace TelroLia
             }
         }
 
+        internal List<byte[]> ProcessReceivedData(byte[] message)
+        {
+            List<byte[]> replies = new List<byte[]>();
+            Queue<string> xmlmessages = EnqueueReceivedData(message);
+            while (xmlmessages.Count > 0)
+            {
+                string xmlreplymessage = ProcessMessage(xmlmessages.Dequeue());
+                if (xmlreplymessage.Length > 0 && xmlreplymessage != "UNHANDLED") replies.Add(buildMessage(xmlreplymessage, this.encryptiontype));
+            }
+            return replies;
+        }
+
         private Queue<string> EnqueueReceivedData(byte[] message)
         {
             Queue<string> xmlmessages = new Queue<string>();
@@ -502,7 +515,7 @@ namespace TelroLia
                                     string gsender = doc["ServiceRequest"].Attributes["ApplicationSender"].InnerXml;
 
                                     int gsid = General.ParseInt(DateTime.Now.Ticks.ToString().Substring(5, 6));
-                                    int curm = General.ParseInt((maxtrxamount * (decimal)Math.Pow(10, 2)).ToString());
+                                    int curm = (int)(maxtrxamount * (decimal)Math.Pow(10, 2));
 
                                     GDM.Authorize(devid, modeno, curm, 0, 0, 0, 0, true, releasetoken, gsender, "", "");
                                 }
@@ -517,9 +530,9 @@ namespace TelroLia
                                 {
                                     posdatetime = DateTime.Parse(doc["ServiceRequest"]["POSdata"]["POSTimeStamp"].InnerXml);
                                     string deviceclasstype = doc["ServiceRequest"]["POSdata"]["DeviceClass"].Attributes["Type"].InnerXml;
-                                    int devclass = General.ParseInt(doc["ServiceRequest"]["POSdata"]["DeviceClass"].Attributes["DeviceID"].InnerXml);
+                                    int modeno = General.ParseInt(doc["ServiceRequest"]["POSdata"]["DeviceClass"]["Product"]["FuelMode"].Attributes["ModeNo"].InnerXml);
                                     int devid = General.ParseInt(doc["ServiceRequest"]["POSdata"]["DeviceClass"].Attributes["DeviceID"].InnerXml);
-                                    int grade = General.ParseInt(doc["ServiceRequest"]["POSdata"]["DeviceClass"].Attributes["DeviceID"].InnerXml);
+                                    int grade = General.ParseInt(doc["ServiceRequest"]["POSdata"]["DeviceClass"]["Product"].Attributes["ProductNo"].InnerXml);
                                     decimal maxtransamount=0;
                                     try
                                     {
@@ -535,7 +548,7 @@ namespace TelroLia
                                     string trxdatacode = doc["ServiceRequest"]["POSdata"]["DeviceClass"]["POSTransactionData"].InnerXml;
                                    
 
-                                    SaveDSPLimit(devid, grade, devclass, maxtransamount, maxtransvolume);
+                                    SaveDSPLimit(grade, modeno, devid, maxtransamount, maxtransvolume);
                                 }
                                 catch (Exception)
                                 {
@@ -559,6 +572,8 @@ namespace TelroLia
                                     posdatetime = DateTime.Parse(doc["ServiceRequest"]["POSdata"]["POSTimeStamp"].InnerXml);
                                     int prodno = General.ParseInt(doc["ServiceRequest"]["POSdata"]["Product"].Attributes["ProductNo"].InnerXml);
                                     decimal price = General.ParseDecimal(doc["ServiceRequest"]["POSdata"]["Product"]["FuelMode"]["PriceNew"].InnerXml);
+                                    string fuelmode = doc["ServiceRequest"]["POSdata"]["Product"]["FuelMode"].Attributes["ModeNo"].InnerXml;
+                                    GDM.scheduledPriceChanges.Enqueue(new ScheduledPriceChange() { effectivetime = DateTime.Now, productno = prodno.ToString(), price = price, fuelmode = fuelmode });
                                 }
                                 catch (Exception)
                                 {
@@ -1087,7 +1102,7 @@ namespace TelroLia
 
                 string encrmd5 = Utils.MD5(message + ifsfpassphrase);
 
-                string hex2msg2send = Utils.CharStringToHexString(message);
+                string hex2msg2send = General.CharStringToHexString(message);
 
                 msg2send = datalength + encrlowversion;
                 if(encryptiontype==1)
@@ -1726,7 +1741,7 @@ namespace TelroLia
                         Schema = "./Schemas/FDC_GetModeTable_Response.xsd",
                         FDCdata = new
                         {
-                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                             ModeTable = modetable,
                             ErrorCode = "ERRCD_OK",
                         }
@@ -1803,7 +1818,7 @@ namespace TelroLia
                             Schema = "./Schemas/FDC_GetProductTable_Response.xsd",
                             FDCdata = new
                             {
-                                FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                                FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                                 ProductTable = new
                                 {
                                     Product = prodList
@@ -1884,7 +1899,7 @@ namespace TelroLia
                         Schema = "./Schemas/FDC_GetDSPConfiguration_Response.xsd",
                         FDCdata = new
                         {
-                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                             DeviceClass = deviceconfig,
                             ErrorCode = "ERRCD_OK",
                         }
@@ -1930,7 +1945,7 @@ namespace TelroLia
                         Schema = "./Schemas/FDC_GetTLGConfiguration_Response.xsd",
                         FDCdata = new
                         {
-                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                             ErrorCode = "ERRCD_OK",
                         }
                     }
@@ -1980,7 +1995,7 @@ namespace TelroLia
                             Schema = "./Schemas/FDC_GetFuelSalesTrxDetails_Request.xsd",
                             FDCdata = new
                             {
-                                FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                                FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                                 DeviceClass = new
                                 {
                                     Type = "FP",
@@ -2046,7 +2061,7 @@ namespace TelroLia
                         Schema = "./Schemas/FDC_ClearFuelSaleTrx_Response.xsd",
                         FDCdata = new
                         {
-                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                             DeviceClass = new
                             {
                                 Type = devtype,
@@ -2133,7 +2148,7 @@ namespace TelroLia
                         Schema = "./Schemas/FDC_GetFPState_Response.xsd",
                         FDCdata = new
                         {
-                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                             DeviceClass = new
                             {
                                 Type = devtype,
@@ -2204,7 +2219,7 @@ namespace TelroLia
                         Schema = "./Schemas/FDC_GetCurrentFuellingStatus_Response.xsd",
                         FDCdata = new
                         {
-                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                             DeviceClass = new
                             {
                                 Type = devtype,                                
@@ -2268,7 +2283,7 @@ namespace TelroLia
                         Schema = "./Schemas/FDC_FreeFuelPoint_Response.xsd",
                         FDCdata = new
                         {
-                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddThh:mm:ss"),
+                            FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                             DeviceClass = new
                             {
                                 Type = devtype,

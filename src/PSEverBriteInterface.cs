@@ -43,15 +43,15 @@ namespace TelroLia
 
         private SerialPort ComPort;
         private PriceSignChannel ParentPSChannel;
-        private char[] command_buffer_;
-        private char[] receive_buffer_;
+        protected char[] command_buffer_;
+        protected char[] receive_buffer_;
         private byte[] transmit_buffer_;
-        private int command_count_;
-        private int receive_count_;
+        protected int command_count_;
+        protected int receive_count_;
         private int transmit_count_;
         private int com_error_counter_;
         private int com_retry_counter_;
-        private int e_receive_flag_;
+        protected int e_receive_flag_;
 
         /*
          common routine to make simple changes to channels that use their interface.
@@ -78,12 +78,12 @@ namespace TelroLia
             return (GetDeviceStatus(ref Ptr));
         }
 
-        private void SetupPort()
+        protected void SetupPort()
         {
             ParentPSChannel.psc_setup_serialport(ref ComPort, BAUD, PARITY, DATA_BITS, STOP_BITS);
         }
 
-        private int RunIO()
+        protected int RunIO()
         {
             int retry_count = 5;
             while (true)
@@ -256,7 +256,7 @@ namespace TelroLia
             return (0);
         }
 
-        private int SendPrices(ref GeneralPriceSignManager.PriceSignDataStruct psPtr)
+        protected int SendPrices(ref GeneralPriceSignManager.PriceSignDataStruct psPtr)
         {
             int i;
             int e = 0;

@@ -647,22 +647,22 @@ namespace TelroLia
                                 switch (val)
                                 {
                                     case "162":
-                                        val2 = (int)ModelTypes.TOKHEIM_162_MODEL;
+                                        val2 = (int)General.PumpModelType_t.TOKHEIM_162;
                                         break;
                                     case "262":
-                                        val2 = (int)ModelTypes.TOKHEIM_262_MODEL;
+                                        val2 = (int)General.PumpModelType_t.TOKHEIM_262;
                                         break;
                                     case "MMD":
-                                        val2 = (int)ModelTypes.TOKHEIM_MMD_MODEL;
+                                        val2 = (int)General.PumpModelType_t.TOKHEIM_MMD;
                                         break;
                                     case "TCS":
-                                        val2 = (int)ModelTypes.TOKHEIM_TCS_MODEL;
+                                        val2 = (int)General.PumpModelType_t.TOKHEIM_TCS;
                                         break;
                                     case "TCSBLENDER":
-                                        val2 = (int)ModelTypes.TOKHEIM_TCS_BLENDER_MODEL;
+                                        val2 = (int)General.PumpModelType_t.TOKHEIM_TCS_BLENDER;
                                         break;
                                     case "TCSVARIABLE":
-                                        val2 = (int)ModelTypes.TOKHEIM_TCS_VARIABLE_SPEED_MODEL;
+                                        val2 = (int)General.PumpModelType_t.TOKHEIM_TCS_VARIABLE_BLENDER;
                                         break;
                                 }
                                 for (int i = 0; i < LOCAL_PUMP_QUANTITY; i++)
@@ -681,10 +681,10 @@ namespace TelroLia
                                 switch (val)
                                 {
                                     case "KRAUS":
-                                        val2 = (int)ModelTypes.KRAUS_MODEL;
+                                        val2 = (int)General.PumpModelType_t.KRAUS_KRAUS_HEAD;
                                         break;
                                     case "MTI":
-                                        val2 = (int)ModelTypes.MTI_MODEL;
+                                        val2 = (int)General.PumpModelType_t.KRAUS_MTI_HEAD;
                                         break;
                                 }
                                 for (int i = 0; i < LOCAL_PUMP_QUANTITY; i++)
@@ -715,22 +715,22 @@ namespace TelroLia
                                 switch (val)
                                 {
                                     case "1B":
-                                        val2 = (int)ModelTypes.Bennett_1B;
+                                        val2 = (int)General.PumpModelType_t.BENNETT_1_HANDLE_BLENDER;
                                         break;
                                     case "1SPD":
-                                        val2 = (int)ModelTypes.Bennett_1SPD;
+                                        val2 = (int)General.PumpModelType_t.BENNETT_1_HANDLE_SPD;
                                         break;
                                     case "6000":
-                                        val2 = (int)ModelTypes.Bennett_6000;
+                                        val2 = (int)General.PumpModelType_t.BENNETT_1_HANDLE_SPD_6000;
                                         break;
                                     case "2B":
-                                        val2 = (int)ModelTypes.Bennett_2B;
+                                        val2 = (int)General.PumpModelType_t.BENNETT_2_HANDLE_BLENDER;
                                         break;
                                     case "3MPD":
-                                        val2 = (int)ModelTypes.Bennett_3MPD;
+                                        val2 = (int)General.PumpModelType_t.BENNETT_3_HANDLE_MPD;
                                         break;
                                     case "8000":
-                                        val2 = (int)ModelTypes.Bennett_8000;
+                                        val2 = (int)General.PumpModelType_t.BENNETT_3_HANDLE_MPD_8000;
                                         break;
                                 }
                                 for (int i = 0; i < LOCAL_PUMP_QUANTITY; i++)
@@ -749,12 +749,12 @@ namespace TelroLia
                 switch (protocoltype)
                 {
                     case DispenserProtocols.GILBARCO:
-                        pumpmodel = (int)ModelTypes.GILBARCO_MODEL;
+                        pumpmodel = (int)General.PumpModelType_t.GILBARCO_MODULAR;
                         try
                         {
                             if (pumpsettings.Attributes["Type"].Value.ToString().ToUpper() == "LEGACY")
                             {
-                                pumpmodel = (int)ModelTypes.PAM210_MODEL;
+                                pumpmodel = (int)General.PumpModelType_t.GILBARCO_LEGACY;
                             }
                         }
                         catch
@@ -762,13 +762,13 @@ namespace TelroLia
                         break;
                     case DispenserProtocols.BENNETT:
                     case DispenserProtocols.BENNETT485:
-                        pumpmodel = (int)ModelTypes.Bennett_2B;
+                        pumpmodel = (int)General.PumpModelType_t.BENNETT_2_HANDLE_BLENDER;
                         break;
                     case DispenserProtocols.TOKHEIM:
-                        pumpmodel = (int)ModelTypes.TOKHEIM_262_MODEL;
+                        pumpmodel = (int)General.PumpModelType_t.TOKHEIM_262;
                         break;
                     case DispenserProtocols.KRAUS:
-                        pumpmodel = (int)ModelTypes.KRAUS_MODEL;
+                        pumpmodel = (int)General.PumpModelType_t.KRAUS_KRAUS_HEAD;
                         break;
                     default:
                         break;
@@ -1000,22 +1000,22 @@ namespace TelroLia
                                                 switch (val)
                                                 {
                                                     case "162":
-                                                        pumpmodel = (int)ModelTypes.TOKHEIM_162_MODEL;
+                                                        pumpmodel = (int)General.PumpModelType_t.TOKHEIM_162;
                                                         break;
                                                     case "262":
-                                                        pumpmodel = (int)ModelTypes.TOKHEIM_262_MODEL;
+                                                        pumpmodel = (int)General.PumpModelType_t.TOKHEIM_262;
                                                         break;
                                                     case "MMD":
-                                                        pumpmodel = (int)ModelTypes.TOKHEIM_MMD_MODEL;
+                                                        pumpmodel = (int)General.PumpModelType_t.TOKHEIM_MMD;
                                                         break;
                                                     case "TCS":
-                                                        pumpmodel = (int)ModelTypes.TOKHEIM_TCS_MODEL;
+                                                        pumpmodel = (int)General.PumpModelType_t.TOKHEIM_TCS;
                                                         break;
                                                     case "TCSBLENDER":
-                                                        pumpmodel = (int)ModelTypes.TOKHEIM_TCS_BLENDER_MODEL;
+                                                        pumpmodel = (int)General.PumpModelType_t.TOKHEIM_TCS_BLENDER;
                                                         break;
                                                     case "TCSVARIABLE":
-                                                        pumpmodel = (int)ModelTypes.TOKHEIM_TCS_VARIABLE_SPEED_MODEL;
+                                                        pumpmodel = (int)General.PumpModelType_t.TOKHEIM_TCS_VARIABLE_BLENDER;
                                                         break;
                                                 }
                                             }
@@ -1030,10 +1030,10 @@ namespace TelroLia
                                                 switch (val)
                                                 {
                                                     case "KRAUS":
-                                                        pumpmodel = (int)ModelTypes.KRAUS_MODEL;
+                                                        pumpmodel = (int)General.PumpModelType_t.KRAUS_KRAUS_HEAD;
                                                         break;
                                                     case "MTI":
-                                                        pumpmodel = (int)ModelTypes.MTI_MODEL;
+                                                        pumpmodel = (int)General.PumpModelType_t.KRAUS_MTI_HEAD;
                                                         break;
                                                 }
                                             }
@@ -1058,22 +1058,22 @@ namespace TelroLia
                                                 switch (val)
                                                 {
                                                     case "1B":
-                                                        pumpmodel = (int)ModelTypes.Bennett_1B;
+                                                        pumpmodel = (int)General.PumpModelType_t.BENNETT_1_HANDLE_BLENDER;
                                                         break;
                                                     case "1SPD":
-                                                        pumpmodel = (int)ModelTypes.Bennett_1SPD;
+                                                        pumpmodel = (int)General.PumpModelType_t.BENNETT_1_HANDLE_SPD;
                                                         break;
                                                     case "6000":
-                                                        pumpmodel = (int)ModelTypes.Bennett_6000;
+                                                        pumpmodel = (int)General.PumpModelType_t.BENNETT_1_HANDLE_SPD_6000;
                                                         break;
                                                     case "2B":
-                                                        pumpmodel = (int)ModelTypes.Bennett_2B;
+                                                        pumpmodel = (int)General.PumpModelType_t.BENNETT_2_HANDLE_BLENDER;
                                                         break;
                                                     case "3MPD":
-                                                        pumpmodel = (int)ModelTypes.Bennett_3MPD;
+                                                        pumpmodel = (int)General.PumpModelType_t.BENNETT_3_HANDLE_MPD;
                                                         break;
                                                     case "8000":
-                                                        pumpmodel = (int)ModelTypes.Bennett_8000;
+                                                        pumpmodel = (int)General.PumpModelType_t.BENNETT_3_HANDLE_MPD_8000;
                                                         break;
                                                 }
                                             }
@@ -1325,7 +1325,7 @@ namespace TelroLia
                                         int t2_count = 0;
                                         t2:
                                         t2_count++;
-                                        for (int j = 1; j < 8; j++)
+                                        for (int j = 1; j <= 8; j++)
                                         {
                                             pump_totals_struct total = new pump_totals_struct();
                                             total.pumpNumber = ((channelid - 1) * LOCAL_PUMP_QUANTITY) + tempdispenserid;

@@ -1,0 +1,116 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+namespace TelroLia.Tests
+{
+    // the program as the README starts it: its own process, in a folder of its own, on a config of the test's
+    public sealed class ProgramHost : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "telrolia-" + Guid.NewGuid().ToString("N"));
+        public readonly StringBuilder Output = new StringBuilder();
+        private readonly Process process;
+
+        public ProgramHost(string configBody, int waitPort = 0, params string[] files)
+        {
+            Directory.CreateDirectory(Folder);
+            for (int i = 0; i + 1 < files.Length; i += 2) File.WriteAllText(Path.Combine(Folder, files[i]), files[i + 1]);
+            if (configBody != null) File.WriteAllText(Path.Combine(Folder, "config.xml"), "<CONFIG>" + configBody + "</CONFIG>");
+            ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "TelroLia.dll") + "\" config.xml")
+            {
+                WorkingDirectory = Folder,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            if (waitPort > 0) Pos.WaitForPort(waitPort);
+        }
+
+        public bool WaitForExit(int ms) { bool exited = process.WaitForExit(ms); if (exited) process.WaitForExit(); return exited; }
+
+        public void Dispose()
+        {
+            try { if (!process.HasExited) process.Kill(true); process.WaitForExit(5000); } catch { }
+            try { Directory.Delete(Folder, true); } catch { }
+        }
+    }
+
+    // a POS: frames a request, sends it and reads the reply
+    public sealed class Pos : IDisposable
+    {
+        public const char STX = (char)2, ETX = (char)3, ACK = (char)6, NAK = (char)0x15;
+        private readonly TcpClient client;
+        private readonly NetworkStream stream;
+
+        public Pos(int port)
+        {
+            client = new TcpClient("127.0.0.1", port);
+            stream = client.GetStream();
+        }
+
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static void WaitForPort(int port)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) return; } catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new TimeoutException("nothing listens on " + port);
+        }
+
+        public static string Pam(string body)
+        {
+            byte lrc = 0;
+            foreach (char c in body + ETX) lrc ^= (byte)c;
+            return STX + body + ETX + (char)lrc;
+        }
+
+        public static string Pcc(string body) { return STX + body + ETX; }
+
+        public byte[] SendBytes(byte[] data, int wait = 5000)
+        {
+            stream.Write(data, 0, data.Length);
+            return Read(wait);
+        }
+
+        public string Send(string framed, int wait = 5000)
+        {
+            return Encoding.Latin1.GetString(SendBytes(Encoding.Latin1.GetBytes(framed), wait));
+        }
+
+        public byte[] Read(int wait)
+        {
+            MemoryStream ms = new MemoryStream();
+            DateTime until = DateTime.Now.AddMilliseconds(wait);
+            while (DateTime.Now < until)
+            {
+                if (stream.DataAvailable)
+                {
+                    byte[] b = new byte[65536];
+                    ms.Write(b, 0, stream.Read(b, 0, b.Length));
+                    Thread.Sleep(30);
+                    if (!stream.DataAvailable) break;
+                }
+                else Thread.Sleep(10);
+            }
+            return ms.ToArray();
+        }
+
+        public void Dispose() { client.Dispose(); }
+    }
+}
