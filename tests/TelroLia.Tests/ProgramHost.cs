@@ -14,10 +14,10 @@ namespace TelroLia.Tests
         public readonly StringBuilder Output = new StringBuilder();
         private readonly Process process;
 
-        public ProgramHost(string configBody, int waitPort = 0, params string[] files)
+        public ProgramHost(string configBody, int waitPort = 0, Action<string> prepare = null)
         {
             Directory.CreateDirectory(Folder);
-            for (int i = 0; i + 1 < files.Length; i += 2) File.WriteAllText(Path.Combine(Folder, files[i]), files[i + 1]);
+            if (prepare != null) prepare(Folder);
             if (configBody != null) File.WriteAllText(Path.Combine(Folder, "config.xml"), "<CONFIG>" + configBody + "</CONFIG>");
             ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "TelroLia.dll") + "\" config.xml")
             {
@@ -25,6 +25,7 @@ namespace TelroLia.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
+            psi.Environment["PIELIBS_FLOW"] = "5";
             process = Process.Start(psi);
             process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };

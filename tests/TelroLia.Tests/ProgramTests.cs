@@ -30,7 +30,7 @@ namespace TelroLia.Tests
         [Fact]
         public void BrokenConfigFileIsReported()
         {
-            using (ProgramHost host = new ProgramHost(null, 0, "config.xml", "<CONFIG><POSCHANNEL>"))
+            using (ProgramHost host = new ProgramHost(null, 0, folder => System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "config.xml"), "<CONFIG><POSCHANNEL>")))
             {
                 Assert.True(host.WaitForExit(20000));
                 Assert.Contains(LocalizationStrings.InvalidConfigurationFile, host.Output.ToString());
