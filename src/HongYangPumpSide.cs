@@ -190,7 +190,7 @@ namespace TelroLia
                                         case GeneralDispenserCommand.commandtype.authorize:
                                             if (generalDispenser.SaleReady == 0)
                                             {
-                                                generalDispenser.PresetDollar = (decimal)o.authorizeamount;
+                                                generalDispenser.PresetDollar = (decimal)o.authorizeamount / 100;
                                                 generalDispenser.Armed = generalDispenser.Authorized = 1;
                                                 generalDispenser.Stopped = 0;
                                             }
@@ -243,7 +243,7 @@ namespace TelroLia
                             }
                         }
                     }
-
+                    Thread.Sleep(100);
 
                 }
                 catch (Exception e)
@@ -431,7 +431,7 @@ namespace TelroLia
         {
             try
             {
-                long h = Convert.ToInt32(price);
+                long h = Convert.ToInt32(price * (decimal)Math.Pow(10, generalDispenser.pricedecimals));
                 var data = new long[4];
                 data[0] = (h & 0x000000FF);
                 data[1] = (h & 0x0000FF00) / 256;
@@ -600,8 +600,8 @@ namespace TelroLia
                     string a = Convert.ToString(pricenum);
                     double pn = 0;
                     if (!double.TryParse(a, out pn)) { return false; }
-                    dispenser.SalePPU = (decimal)pn;
-                    dispenser.cashprices[0] = (decimal)pn;
+                    dispenser.SalePPU = (decimal)pn / (decimal)Math.Pow(10, dispenser.pricedecimals);
+                    dispenser.cashprices[0] = dispenser.SalePPU;
                     return true;
                 }
                 return true;
@@ -639,7 +639,7 @@ namespace TelroLia
                     commandsaux = commands.ToList();
                     commandsaux.RemoveAt(0);
                     //Write to log file what was requested
-                    File.AppendAllText("hongyangLoop" + comport + ".txt", "T-> " + Encoding.ASCII.GetString(commandsaux.ToArray()) + " " + DateTime.Now.ToString() + Environment.NewLine);
+                    File.AppendAllText("hongyangLoop" + Path.GetFileName(comport) + ".txt", "T-> " + Encoding.ASCII.GetString(commandsaux.ToArray()) + " " + DateTime.Now.ToString() + Environment.NewLine);
                     if (serialPort.WriteBuffer(commandsaux.ToArray()))//if command frame writen on buffer then wait for response
                     {
                         commandsaux = new List<byte>();
@@ -670,7 +670,7 @@ namespace TelroLia
                         {
                             try
                             {
-                                File.AppendAllText("HYloop" + comport + ".txt", "R-> TIMED OUT " +
+                                File.AppendAllText("HYloop" + Path.GetFileName(comport) + ".txt", "R-> TIMED OUT " +
                                 DateTime.Now.ToString() + Environment.NewLine);
                             }
                             catch (Exception) { }
@@ -691,7 +691,7 @@ namespace TelroLia
                                 {
                                     bytesreceived.Append(b.ToString("X") + String.Empty);
                                 }
-                                File.AppendAllText("HYloop" + comport + ".txt", "R-> " + bytesreceived + " " + DateTime.Now.ToString() + Environment.NewLine);
+                                File.AppendAllText("HYloop" + Path.GetFileName(comport) + ".txt", "R-> " + bytesreceived + " " + DateTime.Now.ToString() + Environment.NewLine);
                                 serialerror = string.Empty;
                                 return commandsaux;
                             }
@@ -699,7 +699,7 @@ namespace TelroLia
                             {
                                 if(!string.IsNullOrEmpty(serialerror))
                                 {
-                                    File.AppendAllText("HYloopError" + comport + ".txt", "R-> ERROR " + serialerror + " " +
+                                    File.AppendAllText("HYloopError" + Path.GetFileName(comport) + ".txt", "R-> ERROR " + serialerror + " " +
                                     DateTime.Now.ToString() + Environment.NewLine);
                                 }
                                 return null;
@@ -721,7 +721,7 @@ namespace TelroLia
             catch (Exception ex)
             {
                 serialerror = ex.Message;
-                File.AppendAllText("HYloopError" + comport + ".txt", "R-> ERROR " + serialerror + " " +
+                File.AppendAllText("HYloopError" + Path.GetFileName(comport) + ".txt", "R-> ERROR " + serialerror + " " +
                     DateTime.Now.ToString() + Environment.NewLine);
                 return null;
             }

@@ -115,3 +115,49 @@ namespace TelroLia.Tests
         public void Dispose() { client.Dispose(); }
     }
 }
+
+namespace TelroLia.Tests
+{
+    // the serial device stand-ins (stubs/devices.py) on pseudo-terminals linked into a folder
+    public sealed class Devices : IDisposable
+    {
+        public readonly StringBuilder Output = new StringBuilder();
+        private readonly Process process;
+
+        public static string Stubs()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+            return Path.Combine(dir, "stubs");
+        }
+
+        public Devices(string folder, params string[] links)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("python3", "-u \"" + Path.Combine(Stubs(), "devices.py") + "\" " + string.Join(" ", links))
+            {
+                WorkingDirectory = folder,
+                RedirectStandardOutput = true
+            };
+            process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            foreach (string link in links)
+                for (int i = 0; i < 100 && !File.Exists(Path.Combine(folder, link.Split('=')[0])); i++) Thread.Sleep(50);
+        }
+
+        public bool WaitFor(string text, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10; i++)
+            {
+                lock (Output) if (Output.ToString().Contains(text)) return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        public void Dispose()
+        {
+            try { process.Kill(true); process.WaitForExit(5000); } catch { }
+        }
+    }
+}
