@@ -421,6 +421,7 @@ namespace TelroLia
                                 break;
 
                             case General.POSProtocol.WayneHyperPIB:
+                                stop = true;
                                 break;
 
 
@@ -471,9 +472,9 @@ namespace TelroLia
                                 break;
 
                             case General.POSProtocol.WayneHyperPIB:
-                                break;
-
                             case General.POSProtocol.PAM5000:
+                                if (snb == 0x03)
+                                    stop = true;
                                 break;
 
                             case General.POSProtocol.IFSF:

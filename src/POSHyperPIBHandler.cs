@@ -274,23 +274,23 @@ namespace TelroLia
 
                 string resmessage = "C" + dispenserid.ToString("00") + hoseno.ToString() + reqtype.ToString();
                 resmessage += "0";
-                int totalizervolint = (int)(dispenser.volumetotal[hoseno] * (decimal)Math.Pow(10, 3));
+                int totalizervolint = (int)(dispenser.volumetotal[hoseno - 1] * (decimal)Math.Pow(10, 3));
                 resmessage += totalizervolint.ToString("00000000");
                 resmessage += "0";
                 int totalizeramount = 0;
                 switch (reqtype)
                 {
                     case 0:
-                        totalizeramount = (int)((dispenser.cashtotal[hoseno] + dispenser.credittotal[hoseno]) * (decimal)Math.Pow(10, 2));
+                        totalizeramount = (int)((dispenser.cashtotal[hoseno - 1] + dispenser.credittotal[hoseno - 1]) * (decimal)Math.Pow(10, 2));
                         break;
                     case 1:
-                        totalizeramount = (int)(dispenser.cashtotal[hoseno] * (decimal)Math.Pow(10, 2));
+                        totalizeramount = (int)(dispenser.cashtotal[hoseno - 1] * (decimal)Math.Pow(10, 2));
                         break;
                     case 2:
-                        totalizeramount = (int)(dispenser.credittotal[hoseno] * (decimal)Math.Pow(10, 2));
+                        totalizeramount = (int)(dispenser.credittotal[hoseno - 1] * (decimal)Math.Pow(10, 2));
                         break;
                     default:
-                        totalizeramount = (int)((dispenser.cashtotal[hoseno] + dispenser.credittotal[hoseno]) * (decimal)Math.Pow(10, 2));
+                        totalizeramount = (int)((dispenser.cashtotal[hoseno - 1] + dispenser.credittotal[hoseno - 1]) * (decimal)Math.Pow(10, 2));
                         break;
                 }
                 resmessage += totalizeramount.ToString("0000000000");
@@ -499,7 +499,7 @@ namespace TelroLia
                     if(dispenser == null)
                     { return System.Convert.ToChar(0x06).ToString(); }
                     string retval = "g"+dispenserid.ToString("00");
-                    for (int i = 1; i < 8; i++)
+                    for (int i = 0; i < 7; i++)
                     {
                         retval += dispenser.assignedgrades[i];
                     }

@@ -4,7 +4,8 @@ using System.Text;
 namespace TelroLia
 {
     /*
-     PCC: STX, body, ETX. The body starts with a 2-character command; the first character names the device:
+     PCC: STX, body, ETX, then one byte (the serial reader takes one byte after ETX; the POS client sends the
+     LRC of body and ETX there). The body starts with a 2-character command; the first character names the device:
        D dispenser, R card reader, W car wash, S price sign, T tank gauge.
      Replies: ACK or NAK for a command without data, else STX, command, data, ETX.
     */
@@ -20,7 +21,7 @@ namespace TelroLia
             try
             {
                 int start = message.IndexOf(STX);
-                int end = message.LastIndexOf(ETX);
+                int end = start < 0 ? -1 : message.IndexOf(ETX, start);
                 if (start < 0 || end < start + 3) return NAK;
                 string msg = message.Substring(start + 1, end - start - 1);
                 string cmd = msg.Substring(0, 2);

@@ -7,10 +7,11 @@ that config.xml gives, answering in that device's format from what it has been s
         ryko       Ryko car wash (STX/ETX/BCC, DLE and EOT handshakes)
         unitec     Unitec car wash (SOH header, STX/ETX, CRC-16/ARC as 4 hex characters, EOT)
         everbrite  EverBrite price sign      skyline  Skyline price sign      daktronics  Daktronics price sign
+        cable:PORT a serial cable to a POS: what a TCP client of 127.0.0.1:PORT sends goes out on the port, and back
   LINK  the path of the link to create (e.g. run/HY1); it points at the pseudo-terminal's device.
 Every device prints what it is sent and what it does. Ctrl-C ends it.
 """
-import os, sys, threading, time, tty
+import os, socket, sys, threading, time, tty
 
 
 class Port:
@@ -99,7 +100,30 @@ class HongYang:
             self.port.write(reply)
 
 
-KINDS = {'hongyang': HongYang}
+class Cable:
+    def __init__(self, port, tcpport):
+        self.port, self.tcpport = port, int(tcpport)
+
+    def serve(self):
+        server = socket.create_server(('127.0.0.1', self.tcpport))
+        while True:
+            conn, _ = server.accept()
+            threading.Thread(target=self.back, args=(conn,), daemon=True).start()
+            while True:
+                data = conn.recv(4096)
+                if not data:
+                    break
+                self.port.write(data)
+
+    def back(self, conn):
+        try:
+            while True:
+                conn.sendall(os.read(self.port.master, 4096))
+        except OSError:
+            pass
+
+
+KINDS = {'hongyang': HongYang, 'cable': Cable}
 
 
 def main(argv):
@@ -107,7 +131,8 @@ def main(argv):
         print(__doc__); return 2
     for arg in argv:
         link, kind = arg.split('=')
-        device = KINDS[kind](Port(link))
+        kind, _, option = kind.partition(':')
+        device = KINDS[kind](Port(link), *([option] if option else []))
         threading.Thread(target=device.serve, daemon=True).start()
         log(kind, 'on ' + link + ' -> ' + os.ttyname(device.port.slave))
     try:

@@ -2,8 +2,7 @@
 """Stand-in POS: frames commands for a protocol, sends them to TelroLia one by one and prints each reply.
 
   posclient.py PROTOCOL TARGET COMMAND...
-  PROTOCOL  pam | hyperpib   STX body ETX LRC (LRC = XOR of body and ETX)
-            pcc | fds        STX body ETX
+  PROTOCOL  pam | hyperpib | pcc | fds   STX body ETX LRC (LRC = XOR of body and ETX)
             ifsf             4-byte length, encryption type 0001, MD5(xml + passphrase), XML
   TARGET    HOST:PORT for TCP, or a serial device path (9600 8N1)
   COMMAND   the body, e.g. B00 L01 X0011001999; for ifsf a whole XML request, or
@@ -17,14 +16,12 @@ STX, ETX = b'\x02', b'\x03'
 
 
 def frame(protocol, body, passphrase=''):
-    if protocol in ('pam', 'hyperpib'):
+    if protocol in ('pam', 'hyperpib', 'pcc', 'fds'):
         data = body.encode('latin-1') + ETX
         lrc = 0
         for c in data:
             lrc ^= c
         return STX + data + bytes([lrc])
-    if protocol in ('pcc', 'fds'):
-        return STX + body.encode('latin-1') + ETX
     xml = body if body.startswith('<') else ifsf_request(body)
     md5 = hashlib.md5((xml + passphrase).encode('utf-8')).digest()
     return len(xml).to_bytes(4, 'big') + b'\x00\x01' + md5 + xml.encode('latin-1')
