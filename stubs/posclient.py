@@ -31,7 +31,7 @@ def ifsf_request(spec):
     parts = spec.split(':')
     rtype, device, fields = parts[0], parts[1] if len(parts) > 1 else '', dict(p.split('=', 1) for p in parts[2:])
     now = datetime.now().strftime('%Y-%m-%dT%H:%M:%S')
-    inner = ''
+    inner = '<InterfaceVersion>1.21</InterfaceVersion>' if rtype == 'LogOn' else ''
     if rtype == 'ChangeFuelPrice':
         inner = '<Product ProductNo="%s"><FuelMode ModeNo="%s"><PriceNew>%s</PriceNew></FuelMode></Product>' % (
             device, fields.get('ModeNo', '1'), fields.get('PriceNew', '0'))
