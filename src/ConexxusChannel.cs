@@ -586,12 +586,12 @@ namespace TelroLia
                         }
                         else if (td.DEBUG_DOWNLOAD_EMV_KEY_TEST)
                         {
-                            td.AppDataSentCount = DownloadApplicationPublicKeys(ref td);
+                            td.PublicKeySentCount = DownloadApplicationPublicKeys(ref td);
                             td.DEBUG_DOWNLOAD_EMV_KEY_TEST = false;
                         }
                         else if (td.DEBUG_DOWNLOAD_EMV_APP_TEST)
                         {
-                            td.PublicKeySentCount = DownloadApplications(ref td);
+                            td.AppDataSentCount = DownloadApplications(ref td);
                             if (td.model == CNX_ModelType.BENNETT && (td.AppDataSentCount > 0 || td.PublicKeySentCount > 0))
                             {
                                 DisplayMessage(ref td, "LOADING EMV DATA 4", false);
@@ -901,9 +901,11 @@ namespace TelroLia
 
                                 case GeneralReaderCommand.commandtype.setemvappdata:
                                     StoreEMVAppData(grc.settings.EmvAppData);
+                                    SaveAppDataAndPubKeys();
                                     break;
                                 case GeneralReaderCommand.commandtype.setemvpublickey:
                                     StoreEMVPublicKey(grc.settings.EmvAppData);
+                                    SaveAppDataAndPubKeys();
                                     break;
                                 
                                 case GeneralReaderCommand.commandtype.pinprompt:

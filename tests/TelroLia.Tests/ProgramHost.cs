@@ -161,3 +161,45 @@ namespace TelroLia.Tests
         }
     }
 }
+
+namespace TelroLia.Tests
+{
+    // the payment terminal stand-in (stubs/terminal.py), its events asked for on its standard input
+    public sealed class Terminal : IDisposable
+    {
+        public readonly StringBuilder Output = new StringBuilder();
+        private readonly Process process;
+
+        public Terminal(int port, bool tls)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("python3", "-u \"" + Path.Combine(Devices.Stubs(), "terminal.py") + "\" 127.0.0.1:" + port + (tls ? " --tls" : ""))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public void Request(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
+
+        public bool WaitFor(string text, int seconds = 20)
+        {
+            for (int i = 0; i < seconds * 10; i++)
+            {
+                lock (Output) if (Output.ToString().Contains(text)) return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        public void Dispose()
+        {
+            try { process.Kill(true); process.WaitForExit(5000); } catch { }
+        }
+    }
+}

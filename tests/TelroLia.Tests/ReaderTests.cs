@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using Xunit;
+
+namespace TelroLia.Tests
+{
+    // Conexxus terminals connecting to GeneralReaderManager's channel; the POS side through PCC over TCP
+    public class ReaderTests
+    {
+        static string Config(int reader, int pcc, bool ssl)
+        {
+            return "<READERCHANNEL><ChannelID>1</ChannelID><Protocol>CONEXXUS</Protocol><Port>" + reader + "</Port><SSL>" + (ssl ? "1" : "0")
+                + "</SSL><Certificate>server.pfx</Certificate><CertificatePassword>pw</CertificatePassword><Reader No=\"1\"><Model>WAYNE</Model></Reader></READERCHANNEL>"
+                + DispenserTests.PosChannel("PCC", pcc);
+        }
+
+        // reader status: exists, logged on, selection, key type, echo, printer idle, error, paper low, paper out
+        static string WaitReaderStatus(Pos pos, string status)
+        {
+            string reply = "";
+            for (int i = 0; i < 100 && reply != Pos.Pcc("RS01" + status); i++) { Thread.Sleep(200); reply = pos.Send(Pos.Pcc("RS01")); }
+            return reply;
+        }
+
+        [Fact]
+        public void TerminalLogsOnAndItsCardKeysAndPaperReachThePosWhichDisplaysOnIt()
+        {
+            int reader = Pos.FreePort(), pcc = Pos.FreePort();
+            using (ProgramHost host = new ProgramHost(Config(reader, pcc, false), pcc))
+            using (Terminal terminal = new Terminal(reader, false))
+            using (Pos pos = new Pos(pcc))
+            {
+                Assert.Equal(Pos.Pcc("RS01" + "110001000"), WaitReaderStatus(pos, "110001000"));
+                Assert.Equal("\x15", pos.Send(Pos.Pcc("RQ01C")));
+                terminal.Request("card ;4111111111111111=2512?");
+                terminal.Request("keys 1234");
+                terminal.Request("paper Low");
+                Assert.Equal(Pos.Pcc("RS01" + "110001010"), WaitReaderStatus(pos, "110001010"));
+                Assert.Equal(Pos.Pcc("RQ01C" + "|;4111111111111111=2512?|"), pos.Send(Pos.Pcc("RQ01C")));
+                Assert.Equal(Pos.Pcc("RQ01K1234E"), pos.Send(Pos.Pcc("RQ01K")));
+                Assert.Equal("\x06", pos.Send(Pos.Pcc("RD01PUMP 3 READY")));
+                Assert.True(terminal.WaitFor("PromptText=\"PUMP 3 READY\""));
+            }
+        }
+
+        [Fact]
+        public void TerminalLogsOnOverTls()
+        {
+            int reader = Pos.FreePort(), pcc = Pos.FreePort();
+            using (ProgramHost host = new ProgramHost(Config(reader, pcc, true), pcc, folder =>
+            {
+                using (RSA key = RSA.Create(2048))
+                {
+                    CertificateRequest request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    using (X509Certificate2 cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30)))
+                        File.WriteAllBytes(Path.Combine(folder, "server.pfx"), cert.Export(X509ContentType.Pfx, "pw"));
+                }
+            }))
+            using (Terminal terminal = new Terminal(reader, true))
+            using (Pos pos = new Pos(pcc))
+            {
+                Assert.Equal(Pos.Pcc("RS01" + "110001000"), WaitReaderStatus(pos, "110001000"));
+            }
+        }
+    }
+}
