@@ -96,6 +96,7 @@ namespace TelroLia
                     Model = RykoModelTypes.Default;
                     break;
             }
+            ModelType = Model;
 
             portName = port;
             SetupPort();
@@ -408,6 +409,8 @@ namespace TelroLia
                 else
                     break;
             }
+            if (TXCnt < TRANSMIT_BUFFER_SIZE)
+                CommandBuffer[TXCnt] = '\0';
         }
         /********************************************************************
 

@@ -84,7 +84,7 @@ namespace TelroLia
                 CarWashData.Command = CW_CMD_SEND_INSTRUCTIONS;
                 CWInterface(CAR_WASH_SEND_COMMAND_FUNC, ref CarWashData);
 
-                CarWashConfigData = CarWashData.CarWashConfig;           // Store this...
+                GeneralCarwashCommand.CarWashConfigStruct.Copy(ref CarWashConfigData, CarWashData.CarWashConfig);           // Store this...
 
                 while (enableRefreshThread)
                 {
@@ -105,6 +105,7 @@ namespace TelroLia
 
                         CWInterface(CAR_WASH_GET_DATA_FUNC, ref CarWashData);
                     }
+                    Thread.Sleep(50);
                 }
             }
             catch (Exception ex)

@@ -9,7 +9,8 @@ that config.xml gives, answering in that device's format from what it has been s
         everbrite  EverBrite price sign      skyline  Skyline price sign      daktronics  Daktronics price sign
         cable:PORT a serial cable to a POS: what a TCP client of 127.0.0.1:PORT sends goes out on the port, and back
   LINK  the path of the link to create (e.g. run/HY1); it points at the pseudo-terminal's device.
-Every device prints what it is sent and what it does. Ctrl-C ends it.
+Every device prints what it is sent and what it does. A line `mute LINK` (or `unmute LINK`) on standard input
+makes that device stop (or start again) answering. Ctrl-C ends it.
 """
 import os, socket, sys, threading, time, tty
 
@@ -21,7 +22,7 @@ class Port:
         if os.path.lexists(link):
             os.remove(link)
         os.symlink(os.ttyname(self.slave), link)
-        self.link = link
+        self.link, self.muted = link, False
 
     def read(self, n=1):
         data = b''
@@ -30,7 +31,8 @@ class Port:
         return data
 
     def write(self, data):
-        os.write(self.master, data)
+        if not self.muted:
+            os.write(self.master, data)
 
 
 def log(name, text):
@@ -100,6 +102,151 @@ class HongYang:
             self.port.write(reply)
 
 
+class CarWash:
+    """Wash programs with their prices; codes it hands out are made from the request and remembered."""
+    PROGRAMS = [('Basic', 500), ('Deluxe', 800), ('Ultimate', 1200)]
+
+    def __init__(self, port):
+        self.port, self.codes, self.issued = port, {}, 0
+        self.prices = [[p for _, p in self.PROGRAMS] + [0] * (12 - len(self.PROGRAMS)) for _ in range(3)]
+
+    def issue(self, program, level):
+        self.issued += 1
+        code = program * 10000 + self.issued
+        self.codes[code] = dict(program=program, value=self.prices[level][program - 1], state='1')
+        return code, self.codes[code]['value']
+
+    def audit(self, program):
+        issued = [c for c in self.codes.values() if c['program'] == program]
+        return len(issued), sum(c['value'] for c in issued)
+
+
+class Ryko(CarWash):
+    """Ryko: STX command ETX BCC; DLE '0' to each frame, the reply sent on the EOT that follows."""
+    def frame(self, text):
+        data = text.encode('latin-1') + b'\x03'
+        bcc = 0
+        for c in data:
+            bcc ^= c
+        return b'\x02' + data + bytes([bcc])
+
+    def reply(self, cmd):
+        if cmd == 'ID':
+            return 'RYKO    SOFTGLOS'
+        if cmd == 'SW':
+            return 'V2.10 '
+        if cmd == 'SC':
+            return '/'.join('%d-%s %d' % (i + 1, n, self.prices[0][i]) for i, (n, _) in enumerate(self.PROGRAMS))
+        if cmd.startswith('DX'):
+            return '1'
+        if cmd.startswith('CD'):
+            code, value = self.issue(cmd[2:14].index('1') + 1, 0)
+            return '%05d 0000 %05dXYZ' % (code, value)
+        if cmd.startswith('CK'):
+            c = self.codes.get(int(cmd[2:] or 0))
+            return '%05dV' % int(cmd[2:]) if c and c['state'] == '1' else '0000'
+        if cmd.startswith('US'):
+            c = self.codes.get(int(cmd[2:] or 0))
+            if c:
+                c['state'] = '4'
+            return 'OK'
+        if cmd.startswith('TT'):
+            counts = [self.audit(p) for p in range(1, 13)]
+            gross = sum(v for _, v in counts)
+            washes = sum(n for n, _ in counts)
+            return (''.join('%06d%08d' % c for c in counts) + '%08d' % gross + '0' * 16 + '%08d' % gross * 2 + '0' * 8
+                    + '%06d' % washes + '0' * 12 + '0' * 16 + '%06d' % washes + '0' * 8 + '%08d' % gross)
+        return ''
+
+    def serve(self):
+        pending, swallow = None, False
+        while True:
+            b = self.port.read()
+            if b == b'\x05':                                  # ENQ
+                self.port.write(b'\x100')
+                swallow = True
+            elif b == b'\x02':
+                body = b''
+                while not body.endswith(b'\x03'):
+                    body += self.port.read()
+                self.port.read()                              # BCC
+                cmd = body[:-1].decode('latin-1')
+                pending = self.reply(cmd)
+                if not cmd.startswith('DX'):
+                    log('ryko', '%s -> %s' % (cmd, pending))
+                self.port.write(b'\x100')
+            elif b == b'\x04':                                # EOT
+                if pending is not None:
+                    self.port.write(self.frame(pending))
+                    pending = None
+                elif swallow:
+                    swallow = False
+                else:
+                    self.port.write(b'\x04')
+            elif b == b'\x10':                                # the host's DLE 0/1 for our frame
+                self.port.read()
+                self.port.write(b'\x04')
+
+
+class Unitec(CarWash):
+    """Unitec: SOH CCC LLL SSS 00000 STX data ETX CRC(4 hex, CRC-16/ARC over SOH..ETX) EOT, both ways."""
+    def crc(self, data):
+        crc = 0
+        for c in data:
+            crc ^= c
+            for _ in range(8):
+                crc = (crc >> 1) ^ 0xA001 if crc & 1 else crc >> 1
+        return crc
+
+    def frame(self, cmd, text):
+        head = b'\x01' + ('%03d%03d%03d00000' % (cmd, len(text), 32)).encode() + b'\x02' + text.encode('latin-1') + b'\x03'
+        return head + ('%04X' % self.crc(head)).encode() + b'\x04'
+
+    def reply(self, cmd, data):
+        if cmd == 10:
+            return 'UNITEC SIMULATOR'
+        if cmd == 160:
+            return '%02d0001' % len(self.PROGRAMS) + ''.join('11%-20s' % (self.PROGRAMS[i][0] if i < len(self.PROGRAMS) else '') for i in range(12))
+        if cmd == 161:
+            return '00'
+        if cmd == 141:
+            return '00' + ''.join('%05d' % p for p in self.prices[int(data[0])])
+        if cmd == 142:
+            self.prices[int(data[0])] = [int(data[1 + i * 5:6 + i * 5]) for i in range(12)]
+            return '1'
+        if cmd == 110:
+            code, value = self.issue(int(data[3:5]), int(data[2]))
+            return '1%010d%s%05d' % (code, '0' * 8, value)
+        if cmd == 111:
+            c = self.codes.get(int(data))
+            return '%010d%s' % (int(data), c['state'] if c else '3')
+        if cmd == 112:
+            c = self.codes.get(int(data))
+            if c:
+                c['state'] = '4'
+            return '1'
+        if cmd == 120:
+            counts = [self.audit(p) for p in range(1, 13)]
+            return ('0' + ''.join('%010d%010d' % (n, 0) for n, _ in counts) + '0' * 40 + '%010d' % sum(n for n, _ in counts)
+                    + '%010d' % sum(v for _, v in counts) + '0' * 50)
+        return '1'
+
+    def serve(self):
+        while True:
+            while self.port.read() != b'\x01':
+                pass
+            head = self.port.read(14)
+            data = b''
+            while not data.endswith(b'\x03'):
+                data += self.port.read()
+            self.port.read(5)                                 # CRC and EOT
+            cmd, text = int(head[:3]), data[1:-1].decode('latin-1')
+            answer = self.reply(cmd, text)
+            if cmd != 161:
+                log('unitec', '%03d %s -> %s' % (cmd, text, answer))
+            self.port.write(self.frame(cmd, answer))
+
+
 class Cable:
     def __init__(self, port, tcpport):
         self.port, self.tcpport = port, int(tcpport)
@@ -123,19 +270,26 @@ class Cable:
             pass
 
 
-KINDS = {'hongyang': HongYang, 'cable': Cable}
+KINDS = {'hongyang': HongYang, 'cable': Cable, 'ryko': Ryko, 'unitec': Unitec}
 
 
 def main(argv):
     if not argv:
         print(__doc__); return 2
+    ports = {}
     for arg in argv:
         link, kind = arg.split('=')
         kind, _, option = kind.partition(':')
         device = KINDS[kind](Port(link), *([option] if option else []))
+        ports[link] = device.port
         threading.Thread(target=device.serve, daemon=True).start()
         log(kind, 'on ' + link + ' -> ' + os.ttyname(device.port.slave))
     try:
+        for line in iter(sys.stdin.readline, ''):
+            words = line.split()
+            if len(words) == 2 and words[1] in ports:
+                ports[words[1]].muted = words[0] == 'mute'
+                log(words[1], words[0])
         while True:
             time.sleep(3600)
     except KeyboardInterrupt:

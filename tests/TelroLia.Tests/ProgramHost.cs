@@ -136,6 +136,7 @@ namespace TelroLia.Tests
             ProcessStartInfo psi = new ProcessStartInfo("python3", "-u \"" + Path.Combine(Stubs(), "devices.py") + "\" " + string.Join(" ", links))
             {
                 WorkingDirectory = folder,
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
             process = Process.Start(psi);
@@ -154,6 +155,8 @@ namespace TelroLia.Tests
             }
             return false;
         }
+
+        public void Request(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
 
         public void Dispose()
         {
