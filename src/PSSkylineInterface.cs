@@ -324,7 +324,7 @@ namespace TelroLia
                 for (; i < SKLN_MAX_DISPLAYS; i++)
                 {
                     if (data[i] == 0) continue;
-                    if (retry_count-- < 0)
+                    if (retry_count < 0)
                     {
                         return (502);	// failed to program once
                     }

@@ -247,6 +247,89 @@ class Unitec(CarWash):
             self.port.write(self.frame(cmd, answer))
 
 
+class EverBrite:
+    """EverBrite sign, 5 price lines: STX data ETX BCC (XOR of STX..ETX); 'S' status, 'J' n pppp set, 'R' n read."""
+    def __init__(self, port):
+        self.port, self.lines = port, ['0000'] * 5
+
+    def frame(self, text):
+        data = b'\x02' + text.encode('latin-1') + b'\x03'
+        bcc = 0
+        for c in data:
+            bcc ^= c
+        return data + bytes([bcc])
+
+    def status(self):
+        return 'S0'
+
+    def command(self, text):
+        """the reply to one request: a frame, or ACK"""
+        if text[0] == 'S':
+            return self.frame(self.status())
+        if text[0] == 'J':
+            self.lines[int(text[1]) - 1] = text[2:6]
+            log(type(self).__name__.lower(), 'line %s shows %s' % (text[1], text[2:6]))
+            return b'\x06'
+        if text[0] == 'R':
+            return self.frame('R' + text[1] + self.lines[int(text[1]) - 1])
+        return b'\x15'
+
+    def serve(self):
+        while True:
+            while self.port.read() != b'\x02':
+                pass
+            body = b''
+            while not body.endswith(b'\x03'):
+                body += self.port.read()
+            self.port.read()                                  # BCC
+            self.port.write(self.command(body[:-1].decode('latin-1')))
+
+
+class Daktronics(EverBrite):
+    """Daktronics sign in the EverBrite framing (see PSDaktronicsInterface): status 'S0' + mode + intensity,
+    'D' m ii sets the dimming mode and intensity."""
+    def __init__(self, port):
+        EverBrite.__init__(self, port)
+        self.mode, self.intensity = 2, 50
+
+    def status(self):
+        return 'S0%d%02d' % (self.mode, self.intensity)
+
+    def command(self, text):
+        if text[0] == 'D':
+            self.mode, self.intensity = int(text[1]), int(text[2:4])
+            log('daktronics', 'mode %d intensity %d' % (self.mode, self.intensity))
+            return b'\x06'
+        return EverBrite.command(self, text)
+
+
+class Skyline:
+    """Skyline sign, 6 commodities (ids 1-6): STX LEN '0' data CHK ETX, CHK = (0x100 - sum) & 0xFF;
+    '1' id pppp sets a price (3 digits shown), '2' answers the status with the prices."""
+    def __init__(self, port):
+        self.port, self.prices = port, [None] * 6
+
+    def frame(self, data):
+        data = b'0' + data
+        return b'\x02' + bytes([len(data) + 2]) + data + bytes([(0x100 - sum(data)) & 0xFF]) + b'\x03'
+
+    def serve(self):
+        while True:
+            while self.port.read() != b'\x02':
+                pass
+            n = self.port.read()[0]
+            data = self.port.read(n - 2)[1:]                  # past '0'
+            self.port.read(2)                                 # CHK ETX
+            if data[:1] == b'1':
+                commodity, price = int(data[1:3]), int(data[3:7])
+                self.prices[commodity - 1] = price % 1000
+                log('skyline', 'commodity %d shows %03d' % (commodity, price % 1000))
+                self.port.write(self.frame(b'1\x06'))
+            else:
+                shown = b''.join(bytes((d << 4) | d for d in map(int, '%03d' % p)) if p is not None else b'\xff\xff\xff' for p in self.prices)
+                self.port.write(self.frame(b'2000\x06\x00' + shown + bytes(range(1, 7)) + b'SIM 1.00' + b'SKYLINE STAND-IN'))
+
+
 class Cable:
     def __init__(self, port, tcpport):
         self.port, self.tcpport = port, int(tcpport)
@@ -270,7 +353,8 @@ class Cable:
             pass
 
 
-KINDS = {'hongyang': HongYang, 'cable': Cable, 'ryko': Ryko, 'unitec': Unitec}
+KINDS = {'hongyang': HongYang, 'cable': Cable, 'ryko': Ryko, 'unitec': Unitec, 'everbrite': EverBrite,
+         'skyline': Skyline, 'daktronics': Daktronics}
 
 
 def main(argv):

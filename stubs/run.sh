@@ -9,7 +9,8 @@ gcc -shared -fPIC -O2 -o out/libpielibs.so stubs/pielibs/pielibs.c
 mkdir -p run
 cp "${1:-config.xml}" run/config.xml
 cd run
-python3 -u ../stubs/devices.py HY1=hongyang RYKO1=ryko UNITEC1=unitec > devices.log 2>&1 &
+python3 -u ../stubs/devices.py HY1=hongyang RYKO1=ryko UNITEC1=unitec \
+  SIGN1=everbrite SIGN2=skyline SIGN3=daktronics > devices.log 2>&1 &
 trap 'kill $!' EXIT
 sleep 1
 dotnet ../out/TelroLia.dll config.xml
