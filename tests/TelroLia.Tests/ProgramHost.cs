@@ -118,8 +118,8 @@ namespace TelroLia.Tests
 
 namespace TelroLia.Tests
 {
-    // the serial device stand-ins (stubs/devices.py) on pseudo-terminals linked into a folder
-    public sealed class Devices : IDisposable
+    // a stand-in program of stubs/: its output kept, requests written to its standard input
+    public class StandIn : IDisposable
     {
         public readonly StringBuilder Output = new StringBuilder();
         private readonly Process process;
@@ -131,19 +131,20 @@ namespace TelroLia.Tests
             return Path.Combine(dir, "stubs");
         }
 
-        public Devices(string folder, params string[] links)
+        protected StandIn(string script, string arguments, string folder)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("python3", "-u \"" + Path.Combine(Stubs(), "devices.py") + "\" " + string.Join(" ", links))
+            ProcessStartInfo psi = new ProcessStartInfo("python3", "-u \"" + Path.Combine(Stubs(), script) + "\" " + arguments)
             {
-                WorkingDirectory = folder,
+                WorkingDirectory = folder ?? Path.GetTempPath(),
                 RedirectStandardInput = true,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             };
             process = Process.Start(psi);
             process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
             process.BeginOutputReadLine();
-            foreach (string link in links)
-                for (int i = 0; i < 100 && !File.Exists(Path.Combine(folder, link.Split('=')[0])); i++) Thread.Sleep(50);
+            process.BeginErrorReadLine();
         }
 
         public bool WaitFor(string text, int seconds = 20)
@@ -163,46 +164,22 @@ namespace TelroLia.Tests
             try { process.Kill(true); process.WaitForExit(5000); } catch { }
         }
     }
-}
 
-namespace TelroLia.Tests
-{
-    // the payment terminal stand-in (stubs/terminal.py), its events asked for on its standard input
-    public sealed class Terminal : IDisposable
+    // the serial device stand-ins (stubs/devices.py) on pseudo-terminals linked into a folder
+    public sealed class Devices : StandIn
     {
-        public readonly StringBuilder Output = new StringBuilder();
-        private readonly Process process;
-
-        public Terminal(int port, bool tls)
+        public Devices(string folder, params string[] links) : base("devices.py", string.Join(" ", links), folder)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("python3", "-u \"" + Path.Combine(Devices.Stubs(), "terminal.py") + "\" 127.0.0.1:" + port + (tls ? " --tls" : ""))
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            process = Process.Start(psi);
-            process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
-            process.ErrorDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+            foreach (string link in links)
+                for (int i = 0; i < 100 && !File.Exists(Path.Combine(folder, link.Split('=')[0])); i++) Thread.Sleep(50);
         }
+    }
 
-        public void Request(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
-
-        public bool WaitFor(string text, int seconds = 20)
+    // the payment terminal stand-in (stubs/terminal.py), its events asked for on its standard input
+    public sealed class Terminal : StandIn
+    {
+        public Terminal(int port, bool tls) : base("terminal.py", "127.0.0.1:" + port + (tls ? " --tls" : ""), null)
         {
-            for (int i = 0; i < seconds * 10; i++)
-            {
-                lock (Output) if (Output.ToString().Contains(text)) return true;
-                Thread.Sleep(100);
-            }
-            return false;
-        }
-
-        public void Dispose()
-        {
-            try { process.Kill(true); process.WaitForExit(5000); } catch { }
         }
     }
 }
