@@ -243,6 +243,7 @@ namespace TelroLia
         //a POS command for the terminal; pre-loaded messages are kept here for the channel
         public bool QueueCommand(int readerid, GeneralReaderCommand command)
         {
+            if (readerid < 1 || readerid > ConexxusChannel.READER_COUNT) return false;
             GeneralReader gr = GetReader(readerid);
             if (command.type == GeneralReaderCommand.commandtype.preloaddisplaymessage)
             {
