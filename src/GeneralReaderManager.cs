@@ -282,10 +282,5 @@ namespace TelroLia
             }
             return false;
         }
-
-        public ReaderChannel.reader_status_struct GetReaderStatus(int readerid)
-        {
-            return GetReader(readerid).GetStatus();
-        }
     }
 }

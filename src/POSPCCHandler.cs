@@ -79,7 +79,7 @@ namespace TelroLia
             {
                 case "RQ": return ReaderResult(readerid, arg, GRM);
                 case "RS":
-                    ReaderChannel.reader_status_struct rs = GRM.GetReaderStatus(readerid);
+                    ReaderChannel.reader_status_struct rs = GRM.GetReader(readerid).GetStatus();
                     return data.Substring(0, 2) + rs.reader_exists + rs.logged_on + rs.customer_made_selection + rs.key_entry_type + rs.key_entry_echo
                         + rs.printer_idle + rs.printer_error + rs.printer_paper_low + rs.printer_paper_out;
                 case "RD": type = GeneralReaderCommand.commandtype.displaydata; s.displayString = arg; break;

@@ -19,7 +19,6 @@ namespace TelroLia
         public static bool PowerLossProtection = false;
         public static bool IsUsingSoundPayments = false;
         public static List<IFSFPOSChannel> IFSFPOSChannels = new List<IFSFPOSChannel>();
-        public static List<POSChannel> POSChannels = new List<POSChannel>();
 
         public static void Main(string[] args)
         {
@@ -109,12 +108,12 @@ namespace TelroLia
                     }
                     else if (Setting(child, "CommType").ToUpper() == "SERIAL")
                     {
-                        POSChannels.Add(new POSChannel(port, General.parseint(Setting(child, "Baud", "9600")), Setting(child, "Parity", "N")[0],
-                            General.parseint(Setting(child, "DataBits", "8")), General.parseint(Setting(child, "StopBits", "1")), protocol, GDM, GRM, GCWM, ATGM, GPSM));
+                        new POSChannel(port, General.parseint(Setting(child, "Baud", "9600")), Setting(child, "Parity", "N")[0],
+                            General.parseint(Setting(child, "DataBits", "8")), General.parseint(Setting(child, "StopBits", "1")), protocol, GDM, GRM, GCWM, ATGM, GPSM);
                     }
                     else
                     {
-                        POSChannels.Add(new POSChannel(General.parseint(port), protocol, GDM, GRM, GCWM, ATGM, GPSM));
+                        new POSChannel(General.parseint(port), protocol, GDM, GRM, GCWM, ATGM, GPSM);
                     }
                     Console.WriteLine("POS: port=" + port + " Protocol=" + protocol);
                 }
