@@ -52,7 +52,12 @@ namespace TelroLia.Tests
 
         public Pos(int port)
         {
-            client = new TcpClient("127.0.0.1", port);
+            // the program opens its channels one after another: a port may listen a little after the one waited for
+            for (int i = 0; client == null; i++)
+            {
+                try { client = new TcpClient("127.0.0.1", port); }
+                catch (SocketException) when (i < 300) { Thread.Sleep(100); }
+            }
             stream = client.GetStream();
         }
 
