@@ -71,6 +71,8 @@ class HongYang:
         while True:
             a = self.port.read()[0]
             n = self.port.read()[0]
+            while n not in (3, 7):   # another address byte (the 9th bit a pty lacks): the one before came without its frame
+                a, n = n, self.port.read()[0]
             frame = bytes([n]) + self.port.read(n - 1)
             cmd, data = frame[1], int.from_bytes(frame[2:6], 'big') if n == 7 else 0
             p = self.pump(a)

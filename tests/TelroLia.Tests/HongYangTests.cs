@@ -17,9 +17,15 @@ namespace TelroLia.Tests
             using (Pos pos = new Pos(pam))
             using (Pos pccPos = new Pos(pcc))
             {
-                Assert.Equal("\x06", pccPos.Send(Pos.Pcc("DH011001999001999")));   // hose 1 at 1.999
+                // a pump that DH creates is read back from the pump at its first poll: a price that this overwrites is sent again
+                bool priced = false;
+                for (int i = 0; i < 3 && !priced; i++)
+                {
+                    Assert.Equal("\x06", pccPos.Send(Pos.Pcc("DH011001999001999")));   // hose 1 at 1.999
+                    priced = devices.WaitFor("cmd 80 data 1999");                      // the price reached the pump
+                }
+                Assert.True(priced);
                 Assert.Equal("\x06", pos.Send(Pos.Pam("P010100000500")));          // $5.00
-                Assert.True(devices.WaitFor("cmd 80 data 1999"));                  // the price reached the pump
                 Assert.Equal(Pos.Pam("B013"), DispenserTests.WaitStatus(pos, "01", '3', 40));
                 Assert.Equal(Pos.Pam("A01/0" + "00002501" + "00005000" + "0" + "1999" + "0"), pos.Send(Pos.Pam("A01")));
                 Assert.Equal("\x06", pos.Send(Pos.Pam("R01")));
