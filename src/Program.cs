@@ -73,11 +73,11 @@ namespace TelroLia
         private static void LoadSettings(XmlDocument configuration)
         {
             XmlNode config = configuration.DocumentElement;
-            if (config["DiagPort"] != null) DiagPort = General.parseint(config["DiagPort"].InnerText.Trim());
-            if (config["LimitCPU"] != null) LimitCPU = config["LimitCPU"].InnerText.Trim() == "1";
-            if (config["IsUsingArtificialTotals"] != null) IsUsingArtificialTotals = config["IsUsingArtificialTotals"].InnerText.Trim() == "1";
-            if (config["PowerLossProtection"] != null) PowerLossProtection = config["PowerLossProtection"].InnerText.Trim() == "1";
-            if (config["IsUsingSoundPayments"] != null) IsUsingSoundPayments = config["IsUsingSoundPayments"].InnerText.Trim() == "1";
+            DiagPort = General.parseint(Setting(config, "DiagPort", DiagPort.ToString()));
+            LimitCPU = Setting(config, "LimitCPU", "1") == "1";
+            IsUsingArtificialTotals = Setting(config, "IsUsingArtificialTotals") == "1";
+            PowerLossProtection = Setting(config, "PowerLossProtection") == "1";
+            IsUsingSoundPayments = Setting(config, "IsUsingSoundPayments") == "1";
         }
 
         private static string Setting(XmlNode node, string name, string defaultvalue = "")
