@@ -334,25 +334,28 @@ class Skyline:
 
 class Cable:
     def __init__(self, port, tcpport):
-        self.port, self.tcpport = port, int(tcpport)
+        self.port, self.tcpport, self.conn = port, int(tcpport), None
 
     def serve(self):
         server = socket.create_server(('127.0.0.1', self.tcpport))
+        threading.Thread(target=self.back, daemon=True).start()
         while True:
-            conn, _ = server.accept()
-            threading.Thread(target=self.back, args=(conn,), daemon=True).start()
+            self.conn, _ = server.accept()
             while True:
-                data = conn.recv(4096)
+                data = self.conn.recv(4096)
                 if not data:
                     break
                 self.port.write(data)
+            self.conn.close()
 
-    def back(self, conn):
-        try:
-            while True:
-                conn.sendall(os.read(self.port.master, 4096))
-        except OSError:
-            pass
+    def back(self):
+        """the one reader of the pseudo-terminal: what the program sends goes to the connection of the moment"""
+        while True:
+            data = os.read(self.port.master, 4096)
+            try:
+                self.conn.sendall(data)
+            except (OSError, AttributeError):
+                pass
 
 
 KINDS = {'hongyang': HongYang, 'cable': Cable, 'ryko': Ryko, 'unitec': Unitec, 'everbrite': EverBrite,
