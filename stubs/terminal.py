@@ -6,10 +6,13 @@ standard input:
 
   heartbeat                 card TRACK2 [TRACK1]      keys DIGITS (entry completed)      fkey N (function key)
   pin PINBLOCK KSN          barcode DATA [SYMBOLOGY]  paper OK|Low|Out|Jam
+  chip ATR                  a chip card inserted; its EMV kernel then follows InitiateTransaction with
+                            ApplicationSelected, ContinueTransaction with OnlineApprovalRequest and
+                            CompleteOnlineTransaction with TransactionResult (Approved when completed with 8A023030)
 
   terminal.py HOST:PORT [--tls] [--id N]
 """
-import re, socket, ssl, sys, threading, time
+import hashlib, re, socket, ssl, sys, threading, time
 from xml.sax.saxutils import escape
 
 BOM = b'\xef\xbb\xbf'
@@ -23,6 +26,7 @@ class Terminal:
             ctx.check_hostname, ctx.verify_mode = False, ssl.CERT_NONE
             sock = ctx.wrap_socket(sock, server_hostname=host)
         self.sock, self.tid, self.paper, self.lock = sock, tid, 'OK', threading.Lock()
+        self.atr, self.amount = '', '9F0206000000000000'
 
     def send(self, xml):
         data = BOM + ('<?xml version="1.0" encoding="utf-8"?><TerminalMessage>%s</TerminalMessage>' % xml).encode('latin-1')
@@ -71,6 +75,23 @@ class Terminal:
                     w = wrapper.group(1)[:-len('Command')]
                     replies = '<%sResponse>%s</%sResponse>' % (w, replies, w)
                 self.send('<TerminalResponse TerminalId="%d">%s</TerminalResponse>' % (self.tid, replies))
+                for n, a in commands:
+                    self.emv(n, re.findall(r'<EmvDataElement>(\w*)</EmvDataElement>', body))
+
+    def emv(self, name, tags):
+        """what the chip card's EMV kernel reports after an EMV module command, from the elements it was sent"""
+        emv = lambda event, attrs, elements: self.event('<EMVModuleEvent><%s%s>%s</%s></EMVModuleEvent>' % (
+            event, attrs, ''.join('<EmvDataElement>%s</EmvDataElement>' % e for e in elements), event))
+        cryptogram = hashlib.sha256((self.atr + self.amount).encode()).hexdigest()[:16].upper()
+        if name == 'InitiateTransaction':
+            self.amount = next((t for t in tags if t.upper().startswith('9F02')), self.amount)
+            emv('ApplicationSelected', '', ['4F07A0000000031010', self.amount])
+        elif name == 'ContinueTransaction':
+            emv('OnlineApprovalRequest', '', [self.amount, '9F270180', '9F2608' + cryptogram])
+        elif name == 'CompleteOnlineTransaction':
+            approved = '8A023030' in [t.upper() for t in tags]
+            emv('TransactionResult', ' TransactionCompletionStatus="%s"' % ('Approved' if approved else 'Denied'),
+                [t for t in tags if t.upper().startswith('8A')] + [self.amount, '9F2701' + ('40' if approved else '00'), '9F2608' + cryptogram])
 
     def request(self, line):
         words = line.split()
@@ -90,6 +111,9 @@ class Terminal:
             self.event('<KeypadEvent><PINEntryComplete PINBlock="%s" KSN="%s" Cancelled="false"/></KeypadEvent>' % (args[0], args[1]))
         elif kind == 'barcode':
             self.event('<BarcodeReaderEvent><BarcodeData Barcode="%s" Symbology="%s"/></BarcodeReaderEvent>' % (args[0], args[1] if len(args) > 1 else 'Code128'))
+        elif kind == 'chip':
+            self.atr = args[0]
+            self.event('<ChipCardReaderEvent><ChipCardData AtrData="%s"/></ChipCardReaderEvent>' % args[0])
         elif kind == 'paper':
             self.paper = args[0]
             self.event('<PrinterEvent><PrinterPaperStatusChanged PrinterPaperStatus="%s"/></PrinterEvent>' % args[0])

@@ -10,10 +10,10 @@ namespace TelroLia.Tests
     // Conexxus terminals connecting to GeneralReaderManager's channel; the POS side through PCC over TCP
     public class ReaderTests
     {
-        static string Config(int reader, int pcc, bool ssl)
+        static string Config(int reader, int pcc, bool ssl, string readerSettings = "")
         {
             return "<READERCHANNEL><ChannelID>1</ChannelID><Protocol>CONEXXUS</Protocol><Port>" + reader + "</Port><SSL>" + (ssl ? "1" : "0")
-                + "</SSL><Certificate>server.pfx</Certificate><CertificatePassword>pw</CertificatePassword><Reader No=\"1\"><Model>WAYNE</Model></Reader></READERCHANNEL>"
+                + "</SSL><Certificate>server.pfx</Certificate><CertificatePassword>pw</CertificatePassword><Reader No=\"1\"><Model>WAYNE</Model>" + readerSettings + "</Reader></READERCHANNEL>"
                 + DispenserTests.PosChannel("PCC", pcc);
         }
 
@@ -22,6 +22,14 @@ namespace TelroLia.Tests
         {
             string reply = "";
             for (int i = 0; i < 100 && reply != Pos.Pcc("RS01" + status); i++) { Thread.Sleep(200); reply = pos.Send(Pos.Pcc("RS01")); }
+            return reply;
+        }
+
+        // the oldest result of a reader queue, once the terminal's event has reached it
+        static string WaitResult(Pos pos, string request)
+        {
+            string reply = "";
+            for (int i = 0; i < 100 && (reply == "" || reply == "\x15"); i++) { Thread.Sleep(200); reply = pos.Send(Pos.Pcc(request)); }
             return reply;
         }
 
@@ -43,6 +51,27 @@ namespace TelroLia.Tests
                 Assert.Equal(Pos.Pcc("RQ01K1234E"), pos.Send(Pos.Pcc("RQ01K")));
                 Assert.Equal("\x06", pos.Send(Pos.Pcc("RD01PUMP 3 READY")));
                 Assert.True(terminal.WaitFor("PromptText=\"PUMP 3 READY\""));
+            }
+        }
+
+        [Fact]
+        public void ChipCardOnAQuickChipReaderGoesThroughEmvWithThePos()
+        {
+            int reader = Pos.FreePort(), pcc = Pos.FreePort();
+            string atr = "3B6800000073C84013009000";
+            using (ProgramHost host = new ProgramHost(Config(reader, pcc, false, "<QuickChip>1</QuickChip>"), pcc))
+            using (Terminal terminal = new Terminal(reader, false))
+            using (Pos pos = new Pos(pcc))
+            {
+                Assert.Equal(Pos.Pcc("RS01" + "110001000"), WaitReaderStatus(pos, "110001000"));
+                terminal.Request("chip " + atr);
+                // InitiateTransaction carries the amount; the selected application comes back with it
+                Assert.Equal(Pos.Pcc("RQ01SApproved|Unknown|0|" + atr + "|4F07A0000000031010" + "9F0206000000000000"), WaitResult(pos, "RQ01S"));
+                Assert.Equal("\x06", pos.Send(Pos.Pcc("RT01")));
+                Assert.StartsWith(Pos.STX + "RQ01OApproved|Unknown|0|" + atr + "|9F0206000000000000" + "9F270180", WaitResult(pos, "RQ01O"));
+                Assert.Equal("\x06", pos.Send(Pos.Pcc("RX018A023030910A0261C526F9D71B270010")));
+                // a QuickChip reader completes with 8A025A33, which the terminal denies, and its result is passed on as approved
+                Assert.StartsWith(Pos.STX + "RQ01TApproved|Unknown|0|" + atr + "|8A025A33" + "9F0206000000000000" + "9F270100", WaitResult(pos, "RQ01T"));
             }
         }
 
