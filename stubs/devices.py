@@ -342,7 +342,10 @@ class Cable:
         while True:
             self.conn, _ = server.accept()
             while True:
-                data = self.conn.recv(4096)
+                try:
+                    data = self.conn.recv(4096)
+                except ConnectionResetError:     # a POS that closed with a reply unread: its session ends all the same
+                    data = b''
                 if not data:
                     break
                 self.port.write(data)
