@@ -35,6 +35,7 @@ namespace TelroLia
 
         private bool keeplistening = true;
         private bool loggedon = false;
+        private string pendingdata = string.Empty;   //a frame begun in one read of POSChannel's IFSF route
 
         private int encryptiontype = 1;
 
@@ -108,7 +109,7 @@ namespace TelroLia
                     hccp = new HandleClientCommParameters(client, clientThread.ManagedThreadId);
                     clientThread.Start(hccp);
 
-                    activethreads.Add(clientThread);
+                    lock (activethreads) activethreads.Add(clientThread);
                     try { General.LogMsg("Active Thread Count: " + activethreads.Count.ToString(), this.logfile); } catch { }
                 }
                 catch (Exception e)
@@ -143,6 +144,7 @@ namespace TelroLia
               
                 byte[] message = new byte[4096];
                 byte[] truncmsg = null;
+                string pending = string.Empty;
                 Queue<string> xmlmessages = new Queue<string>();
 
                 int bytesRead;
@@ -194,7 +196,7 @@ namespace TelroLia
                     else
                     {
                         lastifsfcomm = DateTime.Now;
-                        xmlmessages = this.EnqueueReceivedData(truncmsg);
+                        xmlmessages = this.EnqueueReceivedData(truncmsg, ref pending);
                         ep="007";
 
                         while (xmlmessages.Count > 0)
@@ -372,7 +374,7 @@ namespace TelroLia
 
                         try
                         {
-                            activethreads.RemoveAll(item => item.ManagedThreadId == hccp.tid);
+                            lock (activethreads) activethreads.RemoveAll(item => item.ManagedThreadId == hccp.tid);
                         }
                         catch (Exception e) { General.LogMsg("Exception while removing unactive threads", this.logfile, e); }
 
@@ -393,12 +395,16 @@ namespace TelroLia
                 }
                 catch (Exception) { }
             }
+            finally
+            {
+                lock (activethreads) activethreads.RemoveAll(item => item.ManagedThreadId == Thread.CurrentThread.ManagedThreadId);
+            }
         }
 
         internal List<byte[]> ProcessReceivedData(byte[] message)
         {
             List<byte[]> replies = new List<byte[]>();
-            Queue<string> xmlmessages = EnqueueReceivedData(message);
+            Queue<string> xmlmessages = EnqueueReceivedData(message, ref this.pendingdata);
             while (xmlmessages.Count > 0)
             {
                 string xmlreplymessage = ProcessMessage(xmlmessages.Dequeue());
@@ -407,19 +413,22 @@ namespace TelroLia
             return replies;
         }
 
-        private Queue<string> EnqueueReceivedData(byte[] message)
+        private Queue<string> EnqueueReceivedData(byte[] message, ref string pending)
         {
             Queue<string> xmlmessages = new Queue<string>();
             try
             {              
-                string hexmessage = General.ByteArrayToHexString(message);
+                string hexmessage = pending + General.ByteArrayToHexString(message);
+                pending = string.Empty;
 
                 int prevlen = 0;
                 while (hexmessage.Length > 0 && !(prevlen == hexmessage.Length))
                 {
                     prevlen = hexmessage.Length;
+                    if (hexmessage.Length < 12) break;
                     int datalen = Convert.ToInt32(hexmessage.Substring(0, 8), 16);
                     int encrlen = Convert.ToInt16(hexmessage.Substring(8, 4), 16);
+                    if (hexmessage.Length < (encrlen == 1 ? 44 : 12) + datalen * 2) break;   //the rest comes with the next read
 
                     string hexoriginalhash = "";
 
@@ -441,11 +450,17 @@ namespace TelroLia
                     hexmessage = hexmessage.Substring(xmllistart);
                   
                     string xmlmessage = General.HexStringToCharString(hexxmlmessage);
+                    if ((encrlen == 1 || ifsfpassphrase.Length > 0) && hexoriginalhash != Utils.MD5(xmlmessage + ifsfpassphrase))
+                    {
+                        General.LogMsg("Invalid Signature: " + xmlmessage, this.logfileempty);
+                        continue;
+                    }
                     xmlmessages.Enqueue(xmlmessage);
                 }
                 if (hexmessage.Length > 0)
                 {
                     General.LogMsg("Incomplete Message: " + hexmessage + " [" + General.HexStringToCharString(hexmessage) + "]", this.logfile);
+                    pending = hexmessage;
                 }
             }
             catch (Exception e)
@@ -493,6 +508,8 @@ namespace TelroLia
                 {
                     //SERVICE REQUEST
                     case 1:
+                        if (!this.loggedon && msgtype != "LogOn")
+                            return BuildRspMsg(xmlmessage, IfsfResult.NoLogon);
                         switch (msgtype)
                         {
                             case "LogOn":
@@ -1163,7 +1180,7 @@ namespace TelroLia
 
                 int devid = 0;
 
-                switch (msgType)
+                switch (overallRlt != IfsfResult.NoLogon ? msgType : string.Empty)   //a request refused before LogOn gets the plain response
                 {
                     case "LogOn":
                         respmandatdatanode = xmldoc.CreateElement("ServiceResponse");
@@ -1214,6 +1231,7 @@ namespace TelroLia
                         xmldoc.AppendChild(respmandatdatanode);
                         break;
                     case "LogOff":
+                    default:
                         respmandatdatanode = xmldoc.CreateElement("ServiceResponse");
 
                         attr = xmldoc.CreateAttribute("RequestType");
@@ -1240,7 +1258,7 @@ namespace TelroLia
                         attr.Value = "http://www.w3.org/2001/XMLSchema-instance";
                         respmandatdatanode.Attributes.Append(attr);
                         attr = xmldoc.CreateAttribute("xsi:noNamespaceSchemaLocation");
-                        attr.Value = "FDC_LogOff_Response.xsd";
+                        attr.Value = "FDC_" + msgType + "_Response.xsd";
                         respmandatdatanode.Attributes.Append(attr);
 
                         eachnode = xmldoc.CreateElement("FDCdata");
@@ -1382,6 +1400,9 @@ namespace TelroLia
                         break;
                     case "ClearFuelSaleTrx":
                         xmldoc.LoadXml(BuildProcessClearFuelSaleTrx(hRequest));
+                        break;
+                    case "FreeFuelPoint":
+                        xmldoc.LoadXml(BuildProcessFreeFuelPoint(hRequest));
                         break;
                     case "GetFPFuelMode":
 
@@ -1637,10 +1658,8 @@ namespace TelroLia
 
                         xmldoc.AppendChild(respmandatdatanode);
                         break;
-                    default:
-                        return "UNHANDLED";
                 }
-                return xmldoc.OuterXml.Replace("noNamespaceSchemaLocation", "xsi:noNamespaceSchemaLocation"); ;
+                return xmldoc.OuterXml.Replace(" noNamespaceSchemaLocation", " xsi:noNamespaceSchemaLocation"); ;
             }
             catch (Exception ex)
             {
@@ -1869,6 +1888,7 @@ namespace TelroLia
             {
                 object currentmode = new { modeno = ifsfmodeno.ToString(), modeconfig = new { assignedproduct = ifsfproduct.productno, priceformat = ifsfmodeno.ToString() } };
                 fmodetable.Add(currentmode);
+                ifsfmodeno++;
             }
 
             List<object> deviceconfig = new List<object>();
@@ -1985,14 +2005,15 @@ namespace TelroLia
                 object RESdata =
                     new
                     {
-                        GetFuelSaleTrxDetails = new
+                        ServiceResponse = new
                         {
                             xsiTag = "http://www.w3.org/2001/XMLSchema-instance",
-                            MessageType = "GetFuelSaleTrxDetails",
+                            MessageType = "GetFuelSalesTrxDetails",
                             ApplicationSender = requestSource,
-                            WorkstationID = "POS",
-                            RequestID = this.s.CurValue.ToString("00000"),
-                            Schema = "./Schemas/FDC_GetFuelSalesTrxDetails_Request.xsd",
+                            WorkstationID = workstationid,
+                            RequestID = messageid,
+                            OverallResult = errorcode,
+                            Schema = "./Schemas/FDC_GetFuelSalesTrxDetails_Response.xsd",
                             FDCdata = new
                             {
                                 FDCTimeStamp = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
@@ -2343,6 +2364,7 @@ namespace TelroLia
         {
             System.Threading.Tasks.Task.Run(() =>
             {
+                lock (activethreads)
                 foreach (Thread thread in activethreads)
                 {
                     this.UnsolicitedMsgLock.WaitOne();

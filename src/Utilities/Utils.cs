@@ -12,7 +12,7 @@ namespace TelroLia.Utilities
         private static readonly Dictionary<string, string> AttributeNames = new Dictionary<string, string>
         {
             { "xsiTag", "xmlns:xsi" },
-            { "Schema", "noNamespaceSchemaLocation" },
+            { "Schema", "xsi:noNamespaceSchemaLocation" },
             { "MessageType", "RequestType" }     //FDC messages keep MessageType
         };
 
