@@ -55,6 +55,7 @@ namespace TelroLia
             }
             catch (Exception e)
             {
+                EMVAppDataLock.Release();
                 return false;
             }
 
@@ -92,6 +93,7 @@ namespace TelroLia
             }
             catch (Exception e)
             {
+                EMVAppDataLock.Release();
                 return false;
             }
 
@@ -198,7 +200,9 @@ namespace TelroLia
         public static bool SaveAppDataAndPubKeys()
         {
             EMVSaveFileLock.WaitOne();
+            EMVAppDataLock.WaitOne();   //the lists are not changed while they are written
             IsSavingEMVFile = true;
+            XmlWriter outputFile = null;
 
             try
             {
@@ -210,7 +214,7 @@ namespace TelroLia
                 xmlSettings.OmitXmlDeclaration = true;
                 xmlSettings.NewLineOnAttributes = false; 
 
-                XmlWriter outputFile = XmlWriter.Create(savePath, xmlSettings);
+                outputFile = XmlWriter.Create(savePath, xmlSettings);
 
                 //create the root elements
                 outputFile.WriteStartDocument();
@@ -265,10 +269,17 @@ namespace TelroLia
                 outputFile.Close();             //Used to save the file
             }
             catch (Exception e)
-            { return false; }
+            {
+                try { if (outputFile != null) outputFile.Close(); } catch (Exception) { }
+                IsSavingEMVFile = false;
+                EMVAppDataLock.Release();
+                EMVSaveFileLock.Release();
+                return false;
+            }
 
             NewEMVDataReceivedFromPOS = false;
             IsSavingEMVFile = false;
+            EMVAppDataLock.Release();
             EMVSaveFileLock.Release();
             return true;
         }
@@ -301,6 +312,7 @@ namespace TelroLia
                             try
                             {
                                 EMVApplicationData eAD = GetApplicationDataFromNode(eNode);
+                                bool found = false;
                                 for (int i = 0; i < LoadedAppData.Count; i++)
                                 {
                                     EMVApplicationData eAD1 = (EMVApplicationData)LoadedAppData[i];
@@ -308,17 +320,17 @@ namespace TelroLia
                                     {
                                         if (eAD1.ReaderID == 0)
                                         {
-                                            if (eAD1.Matches(eAD)) continue; //if the app entry is a perfect match, no need to overwrite
+                                            if (eAD1.Matches(eAD)) { found = true; break; } //if the app entry is a perfect match, no need to overwrite
                                         }
                                         else if(eAD1.ReaderID == eAD.ReaderID) //if ReaderID is not 0 we have to overwrite as needed
                                         {                                            
                                             LoadedAppData.RemoveAt(i);
-                                            LoadedAppData.Add(eAD);
+                                            break;
                                         }
                                     }
                                 }
                                 
-                                LoadedAppData.Add(eAD);
+                                if (!found) LoadedAppData.Add(eAD);
                             }
                             catch (Exception e)
                             { }
@@ -494,7 +506,9 @@ namespace TelroLia
         static public bool SaveSentAppDataAndPubKeys()
         {
             EMVSaveFileLock.WaitOne();
+            EMVAppDataLock.WaitOne();   //the lists are not changed while they are written
             IsSavingSentEMVFile = true;
+            XmlWriter outputFile = null;
 
             try
             {
@@ -506,7 +520,7 @@ namespace TelroLia
                 xmlSettings.OmitXmlDeclaration = true;
                 xmlSettings.NewLineOnAttributes = false;
 
-                XmlWriter outputFile = XmlWriter.Create(savePath, xmlSettings);
+                outputFile = XmlWriter.Create(savePath, xmlSettings);
 
                 //create the root elements
                 outputFile.WriteStartDocument();
@@ -562,9 +576,16 @@ namespace TelroLia
                 outputFile.Close();             //Used to save the file
             }
             catch (Exception e)
-            { return false; }
+            {
+                try { if (outputFile != null) outputFile.Close(); } catch (Exception) { }
+                IsSavingSentEMVFile = false;
+                EMVAppDataLock.Release();
+                EMVSaveFileLock.Release();
+                return false;
+            }
 
             IsSavingSentEMVFile = false;
+            EMVAppDataLock.Release();
             EMVSaveFileLock.Release();
             return true;
         }

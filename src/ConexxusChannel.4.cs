@@ -300,13 +300,13 @@ namespace TelroLia
             }
             catch (Exception)
             {
-                return null;
+                return new List<string>();
             }
         }
 
         private static int GetEMVTagAndLen(string rawStr, ref string tag, ref string len)
         {
-            int res = HexToInt(rawStr[0]) * READER_COUNT;
+            int res = HexToInt(rawStr[0]) * 16;
             res += HexToInt(rawStr[1]);
             if((res & 0x1F) == 0x1F)
             {
@@ -323,7 +323,7 @@ namespace TelroLia
             res = HexToInt(len[1]);
             if (res != -1)
             {
-                lenn *= READER_COUNT;
+                lenn *= 16;
                 lenn += res;
             }
             return lenn;

@@ -354,7 +354,7 @@ namespace TelroLia
                     }
                     else
                     {
-                        List<EMVApplicationData> termSpecList = GetEMVAppDataByReaderID(LoadedAppData, tData.TerminalID);
+                        List<EMVApplicationData> termSpecList = GetEMVAppDataByReaderID(tmpList, tData.TerminalID);
 
                         if (termSpecList.Count > 0)
                         {
@@ -402,6 +402,7 @@ namespace TelroLia
             }
             catch (Exception ex)
             {
+                LogComm(tData.TerminalID, "DownloadApplications: " + ex.Message);
             }
 
             try

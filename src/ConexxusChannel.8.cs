@@ -218,7 +218,7 @@ namespace TelroLia
                     rxmessage = new byte[bytesrecv];
                     Array.Copy(buffer, rxmessage, bytesrecv);
 
-                    int rxmsglen = Convert.ToInt32(General.ByteArrayToHexString(rxmessage).Substring(0, 8), READER_COUNT);
+                    int rxmsglen = Convert.ToInt32(General.ByteArrayToHexString(rxmessage).Substring(0, 8), 16);
                     while (rxmsglen > totalrecv - "01ff".Length)
                     {
                         byte[] rx0 = rxmessage;

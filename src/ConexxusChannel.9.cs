@@ -1083,6 +1083,7 @@ namespace TelroLia
 			}
             catch (Exception ex)
 			{
+				LogComm(tData.TerminalID, "ProcessMessage: " + ex.Message);
 				return "";
 			}
 			return String.Empty;

@@ -320,8 +320,8 @@ namespace TelroLia
                                     if (readEx.Message.Contains("aborted")) connectionLost = true;
                                     threadReset = true;
                                 }
-                                if (connectionLost) break;
                                 UnlockIOByTerminalID(td.TerminalID);
+                                if (connectionLost) break;
                                 if (!threadReset && bytesRead > 5)
                                 {
                                     totalBytes = totalBytes + bytesRead;
@@ -341,6 +341,7 @@ namespace TelroLia
                                         {
                                             if (USING_SSL_STREAM) bytesRead = sslStream.Read(bytesFrom, 0, RECV_LEN);
                                             else bytesRead = nStream.Read(bytesFrom, 0, RECV_LEN);
+                                            if (bytesRead <= 0) throw new System.IO.IOException("Connection closed while receiving message");
                                         }
                                         catch (Exception readEx)
                                         {
@@ -460,6 +461,8 @@ namespace TelroLia
                                     if (ReaderData[td.TerminalID - 1].TerminalID != 0)
                                     {
                                         string errtxt = "Duplicate ID Error";
+                                        td.TerminalID = 0;   //the slot stays with the terminal that has it; this connection ends
+                                        keepGoing = false;
                                     }
                                     else
                                     {
@@ -730,6 +733,7 @@ namespace TelroLia
                 else ((NetworkStream)td.stream).Close();
             }
             catch (Exception) { }
+            ((TcpClient)parameters).Close();
             GRM.SetReaderLoggedOn(td.TerminalID, false);
             ResetReaderData(td.TerminalID);
         }
@@ -990,7 +994,7 @@ namespace TelroLia
         void DisplayMessage(ref TerminalData tData, string str, bool waitOnSeqNum = false)
         {
             string cmd = "<SetPromptDetailsCommand SequenceNumber=\"" + tData.sq.ToString() + "\" Language=\"en\">";
-            cmd = cmd + "<PromptDetails PromptId=\"1\" PromptText=\"" + str + "\"/>";
+            cmd = cmd + "<PromptDetails PromptId=\"1\" PromptText=\"" + System.Security.SecurityElement.Escape(str) + "\"/>";
             cmd += "</SetPromptDetailsCommand>";
             DisplayCommand(cmd, ref tData, tData.TerminalID, true);
             cmd = "<DisplayPromptCommand SequenceNumber=\"" + tData.sq.ToString() + "\" Id=\"1\" Language=\"en\" IgnoreSoftKeySet=\"true\"/>";

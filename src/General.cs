@@ -626,11 +626,13 @@ namespace TelroLia
                 if (!pumpfound)
                 {
                     SoundPaymentsTransactionStruct spts = new SoundPaymentsTransactionStruct(0);
+                    spts.ReaderID = ReaderID;
                     spts.pumpID = PumpID;
                     spts.SaleDollar = Amount;
                     spts.Volume = Volume;
                     spts.PPU = PPU;
                     spts.FromBridge = wasAuthedByBridge;
+                    if (MOP == 1) spts.IsCash = true;
                     spts.SaleReady = true;
 
                     SoundPaymentsTransactionQue.Add(spts);
@@ -657,7 +659,7 @@ namespace TelroLia
                 spts.EMVTagStr = EMVTags;
                 spts.CardHolderName = cardholder_name;
 
-                spts.PAN_Last4 = PAN.Substring(PAN.Length - 5, 4);
+                spts.PAN_Last4 = PAN.Substring(Math.Max(PAN.Length - 4, 0));
                 spts.PAN_Hash = Encrypt(PAN, "<PAN_PASSPHRASE>");
 
                 foreach (string itr in ConexxusChannel.SeperateEMVTags(EMVTags))

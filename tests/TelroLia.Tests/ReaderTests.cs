@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -72,6 +73,36 @@ namespace TelroLia.Tests
                 Assert.Equal("\x06", pos.Send(Pos.Pcc("RX018A023030910A0261C526F9D71B270010")));
                 // a QuickChip reader completes with 8A025A33, which the terminal denies, and its result is passed on as approved
                 Assert.StartsWith(Pos.STX + "RQ01TApproved|Unknown|0|" + atr + "|8A025A33" + "9F0206000000000000" + "9F270100", WaitResult(pos, "RQ01T"));
+            }
+        }
+
+        [Fact]
+        public void EmvDataFromThePosIsSentToTheTerminalOnceForEachApplication()
+        {
+            int reader = Pos.FreePort(), pcc = Pos.FreePort();
+            // an EMV data file to start from; the file of what was sent can't be written
+            using (ProgramHost host = new ProgramHost(Config(reader, pcc, false), pcc, folder =>
+            {
+                File.WriteAllText(Path.Combine(folder, "EMVData.xml"), "<EMV></EMV>");
+                Directory.CreateDirectory(Path.Combine(folder, "EMVDataSent.xml"));
+            }))
+            using (Terminal terminal = new Terminal(reader, false))
+            using (Pos pos = new Pos(pcc))
+            {
+                Assert.Equal(Pos.Pcc("RS01" + "110001000"), WaitReaderStatus(pos, "110001000"));
+                // keys and applications of two RIDs, for this reader alone
+                foreach (string rid in new[] { "A000000003", "A000000004" })
+                {
+                    Assert.Equal("\x06", pos.Send(Pos.Pcc("RZ01" + rid + "|||||||||||||||01|03|09|01|HASH|MODULUS|N")));
+                    Assert.Equal("\x06", pos.Send(Pos.Pcc("RY01" + rid + "|APP|1010|0002|DC4000A800|0010000000|DC4004F800|9F3704|9F0206|01|0|0|0|0|60D8C8|||||||Y")));
+                }
+                // sent twice: the failed save of the sent data holds nothing up
+                Assert.Equal("\x06", pos.Send(Pos.Pcc("RW01")));
+                Assert.Equal("\x06", pos.Send(Pos.Pcc("RW01")));
+                Assert.Equal("\x06", pos.Send(Pos.Pcc("RD01SENT")));
+                Assert.True(terminal.WaitFor("PromptText=\"SENT\""));
+                lock (terminal.Output)
+                    Assert.Equal(4, Regex.Matches(terminal.Output.ToString(), "<DownloadApplicationCommand ").Count);
             }
         }
 
