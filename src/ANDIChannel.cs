@@ -71,7 +71,15 @@ namespace TelroLia
 
         private void ListenForClients()
         {
-            tcpListener.Start();
+            try
+            {
+                tcpListener.Start();
+            }
+            catch (Exception ex)
+            {
+                General.LogMsg("ListenForClients", logfile, ex);
+                return;
+            }
 
             //accept a connection from a client and passes redirection to
             //HandleClientComm in an independent parallel thread
@@ -92,7 +100,7 @@ namespace TelroLia
                     Thread pt = new Thread(new ParameterizedThreadStart(HandleClientComm));
                     HandleClientCommParameters pm = new HandleClientCommParameters(client, pt.ManagedThreadId);
                     pt.Start(pm);
-                    this.activethreads.Add(pt);
+                    lock (this.activethreads) this.activethreads.Add(pt);
                     try { General.LogMsg("Active Thread Count: " + this.activethreads.Count.ToString(), logfile); }
                     catch { }
                 }
@@ -192,7 +200,7 @@ namespace TelroLia
                         catch (Exception) { }
                         stayalive = false; //close thread
                         tcpClient.Close();
-                        try { this.activethreads.RemoveAll(item => (item.ManagedThreadId == pm.tid)); }
+                        try { lock (this.activethreads) this.activethreads.RemoveAll(item => (item.ManagedThreadId == pm.tid)); }
                         catch (Exception ex) { General.LogMsg("Exception while removing unactive threads", logfile, ex); }
                         try { General.LogMsg("Active Thread Count: " + this.activethreads.Count.ToString(), logfile); }
                         catch { }
@@ -208,6 +216,10 @@ namespace TelroLia
                 try { General.LogMsg("HandleClientComm - " + step, logfile, exe); }
                 catch (Exception) { }
 
+            }
+            finally
+            {
+                lock (this.activethreads) this.activethreads.RemoveAll(item => item.ManagedThreadId == Thread.CurrentThread.ManagedThreadId);
             }
         }
         #endregion

@@ -85,7 +85,15 @@ namespace TelroLia
 
         private void ListenForClients()
         {
-            this.tcpListener.Start();
+            try
+            {
+                this.tcpListener.Start();
+            }
+            catch (Exception e)
+            {
+                General.LogMsg("ListenForClients", this.logfile, e);
+                return;
+            }
 
             while (this.keeplistening)
             {

@@ -178,7 +178,15 @@ namespace TelroLia
         {
 
 
-            tcpListener.Start();
+            try
+            {
+                tcpListener.Start();
+            }
+            catch (Exception ex)
+            {
+                General.LogMsg("ListenForClients", logfile, ex);
+                return;
+            }
 
             General.WriteConsole("POS Port Listening (type: " + protocoltype.ToString() + ")");
 
@@ -257,6 +265,8 @@ namespace TelroLia
 
                     List<byte[]> outputmsgs = new List<byte[]>();
 
+                    if (tcpClient.Client.Poll(0, SelectMode.SelectRead) && !clientStream.DataAvailable)
+                        break;   //the client has closed the connection
 
                     while (clientStream.DataAvailable)
                     {
@@ -352,6 +362,7 @@ namespace TelroLia
 
             }
 
+            tcpClient.Close();
         }
 
         private void HandleClientComm_Serial(object client)
@@ -367,10 +378,12 @@ namespace TelroLia
                 POSPort.ReadTimeout = SerialPort.InfiniteTimeout;
 
 
+            OPEN:
                 while (true)
                 {
                     try
                     {
+                        if (POSPort.IsOpen) POSPort.Close();
                         POSPort.Open();
                         break;
                     }
@@ -403,6 +416,8 @@ namespace TelroLia
                         int n = GetSerialByte(POSPort);
                         if (n == -1)
                             goto NEWREAD;
+                        if (n == -2)
+                            goto OPEN;   //the port failed: open it again
 
                         snb = (byte)(n & 0xFF);
 
@@ -449,6 +464,7 @@ namespace TelroLia
                     stop = false;
 
                     bool escapeNextChar = false;
+                    bool escaped = false;   //the last byte read was escaped
 
                     //Keep collecting until end
                     while (!stop)
@@ -462,7 +478,7 @@ namespace TelroLia
                                 break;
 
                             case General.POSProtocol.PCC:
-                                if (snb == 0x03 && escapeNextChar == false)
+                                if (snb == 0x03 && escaped == false)
                                     stop = true;
                                 break;
 
@@ -491,6 +507,8 @@ namespace TelroLia
 
                         int n = GetSerialByte(POSPort);
 
+                        if (n == -2)
+                            goto OPEN;
                         if (n < 0)
                             goto NEWREAD;
 
@@ -499,9 +517,13 @@ namespace TelroLia
 
                         message_bytes[message_size++] = snb;
 
+                        if (!stop && message_size == message_bytes.Length)
+                            goto NEWREAD;   //no end byte within the buffer: the frame is dropped
+
 
                         if (protocoltype == General.POSProtocol.PCC)
                         {
+                            escaped = escapeNextChar;
                             if (!escapeNextChar)
                             {
                                 if (message_size > 2)

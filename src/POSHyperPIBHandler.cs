@@ -11,7 +11,7 @@ namespace TelroLia
             {
                 string retval = System.Convert.ToChar(0x15).ToString();
                 string coremessage = GetCoreMessage(message);
-                int reqid = General.parseint(coremessage.Substring(1, 2));
+                int reqid = General.parseint(coremessage.Substring(1, Math.Min(2, coremessage.Length - 1)));
 
                 switch (coremessage[0])
                 {
@@ -653,15 +653,15 @@ namespace TelroLia
                     }
                     grade = General.parseint(dispenser.assignedgrades[grade].ToString());
 
-                    GDM.Authorize(dispenserid, 2, 0, 0, grade, 0, 0, false, "", "", "", "");
+                    GDM.Authorize(dispenserid, limit > 0 ? 1 : 2, (int)(limit * 100), 0, grade, limittypeflag == 1 ? 1 : 0, 0, false, "", "", "", "");
                 }
                 else
                 {
-                    GDM.Authorize(dispenserid, 2, 0, 0, grade, 0, 0, false, "", "", "", "");
+                    GDM.Authorize(dispenserid, limit > 0 ? 1 : 2, (int)(limit * 100), 0, grade, limittypeflag == 1 ? 1 : 0, 0, false, "", "", "", "");
                 }
             }
             catch(Exception unknown)
-            {}
+            { return System.Convert.ToChar(0x15).ToString(); }
             return System.Convert.ToChar(0x06).ToString();
         }
         private static string HandleGradePositionOption(string message, GeneralDispenserManager GDM)
@@ -720,7 +720,7 @@ namespace TelroLia
                 GDM.Authorize(dispenserid, hoseno, intlimit, 0, 0, 0, 0, false, "", "", "", "");
             }
             catch
-            {}
+            { return System.Convert.ToChar(0x15).ToString(); }
             return System.Convert.ToChar(0x06).ToString();
         }
         private static string HandleReadPumpTotalizersPump329(string message, GeneralDispenserManager GDM)
@@ -786,7 +786,7 @@ namespace TelroLia
                 }
             }
             catch
-            {}
+            { return System.Convert.ToChar(0x15).ToString(); }
             return System.Convert.ToChar(0x06).ToString();
         }
         private static string HandleAuthorizePresetInterlock(string message, GeneralDispenserManager GDM)

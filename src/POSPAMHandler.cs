@@ -86,7 +86,7 @@ namespace TelroLia
                             pulsoroutput = 0;
                         }
                         tieroverride = General.parseint(msg.Substring(8, 5));
-                        if (GDM.Authorize(dispenserid, pulsoroutput, tieroverride, 0, 0, 0, 0, false, "", "","",""))
+                        if (GDM.Authorize(dispenserid, pulsoroutput, tieroverride, 0, armmode, 0, 0, false, "", "","",""))
                         {
                             return Convert.ToChar(6).ToString();
                         }
@@ -137,7 +137,7 @@ namespace TelroLia
                         {
                             return Convert.ToChar(21).ToString();
                         }
-                        if (GDM.Authorize(dispenserid, userid, 0, sellamount, 0, 0, 0, false, "", "","",""))
+                        if (GDM.Authorize(dispenserid, userid, (int)maxamount, sellamount, 0, 0, 0, false, "", "","",""))
                         {
                             return Convert.ToChar(6).ToString();
                         }
@@ -259,7 +259,7 @@ namespace TelroLia
                         }
                         if (totaldisp != null)
                         {
-                            int gradeindex = 0;
+                            int gradeindex = -1;
                             for (int i = 0; i < 8; i++)
                             {
                                 if (totaldisp.assignedgrades[i] == fuelgrade)
@@ -267,6 +267,7 @@ namespace TelroLia
                                     gradeindex = i;
                                 }
                             }
+                            if (gradeindex < 0) return Convert.ToChar(21).ToString();   //the grade is on no hose of this pump
                             decimal volume = totaldisp.volumetotal[gradeindex];
                             decimal amount = 0;
                             switch (pulsoroutput)

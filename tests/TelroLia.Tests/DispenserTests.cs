@@ -55,6 +55,10 @@ namespace TelroLia.Tests
                 Assert.Equal(Pos.Pam("B011"), WaitStatus(pos, "01", '1'));
                 // totals of grade 1 (hose 1): volume x100, amount x100, price x1000
                 Assert.Equal(Pos.Pam("C0111" + "0000000250" + "0000000500" + "0" + "1999"), pos.Send(Pos.Pam("C0111")));
+                // a preset with its maximum, $3
+                Assert.Equal("\x06", pos.Send(Pos.Pam("M011" + "0" + "1999" + "00003")));
+                Assert.Equal(Pos.Pam("B013"), WaitStatus(pos, "01", '3'));
+                Assert.Equal("00003000", pos.Send(Pos.Pam("A01")).Substring(14, 8));
             }
         }
 

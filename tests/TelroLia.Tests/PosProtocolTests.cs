@@ -75,6 +75,53 @@ namespace TelroLia.Tests
                 string totals = "";
                 for (int i = 0; i < 50 && !totals.Contains("00002500"); i++) { System.Threading.Thread.Sleep(200); totals = pos.Send(Pos.Pam("C" + nn + "11")); }
                 Assert.Equal("C" + nn + "11" + "0" + "00002500" + "0" + "0000000500" + "00000", totals);
+                Assert.Equal("l0", pos.Send(Pos.Pam("ll")));                               // a two-letter read
+                // a fleet sale with a $3.00 limit stops there
+                Assert.Equal("\x06", pos.Send(Pos.Pam("R" + nn)));
+                for (int i = 0; i < 50 && status != "B" + nn + "1"; i++) { System.Threading.Thread.Sleep(200); status = pos.Send(Pos.Pam("B" + nn)); }
+                Assert.Equal("\x06", pos.Send(Pos.Pam("L" + nn + "02" + "00000300" + "0")));
+                for (int i = 0; i < 100 && status != "B" + nn + "3"; i++) { System.Threading.Thread.Sleep(200); status = pos.Send(Pos.Pam("B" + nn)); }
+                Assert.Equal("A" + nn + "11" + "00001500" + "00003000" + "02000" + "0", pos.Send(Pos.Pam("A" + nn + "1")));
+            }
+        }
+
+        [Fact]
+        public void ClientsThatCloseEndTheirThreadsAndABusyPortStopsNoOtherChannel()
+        {
+            System.Net.Sockets.TcpListener busy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, 0);
+            busy.Start();
+            int taken = ((System.Net.IPEndPoint)busy.LocalEndpoint).Port, port = Pos.FreePort();
+            string config = DispenserTests.PosChannel("PAM1000", taken) + "<POSCHANNEL><Protocol>IFSF</Protocol><Port>" + taken + "</Port></POSCHANNEL>"
+                + DispenserTests.PosChannel("PAM1000", port);
+            using (ProgramHost host = new ProgramHost(config, port))
+            {
+                int threads = host.Threads();
+                for (int i = 0; i < 20; i++)
+                    using (Pos pos = new Pos(port)) Assert.Equal(Pos.Pam("B956"), pos.Send(Pos.Pam("B95")));
+                System.Threading.Thread.Sleep(1000);
+                Assert.InRange(host.Threads(), 0, threads + 5);
+                Assert.False(host.WaitForExit(0));
+            }
+            busy.Stop();
+        }
+
+        [Fact]
+        public void PccSerialFrameKeepsItsEscapedEndByteAndAnOverlongFrameIsDropped()
+        {
+            Pos pos;
+            Devices devices;
+            using (ProgramHost host = Start("PCC", true, 7, out pos, out devices))
+            using (devices)
+            using (pos)
+            {
+                string rs = Pos.STX + "RS01000000000" + Pos.ETX;
+                string reply = "";
+                for (int i = 0; i < 50 && reply != rs; i++) { System.Threading.Thread.Sleep(200); reply = pos.Send(Pos.Pam("RS01")); }
+                Assert.Equal(rs, reply);
+                // PW data escapes its bytes with DLE: the escaped ETX and what follows stay in the frame
+                Assert.Equal("\x15", pos.Send(Pos.Pam("PW\x10\x03" + "0" + Pos.STX + "RS01")));
+                Assert.Equal("", pos.Send(Pos.STX + new string('A', 5000), 1000));
+                Assert.Equal(rs, pos.Send(Pos.Pam("RS01")));
             }
         }
     }

@@ -34,6 +34,13 @@ namespace TelroLia.Tests
             if (waitPort > 0) Pos.WaitForPort(waitPort);
         }
 
+        public int Threads()
+        {
+            foreach (string line in File.ReadLines("/proc/" + process.Id + "/status"))
+                if (line.StartsWith("Threads:")) return int.Parse(line.Substring(8).Trim());
+            return 0;
+        }
+
         public bool WaitForExit(int ms) { bool exited = process.WaitForExit(ms); if (exited) process.WaitForExit(); return exited; }
 
         public void Dispose()
