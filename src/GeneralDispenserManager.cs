@@ -563,7 +563,7 @@ namespace TelroLia
                     {
                         foreach (XmlNode node2 in node.ChildNodes)
                         {
-                            if (node2.Name.Trim().ToUpper() == "DISPENSERCHANNEL")
+                            if (node2.Name.Trim().ToUpper() == "DISPENSERCHANNEL" && General.parseint(node2["ChannelID"].InnerText) == ((dispenserid - 1) / 16) + 1)
                             {
                                 try
                                 {
@@ -1090,6 +1090,7 @@ namespace TelroLia
                 if (g == null)
                 {
                     AddDispenser(dispenserid);
+                    g = GeneralDispensers.Find(d => d.dispenserid == dispenserid);
                 }
                 if (g != null)
                 {

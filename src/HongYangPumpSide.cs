@@ -93,12 +93,12 @@ namespace TelroLia
         void DoProcess()
         {
             serialPort = new SerialPortFDS();
-            serialPort.OpenPort(new SerialPort() { BaudRate = this.baud, PortName = comport, Parity = Parity.Mark, DataBits = databits });
+            serialPort.OpenPort(new SerialPort() { BaudRate = this.baud, PortName = comport, Parity = this.parity, DataBits = databits, StopBits = (StopBits)this.stopbits });
             while(!serialPort.Conected())
             {
                 try
                 {
-                    serialPort.OpenPort(new SerialPort() { BaudRate = this.baud, PortName = comport, Parity = Parity.Mark, DataBits = databits });
+                    serialPort.OpenPort(new SerialPort() { BaudRate = this.baud, PortName = comport, Parity = this.parity, DataBits = databits, StopBits = (StopBits)this.stopbits });
                 }
                 catch
                 {
@@ -169,7 +169,8 @@ namespace TelroLia
                                 if (generalDispenser.FuelFlowing == 1 && generalDispenser.OffHook == 0)
                                 {
                                     generalDispenser.SaleHose = 1;
-                                    GetSale(generalDispenser, currentdispenserchannelid);
+                                    if (!GetSale(generalDispenser, currentdispenserchannelid))
+                                        continue;   //the sale is read again at the next poll
                                     generalDispenser.Armed = 0;
                                     generalDispenser.SaleReady = 1;
                                     generalDispenser.Authorized = 0;
@@ -228,6 +229,8 @@ namespace TelroLia
                                 if (generalDispenser.Authorized == 1)
                                 {
                                     GetState(out Answer, currentdispenserchannelid, out commandState);
+                                    if (Answer == null || Answer.Length == 0)
+                                        continue;   //no answer: authorized at the next poll
                                     hex = General.CharStringToHexString(Answer.Substring(1, 1));
                                     bin = General.HexStringToBinaryString(hex);
                                     //0 = hook down 1 = hook up
@@ -666,7 +669,7 @@ namespace TelroLia
                             }
                             attempts++;
                         }
-                        if (attempts >= 50)
+                        if (commandsaux.Count == 0)
                         {
                             try
                             {

@@ -283,7 +283,7 @@ namespace TelroLia
             this.log_filename = log_filename;
             startRefreshThread();
         }
-        bool enableRefreshThread = false;
+        volatile bool enableRefreshThread = false;
         bool channelinitialized = false;
         private void startRefreshThread()
         {
@@ -293,11 +293,11 @@ namespace TelroLia
         }
         public void StopControl()
         {
+            enableRefreshThread = false;
             if (PumpControllerThread != null)
             {
                 ShutdownDLL();
             }
-            enableRefreshThread = false;
         }
         void StartPumpChannel(DispenserProtocols protocolid)
         {
@@ -312,8 +312,9 @@ namespace TelroLia
                         break;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                General.LogMsg("StartPumpChannel", "DC" + channelid.ToString() + ".txt", e);
             }
         }
         void StartPumpChannel()
@@ -386,6 +387,8 @@ namespace TelroLia
             {
                 foreach (XmlNode x in pumpsettings.ChildNodes)
                 {
+                    if (x.Name.ToUpper() == "DISPENSER")
+                        continue;   //a dispenser's own settings are read for it alone
                     if (protocoltype == DispenserProtocols.GILBARCO)
                         if (x.Name.ToUpper() == "NOHOSEAUTH")
                         {
@@ -1105,7 +1108,9 @@ namespace TelroLia
             {
                 General.LogMsg("Pump Channel " + channelid.ToString() + " crash in pie_libs dependancy.  Error: " + x.Message + "\n Trace:" + x.StackTrace, "fdserror.txt", null);
                 General.LogMsg("Restarting Pump Channel", "fdserror.txt", null);
-                StartPumpChannel();
+                Thread.Sleep(30 * 1000);
+                PumpControllerThread = new Thread(StartPumpChannel);   //a new thread: this one ends
+                PumpControllerThread.Start();
             }
         }
         private Thread PumpControllerThread = null;
@@ -1312,7 +1317,7 @@ namespace TelroLia
                                         }
                                         if (g.lastDispenserInfo != g.dispenserInfo)
                                         {
-                                            temp = "dispenserInfo  =" + g.dispenserInfo + " ";
+                                            temp += "dispenserInfo  =" + g.dispenserInfo + " ";
                                             g.lastDispenserInfo = g.dispenserInfo;
                                         }
                                         if (temp != "")

@@ -74,8 +74,9 @@ namespace TelroLia.Com
                 serialPort.Open();
                 return true;
             }
-            catch (Exception)
+            catch (Exception errGen)
             {
+                Error = String.Format("{0}: Port Open Error.", errGen.GetType().Name);
                 return false;
             }
         }

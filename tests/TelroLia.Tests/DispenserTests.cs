@@ -102,7 +102,8 @@ namespace TelroLia.Tests
         {
             string disp = "<Dispenser><Hose><HoseID>1</HoseID><PPU1>1.999</PPU1><PPU2>1.999</PPU2><AssignedGrade>1</AssignedGrade></Hose></Dispenser>";
             int port = Pos.FreePort();
-            using (ProgramHost host = new ProgramHost(Channel(4) + Channel(7) + PosChannel("PAM1000", port), port, folder =>
+            // channel 7 counts volumes in hundredths, its pump 100 alone
+            using (ProgramHost host = new ProgramHost(Channel(4) + Channel(7).Replace("</Port>", "</Port><VolumeDP>2</VolumeDP>") + PosChannel("PAM1000", port), port, folder =>
             {
                 File.WriteAllText(Path.Combine(folder, "D49.disp"), disp);
                 File.WriteAllText(Path.Combine(folder, "D100.disp"), disp);
@@ -115,6 +116,28 @@ namespace TelroLia.Tests
                     for (int i = 0; i < 60 && !File.ReadAllText(Path.Combine(host.Folder, file)).Contains("LastUpdate"); i++) Thread.Sleep(250);
                     Assert.Contains("LastUpdate", File.ReadAllText(Path.Combine(host.Folder, file)));
                 }
+                Assert.Contains("<VolumeDecimals>3</VolumeDecimals>", File.ReadAllText(Path.Combine(host.Folder, "D49.disp")));
+                Assert.Contains("<VolumeDecimals>2</VolumeDecimals>", File.ReadAllText(Path.Combine(host.Folder, "D100.disp")));
+            }
+        }
+
+        [Fact]
+        public void AMissingPumpLibraryStopsNoOtherPart()
+        {
+            int port = Pos.FreePort();
+            // the program in a folder of its own, without the pump library
+            using (ProgramHost host = new ProgramHost(Channel(8) + PosChannel("PAM1000", port), port, folder =>
+            {
+                foreach (string dir in Directory.GetDirectories(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+                    Directory.CreateDirectory(Path.Combine(folder, "bin", Path.GetRelativePath(AppContext.BaseDirectory, dir)));
+                foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+                    if (Path.GetFileName(file) != "libpielibs.so") File.Copy(file, Path.Combine(folder, "bin", Path.GetRelativePath(AppContext.BaseDirectory, file)));
+            }, "bin"))
+            using (Pos pos = new Pos(port))
+            {
+                Thread.Sleep(3000);
+                Assert.False(host.WaitForExit(0));
+                Assert.Equal(Pos.Pam("B956"), pos.Send(Pos.Pam("B95")));
             }
         }
 

@@ -14,12 +14,13 @@ namespace TelroLia.Tests
         public readonly StringBuilder Output = new StringBuilder();
         private readonly Process process;
 
-        public ProgramHost(string configBody, int waitPort = 0, Action<string> prepare = null)
+        // program: the program's folder inside the test's, when the test prepared one
+        public ProgramHost(string configBody, int waitPort = 0, Action<string> prepare = null, string program = null)
         {
             Directory.CreateDirectory(Folder);
             if (prepare != null) prepare(Folder);
             if (configBody != null) File.WriteAllText(Path.Combine(Folder, "config.xml"), "<CONFIG>" + configBody + "</CONFIG>");
-            ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "TelroLia.dll") + "\" config.xml")
+            ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(program == null ? AppContext.BaseDirectory : Path.Combine(Folder, program), "TelroLia.dll") + "\" config.xml")
             {
                 WorkingDirectory = Folder,
                 RedirectStandardOutput = true,
