@@ -60,8 +60,10 @@ namespace TelroLia
                             strValue = oValue.ToString();
                         }
 
-                        rkey.Close();
+                        rk.Close();
                     }
+
+                    rkey.Close();
 
                     if (!doRetries || (strValue != "") || nRetries <= 0)
                     {
@@ -126,7 +128,7 @@ namespace TelroLia
             {
                 RegistryKey rkey = Microsoft.Win32.Registry.CurrentUser;
 
-                rkey.DeleteSubKeyTree(strKey);
+                rkey.DeleteSubKeyTree(strKey, false);
 
                 rkey.Close();
 
@@ -153,9 +155,9 @@ namespace TelroLia
                                 subkey.Close();
 
                                 rkey.DeleteSubKeyTree(strKey);
-
-                                rkey.Close();
                             }
+
+                            rkey.Close();
                         }
                     }
                 }
@@ -187,7 +189,7 @@ namespace TelroLia
                     // Create the key and set the values...
 
                     if (HKEY == REG_HKEY_LOCAL_MACHINE_64 || HKEY == REG_HKEY_LOCAL_MACHINE_32)
-                        rkey = Microsoft.Win32.Registry.LocalMachine;
+                        rkey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, HKEY == REG_HKEY_LOCAL_MACHINE_64 ? Microsoft.Win32.RegistryView.Registry64 : Microsoft.Win32.RegistryView.Registry32);
                     else
                     {
                         // Need to write to all background user(s)

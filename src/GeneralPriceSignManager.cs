@@ -77,7 +77,7 @@ namespace TelroLia
                                 PSChannels.Add(newSerialChannel); // adds the serial channel to the list with the port number we listed for it. 
 
                                 Console.WriteLine("PriceSign (Serial): port=" + port + " Protocol=" + protocol); //displays on the console the port and the protocol connected
-                                File.AppendAllText("FDS.txt", "PriceSign (Serial): port=" + port + " Protocol=" + protocol + " " + DateTime.Now.ToString() + Environment.NewLine);
+                                try { File.AppendAllText("FDS.txt", "PriceSign (Serial): port=" + port + " Protocol=" + protocol + " " + DateTime.Now.ToString() + Environment.NewLine); } catch (Exception) { }
                             }
                         }
                     }

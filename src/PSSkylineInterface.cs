@@ -255,8 +255,8 @@ namespace TelroLia
             {
                 int i = 2;
                 s_status_ = receive_buffer_[i++] - 0x30;
-                s_status_ += receive_buffer_[i++] - 0x30;
-                s_status_ += receive_buffer_[i++] - 0x30;
+                s_status_ = s_status_ * 10 + receive_buffer_[i++] - 0x30;
+                s_status_ = s_status_ * 10 + receive_buffer_[i++] - 0x30;
                 s_commodity_count = receive_buffer_[i++];
                 s_status_flags_ = receive_buffer_[i++];
                 switch (s_status_)
@@ -351,7 +351,7 @@ namespace TelroLia
                 i = 0;
                 for (; i < SKLN_MAX_DISPLAYS && verified; i++)
                 {
-                    if (receive_buffer_[j] == 0xff)
+                    if (receive_buffer_[j] == 0xff || data[i] == 0)   //an unprogrammed line is not compared
                     {
                         j += 3;
                         continue;

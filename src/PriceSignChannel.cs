@@ -73,7 +73,7 @@ namespace TelroLia
                         {
                             continue;
                         }
-                        CommandFlag &= ~PS_SETUP_PRICESIGN;
+                        Interlocked.And(ref CommandFlag, ~PS_SETUP_PRICESIGN);
                     }
 
                     if (PriceSignInterface(PSD_GET_STATUS, ref PSDataPtr) != 0)
@@ -83,21 +83,19 @@ namespace TelroLia
 
                     if ((CommandFlag & PS_PRICES_READY) != 0)         //set flag on commandflag as results of "StorePrices" from client.
                     {
-                        if (PriceSignInterface(PSD_SET_PRICES, ref PSDataPtr) == 0)         // if successful, clear prices ready flag bit
-                            CommandFlag &= ~PS_PRICES_READY;
-                        else
+                        Interlocked.And(ref CommandFlag, ~PS_PRICES_READY);         // cleared before the send: prices stored meanwhile set it again
+                        if (PriceSignInterface(PSD_SET_PRICES, ref PSDataPtr) != 0)
                             comm_err = 1;
                     }
                     else if ((CommandFlag & PS_DISPLAY_CONTROL_READY) != 0)
                     {
-                        if (PriceSignInterface(PSD_DISPLAY_CTRL, ref PSDataPtr) == 0)
-                            CommandFlag &= ~PS_DISPLAY_CONTROL_READY;
-                        else
+                        Interlocked.And(ref CommandFlag, ~PS_DISPLAY_CONTROL_READY);
+                        if (PriceSignInterface(PSD_DISPLAY_CTRL, ref PSDataPtr) != 0)
                             comm_err = 1;
                     }
                     if (comm_err != 0)
                     {
-                        CommandFlag |= (PS_PRICES_READY | PS_DISPLAY_CONTROL_READY | PS_SETUP_PRICESIGN);
+                        Interlocked.Or(ref CommandFlag, PS_PRICES_READY | PS_DISPLAY_CONTROL_READY | PS_SETUP_PRICESIGN);
                         comm_err = 0;
                     }
                     Thread.Sleep(100);
@@ -116,14 +114,14 @@ namespace TelroLia
         {
             for (int i = 0; i < 10; i++)
                 PSDataPtr.Price[i] = prices[i];
-            CommandFlag |= PS_PRICES_READY;        // send the prices to price sign when you can.
+            Interlocked.Or(ref CommandFlag, PS_PRICES_READY);        // send the prices to price sign when you can.
         }
 
         public void SetDisplayControl(int Intensity, int Mode)
         {
             PSDataPtr.SetIntensity = Intensity;
             PSDataPtr.SetMode = Mode;
-            CommandFlag |= PS_DISPLAY_CONTROL_READY;
+            Interlocked.Or(ref CommandFlag, PS_DISPLAY_CONTROL_READY);
         }
 
         public int PriceSignInterface(int Func, ref GeneralPriceSignManager.PriceSignDataStruct Ptr)

@@ -32,6 +32,26 @@ namespace TelroLia.Tests
         }
 
         [Fact]
+        public void SkylineLineStoredWithoutAPriceKeepsWhatItShows()
+        {
+            int pcc = Pos.FreePort();
+            Devices devices = null;
+            using (ProgramHost host = new ProgramHost("<PRICESIGN><ChannelID>1</ChannelID><Port>SIGN1</Port><Protocol>SKYLINE</Protocol></PRICESIGN>"
+                + DispenserTests.PosChannel("PCC", pcc), pcc, folder => devices = new Devices(folder, "SIGN1=skyline")))
+            using (devices)
+            using (Pos pos = new Pos(pcc))
+            {
+                Assert.Equal("\x06", pos.Send(Pos.Pcc("SP1" + Prices)));
+                Assert.True(devices.WaitFor("commodity 6 shows 279"));
+                // line 2 without a price: the sign keeps showing its old one, and the new prices are taken once
+                Assert.Equal("\x06", pos.Send(Pos.Pcc("SP1" + "3469" + "0000" + Prices.Substring(8))));
+                Assert.True(devices.WaitFor("commodity 1 shows 346"));
+                Thread.Sleep(4000);
+                lock (devices.Output) Assert.Single(System.Text.RegularExpressions.Regex.Matches(devices.Output.ToString(), "commodity 1 shows 346"));
+            }
+        }
+
+        [Fact]
         public void DaktronicsIsDimmed()
         {
             int pcc = Pos.FreePort();
