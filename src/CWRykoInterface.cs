@@ -380,6 +380,7 @@ namespace TelroLia
             try
             {
                 ch = (byte)ComPort.ReadByte();
+                RykoReceiveByte = (char)ch;
                 return 0;
             }
             catch(System.TimeoutException)
@@ -389,7 +390,7 @@ namespace TelroLia
             }
             catch (System.Exception)
             {
-                ComPort.DiscardOutBuffer();
+                try { ComPort.DiscardOutBuffer(); } catch (System.Exception) { }
                 return (504);
             }
         }
@@ -858,7 +859,7 @@ Returns: 0 on success, otherwise an error code.
                             if ((cwPtr.RequestCodeInfo.OptionList[optIdx].Option == 1) ||
                                 (cwPtr.RequestCodeInfo.OptionList[optIdx].Option == 2))
                             {
-                                TempString[cwPtr.RequestCodeInfo.OptionList[optIdx].Option + RYKO_MAX_KEYS] = '1';
+                                TempString[cwPtr.RequestCodeInfo.OptionList[optIdx].Option + RYKO_MAX_KEYS - 1] = '1';
                             }
                         }
                         else

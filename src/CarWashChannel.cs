@@ -38,6 +38,7 @@ namespace TelroLia
 
         ushort CWIOStatus = 0;
         bool CWCommandReady = false;
+        readonly object CWDataLock = new object();   //CarWashData, between the loop and its callers
 
         public enum CWFunctions
         {
@@ -62,6 +63,7 @@ namespace TelroLia
                 UnitecPtr = new CWUnitecInterface(port, protocol);
 
             LoopThread = new Thread(new ThreadStart(MainLoop));
+            LoopThread.IsBackground = true;
             this.enableRefreshThread = true;
             LoopThread.Start();
         }
@@ -92,9 +94,12 @@ namespace TelroLia
                     {
                         // Perform a command as requested...
 
-                        CWCommandReady = false;
-                        CWIOStatus = 1;
-                        CWIOStatus = (ushort)CWInterface(CAR_WASH_SEND_COMMAND_FUNC, ref CarWashData);
+                        lock (CWDataLock)
+                        {
+                            CWCommandReady = false;
+                            CWIOStatus = 1;
+                            CWIOStatus = (ushort)CWInterface(CAR_WASH_SEND_COMMAND_FUNC, ref CarWashData);
+                        }
                     }
 
                     if (PIEUtilities.passive_timer_has_expired(ref timer) != 0)
@@ -103,7 +108,7 @@ namespace TelroLia
 
                         PIEUtilities.passive_timer_set_ms(ref timer, 1000);
 
-                        CWInterface(CAR_WASH_GET_DATA_FUNC, ref CarWashData);
+                        lock (CWDataLock) CWInterface(CAR_WASH_GET_DATA_FUNC, ref CarWashData);
                     }
                     Thread.Sleep(50);
                 }
@@ -147,6 +152,7 @@ namespace TelroLia
 
             if (Func == CAR_WASH_SET_COMMAND)
             {
+                lock (CWDataLock)
                 if (Ptr.Command == CW_CMD_SET_INSTRUCTIONS)
                 {
                     CarWashData.Command = Ptr.Command;

@@ -200,6 +200,11 @@ namespace TelroLia
 
         public int UnitecInterfaceSection(int Func, ref GeneralCarwashCommand.CarWashDataStruct Ptr)
         {
+            if (!Initialized)
+            {
+                int retVal = Initialize();   //the wash did not answer at start: its type and configuration are read now
+                if (retVal != GeneralCarwashCommand.ERR_NO_ERROR) return retVal;
+            }
             switch (Func)
             {
                 case GeneralCarwashCommand.CWC_COMMAND_GET_STATUS:
@@ -209,6 +214,8 @@ namespace TelroLia
             }
             return GeneralCarwashCommand.ERR_IGNORE;
         }
+
+        bool Initialized = false;
 
         // reads the system type and the hardware configuration
         int Initialize()
@@ -254,6 +261,7 @@ namespace TelroLia
                 }
             }
 
+            Initialized = true;
             return GeneralCarwashCommand.ERR_NO_ERROR;
         }
 
@@ -483,7 +491,7 @@ namespace TelroLia
                         return GeneralCarwashCommand.ERR_NO_ERROR;
                     }
 
-                    if (ReceiveCount > RECEIVE_BUFFER_SIZE)
+                    if (ReceiveCount >= RECEIVE_BUFFER_SIZE - 1)
                         break;
                 }
             }
@@ -654,7 +662,8 @@ namespace TelroLia
                     return GeneralCarwashCommand.CWC_RETURN_ACK_NAA;
 
                 case GeneralCarwashCommand.CWC_COMMAND_UPDATE_PRICE_DATA:
-                    UnitecSetPriceData(ref Ptr);
+                    retVal = UnitecSetPriceData(ref Ptr);
+                    if (retVal != GeneralCarwashCommand.ERR_NO_ERROR) return retVal;
                     return GeneralCarwashCommand.ERR_NO_ERROR;
 
                 case GeneralCarwashCommand.CWC_COMMAND_LOAD_PROMOTION_PRICE_DATA:

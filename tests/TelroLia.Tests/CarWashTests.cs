@@ -70,6 +70,25 @@ namespace TelroLia.Tests
                 string prices = Run(pos, "WP1");
                 Assert.Contains("Full Price = 00600", prices);
                 Assert.Contains("Full Price = 01300", prices);
+                devices.Request("mute CW1");
+                Assert.NotEqual(Pos.Pcc("WO100000"), Run(pos, "WU10006000090001300"));   // a price update the wash did not take
+            }
+        }
+
+        [Fact]
+        public void UnitecThatDoesNotAnswerAtStartIsReadWhenItDoes()
+        {
+            int pcc = Pos.FreePort();
+            Devices devices = null;
+            using (ProgramHost host = new ProgramHost("<CW><ChannelID>1</ChannelID><Port>CW1</Port><Protocol>UNITEC</Protocol><Model>POS4000</Model></CW>"
+                + DispenserTests.PosChannel("PCC", pcc), pcc, folder => { devices = new Devices(folder, "CW1=unitec"); devices.Request("mute CW1"); }))
+            using (devices)
+            using (Pos pos = new Pos(pcc))
+            {
+                devices.Request("unmute CW1");
+                string status = "";
+                for (int i = 0; i < 150 && status != Pos.Pcc("WS1000000000"); i++) { Thread.Sleep(200); status = pos.Send(Pos.Pcc("WS1")); }
+                Assert.Contains("Full Price = 00800", Run(pos, "WP1"));
             }
         }
 
