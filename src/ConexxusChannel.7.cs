@@ -113,7 +113,7 @@ namespace TelroLia
                     EMVModuleCommand(ref tData, xmlSendData);
 
                     //JCB
-                    xmlSendData = "<DownloadApplicationCommand SequenceNumber=\"0\" Name=\"JCB\" Rid=\"A000000065\" Pix=\"1010\" Version=\"0200\" TerminalActionCodeDefault=\"F860242800\" TerminalActionCodeDenial=\"0010000000\" TerminalActionCodeOnline=\"F860ACF800\" DDOL=\"9F3704\" TDOL=\"9F02065F2A029A039C0195059F3704\" SelectionIndicator=\"01\" />";
+                    xmlSendData = "<DownloadApplicationCommand SequenceNumber=\"" + tData.sq.ToString() + "\" Name=\"JCB\" Rid=\"A000000065\" Pix=\"1010\" Version=\"0200\" TerminalActionCodeDefault=\"F860242800\" TerminalActionCodeDenial=\"0010000000\" TerminalActionCodeOnline=\"F860ACF800\" DDOL=\"9F3704\" TDOL=\"9F02065F2A029A039C0195059F3704\" SelectionIndicator=\"01\" />";
                     EMVModuleCommand(ref tData, xmlSendData);
 
                     //DNA
