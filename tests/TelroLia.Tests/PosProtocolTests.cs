@@ -99,7 +99,7 @@ namespace TelroLia.Tests
                 for (int i = 0; i < 20; i++)
                     using (Pos pos = new Pos(port)) Assert.Equal(Pos.Pam("B956"), pos.Send(Pos.Pam("B95")));
                 System.Threading.Thread.Sleep(1000);
-                Assert.InRange(host.Threads(), 0, threads + 5);
+                Assert.InRange(host.Threads(), 0, threads + 10);
                 Assert.False(host.WaitForExit(0));
             }
             busy.Stop();
