@@ -662,9 +662,7 @@ namespace TelroLia
                     return GeneralCarwashCommand.CWC_RETURN_ACK_NAA;
 
                 case GeneralCarwashCommand.CWC_COMMAND_UPDATE_PRICE_DATA:
-                    retVal = UnitecSetPriceData(ref Ptr);
-                    if (retVal != GeneralCarwashCommand.ERR_NO_ERROR) return retVal;
-                    return GeneralCarwashCommand.ERR_NO_ERROR;
+                    return UnitecSetPriceData(ref Ptr);
 
                 case GeneralCarwashCommand.CWC_COMMAND_LOAD_PROMOTION_PRICE_DATA:
                 case GeneralCarwashCommand.CWC_COMMAND_LOAD_HARDWARE_CONFIGURATION:
