@@ -259,8 +259,7 @@ namespace TelroLia
         {
             if (hexString.Length % 2 != 0)
             {
-                byte[] shitB = new byte[] { };
-                return shitB; //Hex string wrong format
+                return new byte[] { }; //Hex string wrong format
             }
 
             byte[] mbytes = new byte[hexString.Length / 2];
@@ -665,29 +664,29 @@ namespace TelroLia
                 foreach (string itr in ConexxusChannel.SeperateEMVTags(EMVTags))
                 {
                     string tagcmp = itr.Substring(0, 2).ToUpper();
-                    string lastTwo = itr.Substring(0, 4).ToUpper();
+                    string twobytetag = itr.Substring(0, 4).ToUpper();
 
                     if (tagcmp == "82") spts._82 = itr.Substring(4, itr.Length - 4);
                     else if (tagcmp == "8A") spts._8A = itr.Substring(4, itr.Length - 4);
                     else if (tagcmp == "9A") spts._9A = itr.Substring(4, itr.Length - 4);
-                    else if (lastTwo == "9F06") spts.AID = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "5F2A") spts._5F2A = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "5F34") spts._5F34 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F02") spts._9F02 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F03") spts._9F03 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F07") spts._9F07 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F0D") spts._9F0D = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F0E") spts._9F0E = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F0F") spts._9F0F = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F10") spts._9F10 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F12") spts._9F12 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F1A") spts._9F1A = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F21") spts._9F21 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F26") spts._9F26 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F27") spts._9F27 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F34") spts._9F34 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F36") spts._9F36 = itr.Substring(6, itr.Length - 6);
-                    else if (lastTwo == "9F37") spts._9F37 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F06") spts.AID = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "5F2A") spts._5F2A = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "5F34") spts._5F34 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F02") spts._9F02 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F03") spts._9F03 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F07") spts._9F07 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F0D") spts._9F0D = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F0E") spts._9F0E = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F0F") spts._9F0F = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F10") spts._9F10 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F12") spts._9F12 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F1A") spts._9F1A = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F21") spts._9F21 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F26") spts._9F26 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F27") spts._9F27 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F34") spts._9F34 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F36") spts._9F36 = itr.Substring(6, itr.Length - 6);
+                    else if (twobytetag == "9F37") spts._9F37 = itr.Substring(6, itr.Length - 6);
                     else if (tagcmp == "9B") spts._9B = itr.Substring(4, itr.Length - 4);
                     else if (tagcmp == "95") spts._95 = itr.Substring(4, itr.Length - 4);
                 }
