@@ -17,7 +17,7 @@ namespace TelroLia
         internal string logfile = string.Empty;
         internal string logfilehex = string.Empty;
         internal string logfileunsent = string.Empty;
-        internal string logfileempty = string.Empty;
+        internal string logfileinvalid = string.Empty;
         internal bool ifsflogged = false;
         internal string ifsfpassphrase = string.Empty;
         internal string ifsfcountrycode = string.Empty;
@@ -31,7 +31,7 @@ namespace TelroLia
         private List<Thread> activethreads = new List<Thread>();
 
         private int port = 0;
-        private SeqNumber s = new SeqNumber(1, 2147483646);
+        private SeqNumber salestrxseqno = new SeqNumber(1, 2147483646);
 
         private bool keeplistening = true;
         private bool loggedon = false;
@@ -59,7 +59,7 @@ namespace TelroLia
             logfile = "POS-IFSF-" + port.ToString() + ".txt";
             logfilehex = "POS-IFSF-" + port.ToString() + "-HEX.txt";
             logfileunsent = "POS-IFSF-" + port.ToString() + "-unsent.txt";
-            logfileempty = "POS-IFSF-" + port.ToString() + "-invalid.txt";
+            logfileinvalid = "POS-IFSF-" + port.ToString() + "-invalid.txt";
 
             this.ifsfpassphrase = ifsfpassphrase;
             this.ifsfcountrycode = ifsfcountrycode;
@@ -435,18 +435,14 @@ namespace TelroLia
                     prevlen = hexmessage.Length;
                     if (hexmessage.Length < 12) break;
                     int datalen = Convert.ToInt32(hexmessage.Substring(0, 8), 16);
-                    int encrlen = Convert.ToInt16(hexmessage.Substring(8, 4), 16);
-                    if (hexmessage.Length < (encrlen == 1 ? 44 : 12) + datalen * 2) break;   //the rest comes with the next read
+                    int encrtype = Convert.ToInt16(hexmessage.Substring(8, 4), 16);
+                    if (hexmessage.Length < (encrtype == 1 ? 44 : 12) + datalen * 2) break;   //the rest comes with the next read
 
                     string hexoriginalhash = "";
 
                     int xmllistart = 12;
 
-                    System.Text.ASCIIEncoding ae = new System.Text.ASCIIEncoding();
-
-                    string s2sign = string.Empty;
-
-                    if (encrlen==1)
+                    if (encrtype==1)
                     {
                         hexoriginalhash = hexmessage.Substring(12, 32);
                         xmllistart += 32;
@@ -458,9 +454,9 @@ namespace TelroLia
                     hexmessage = hexmessage.Substring(xmllistart);
                   
                     string xmlmessage = General.HexStringToCharString(hexxmlmessage);
-                    if ((encrlen == 1 || ifsfpassphrase.Length > 0) && hexoriginalhash != Utils.MD5(xmlmessage + ifsfpassphrase))
+                    if ((encrtype == 1 || ifsfpassphrase.Length > 0) && hexoriginalhash != Utils.MD5(xmlmessage + ifsfpassphrase))
                     {
-                        General.LogMsg("Invalid Signature: " + xmlmessage, this.logfileempty);
+                        General.LogMsg("Invalid Signature: " + xmlmessage, this.logfileinvalid);
                         continue;
                     }
                     xmlmessages.Enqueue(xmlmessage);
@@ -491,7 +487,7 @@ namespace TelroLia
 
                 string msgtype = string.Empty;
                 string msgtype2 = string.Empty;
-                string errorcode = "Success";
+                string errorcode = IfsfResult.Success;
 
                 int requesttype = 0;
 
@@ -539,14 +535,13 @@ namespace TelroLia
                                     string releasetoken = doc["ServiceRequest"]["POSdata"]["DeviceClass"]["ReleaseToken"].InnerXml;
                                     string gsender = doc["ServiceRequest"].Attributes["ApplicationSender"].InnerXml;
 
-                                    int gsid = General.ParseInt(DateTime.Now.Ticks.ToString().Substring(5, 6));
                                     int curm = (int)(maxtrxamount * (decimal)Math.Pow(10, 2));
 
                                     GDM.Authorize(devid, modeno, curm, 0, 0, 0, 0, true, releasetoken, gsender, "", "");
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "ChangeDSPLimits":
@@ -577,7 +572,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "ChangeFPFuelMode":
@@ -588,7 +583,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "ChangeFuelPrice":
@@ -602,7 +597,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "ChangePPPFuelMode":
@@ -613,7 +608,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "ClearFuelSaleTrx":
@@ -630,7 +625,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "CloseDevice":
@@ -643,7 +638,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "FreeFuelPoint":
@@ -656,7 +651,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetAvailableFuelSaleTrxs":
@@ -670,7 +665,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetCGDCode":
@@ -684,7 +679,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetCountrySettings":
@@ -695,7 +690,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
 
@@ -707,7 +702,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetCWConfiguration":
@@ -718,7 +713,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
 
@@ -732,7 +727,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetDSPConfiguration":
@@ -743,7 +738,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetDSPLimits":
@@ -756,7 +751,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetFPFuelMode":
@@ -770,7 +765,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetFPState":
@@ -782,7 +777,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetFuelSalesTrxDetails":
@@ -795,7 +790,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetModeTable":
@@ -806,7 +801,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetOPTState":
@@ -819,7 +814,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetPPConfiguration":
@@ -831,7 +826,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetPPPFuelMode":
@@ -845,7 +840,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetPPState":
@@ -858,7 +853,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetProductTable":
@@ -868,7 +863,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetTankData":
@@ -881,7 +876,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetTLGConfiguration":
@@ -892,7 +887,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetTotals":
@@ -906,7 +901,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "GetTPState":
@@ -918,7 +913,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "LockFuelSaleTrx":
@@ -932,7 +927,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "LockNozzle":
@@ -944,7 +939,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "LockTank":
@@ -957,7 +952,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "OpenDevice":
@@ -971,7 +966,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "ReserveFuelPoint":
@@ -983,7 +978,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "ResumeFuelling":
@@ -994,7 +989,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "StartForecourt":
@@ -1005,7 +1000,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "StopForecourt":
@@ -1017,7 +1012,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "SuspendFuelling":
@@ -1029,7 +1024,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "TerminateFuelling":
@@ -1042,7 +1037,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "UnlockFuelSaleTrx":
@@ -1055,7 +1050,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "UnlockNozzle":
@@ -1068,7 +1063,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "UnlockTank":
@@ -1080,7 +1075,7 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             case "VersionInfo":
@@ -1092,11 +1087,11 @@ namespace TelroLia
                                 }
                                 catch (Exception)
                                 {
-                                    errorcode = "ValidationError";
+                                    errorcode = IfsfResult.ValidationError;
                                 }
                                 break;
                             default:
-                                errorcode = "FormatError";
+                                errorcode = IfsfResult.FormatError;
                                 break;
                         }
                         return BuildRspMsg(xmlmessage, errorcode);
@@ -1109,10 +1104,10 @@ namespace TelroLia
             }
             catch (Exception e)
             {
-                General.LogMsg("EXCEPTION (PM)-> (" + xmlmessage + ")", this.logfileempty, e);
+                General.LogMsg("EXCEPTION (PM)-> (" + xmlmessage + ")", this.logfileinvalid, e);
                 return string.Empty;
             }
-            General.LogMsg("Invalid Msg Received (" + xmlmessage + ")", this.logfileempty);
+            General.LogMsg("Invalid Msg Received (" + xmlmessage + ")", this.logfileinvalid);
             return string.Empty;
         }
 
@@ -1174,11 +1169,8 @@ namespace TelroLia
                 XmlDocument xmldoc = new XmlDocument();
                 xmldoc.AppendChild(xmldoc.CreateXmlDeclaration("1.0", "utf-8", null));
 
-                XmlNode pDataNode = null;
                 XmlNode devcls = null;
-                XmlNode fmode = null;
-                XmlNode pmode = null;
-                XmlNode pmode2 = null;
+                XmlNode fuelmode = null;
                 XmlNode ecode = null;
 
                 XmlNode respmandatdatanode=null;
@@ -1463,13 +1455,13 @@ namespace TelroLia
                         attr.Value = devid.ToString();
                         devcls.Attributes.Append(attr);                        
 
-                        pmode2 = xmldoc.CreateElement("FuelMode");
+                        fuelmode = xmldoc.CreateElement("FuelMode");
 
                         attr = xmldoc.CreateAttribute("ModeNo");
                         attr.Value = "1";
-                        pmode2.Attributes.Append(attr);
+                        fuelmode.Attributes.Append(attr);
                         
-                        devcls.AppendChild(pmode2);
+                        devcls.AppendChild(fuelmode);
 
                         ecode = xmldoc.CreateElement("ErrorCode");
                         ecode.InnerText = "ERRCD_OK";
@@ -1717,7 +1709,7 @@ namespace TelroLia
             }
             catch (Exception e)
             {
-                General.LogMsg("EXCEPTION (BuildFDCReady)-> (" + rqstMsg + ")", this.logfileempty, e);
+                General.LogMsg("EXCEPTION (BuildFDCReady)-> (" + rqstMsg + ")", this.logfileinvalid, e);
                 return string.Empty;
             }           
         }
@@ -1729,7 +1721,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
 
             try
             {
@@ -1739,9 +1731,9 @@ namespace TelroLia
             }
             catch 
             {
-                errorcode = "MissingMandatoryData";
+                errorcode = IfsfResult.MissingMandatoryData;
             }
-            if (requestxml == null) errorcode = "ParsingError";
+            if (requestxml == null) errorcode = IfsfResult.ParsingError;
 
             List<object> modetable = new List<object>();
 
@@ -1775,9 +1767,7 @@ namespace TelroLia
                     }
                 };
             
-            string retString = Utils.XMLFromObject(RESdata);
-
-            return retString;
+            return Utils.XMLFromObject(RESdata);
         }
 
         string BuildProductTableResponse(XmlDocument requestxml)
@@ -1785,7 +1775,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
 
             try
             {
@@ -1795,9 +1785,9 @@ namespace TelroLia
             }
             catch
             {
-                errorcode = "MissingMandatoryData";
+                errorcode = IfsfResult.MissingMandatoryData;
             }
-            if (requestxml == null) errorcode = "ParsingError";
+            if (requestxml == null) errorcode = IfsfResult.ParsingError;
 
             object RESdata = null;
 
@@ -1829,7 +1819,7 @@ namespace TelroLia
                     prodList.Add(currentProduct);
                 }
 
-                errorcode = "Success";
+                errorcode = IfsfResult.Success;
                 RESdata =
                     new
                     {
@@ -1856,9 +1846,7 @@ namespace TelroLia
                     };
             }
 
-            string retString = Utils.XMLFromObject(RESdata);
-
-            return retString;
+            return Utils.XMLFromObject(RESdata);
         }
 
         string BuildDSPConfigurationResponse(XmlDocument requestxml,GeneralDispenserManager GDM)
@@ -1866,7 +1854,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
 
             try
             {
@@ -1876,10 +1864,10 @@ namespace TelroLia
             }
             catch
             {
-                errorcode = "MissingMandatoryData";
+                errorcode = IfsfResult.MissingMandatoryData;
             }
 
-            if (requestxml == null) errorcode = "ParsingError";
+            if (requestxml == null) errorcode = IfsfResult.ParsingError;
 
             List<object> prodList = new List<object>();
 
@@ -1934,9 +1922,7 @@ namespace TelroLia
                     }
                 };
 
-            string retString = Utils.XMLFromObject(RESdata);
-
-            return retString;
+            return Utils.XMLFromObject(RESdata);
         }
 
         string BuildTLGConfigurationResponse(XmlDocument requestxml)
@@ -1944,7 +1930,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
 
             try
             {
@@ -1954,9 +1940,9 @@ namespace TelroLia
             }
             catch
             {
-                errorcode = "MissingMandatoryData";
+                errorcode = IfsfResult.MissingMandatoryData;
             }
-            if (requestxml == null) errorcode = "ParsingError";
+            if (requestxml == null) errorcode = IfsfResult.ParsingError;
 
 
             object RESdata =
@@ -1979,9 +1965,7 @@ namespace TelroLia
                     }
                 };
 
-            string retString = Utils.XMLFromObject(RESdata);
-
-            return retString;
+            return Utils.XMLFromObject(RESdata);
         }
 
         string BuildProcessGetFuelSalesTrxDetails(XmlDocument requestxml, GeneralDispenserManager GDM)
@@ -1989,7 +1973,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
             string devtype = string.Empty;
             string devid = string.Empty;
             string transseq = string.Empty;
@@ -2008,7 +1992,7 @@ namespace TelroLia
                 devid = DeviceClass.Attributes["DeviceID"].InnerText;
                 transseq = DeviceClass.Attributes["TransactionSeqNo"].InnerText;
 
-                this.s.Increase();
+                this.salestrxseqno.Increase();
 
                 object RESdata =
                     new
@@ -2049,7 +2033,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
             string devtype = string.Empty;
             string devid = string.Empty;
             string transseq = string.Empty;
@@ -2072,7 +2056,7 @@ namespace TelroLia
             }
             catch
             {
-                errorcode = "MissingMandatoryData";
+                errorcode = IfsfResult.MissingMandatoryData;
             }
 
             object RESdata =
@@ -2102,9 +2086,7 @@ namespace TelroLia
                     }
                 };
 
-            string retString = Utils.XMLFromObject(RESdata);
-
-            return retString;
+            return Utils.XMLFromObject(RESdata);
         }
 
         string BuildProcessGetFPState(XmlDocument requestxml, GeneralDispenserManager GDM)
@@ -2112,7 +2094,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
             string devtype="FP";
             string devid = string.Empty;
             string fseqno=string.Empty;
@@ -2132,7 +2114,7 @@ namespace TelroLia
             }
             catch
             {
-                errorcode = "MissingMandatoryData";
+                errorcode = IfsfResult.MissingMandatoryData;
             }
 
             List<object> nozzlestates = new List<object>();
@@ -2190,9 +2172,7 @@ namespace TelroLia
                     }
                 };
 
-            string retString = Utils.XMLFromObject(RESdata);
-
-            return retString;
+            return Utils.XMLFromObject(RESdata);
         }
 
         string BuildProcessGetCurrentFuellingStatus(XmlDocument requestxml, GeneralDispenserManager GDM)
@@ -2200,7 +2180,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
             string devtype = "FP";
             string devid = string.Empty;
             string fseqno = string.Empty;
@@ -2220,7 +2200,7 @@ namespace TelroLia
             }
             catch
             {
-                errorcode = "MissingMandatoryData";
+                errorcode = IfsfResult.MissingMandatoryData;
             }
 
             GeneralDispenser gd = null;
@@ -2265,9 +2245,7 @@ namespace TelroLia
                     }
                 };
 
-            string retString = Utils.XMLFromObject(RESdata);
-
-            return retString;
+            return Utils.XMLFromObject(RESdata);
         }
 
         string BuildProcessFreeFuelPoint(XmlDocument requestxml)
@@ -2275,7 +2253,7 @@ namespace TelroLia
             string messageid = string.Empty;
             string requestSource = string.Empty;
             string workstationid = string.Empty;
-            string errorcode = "Success";
+            string errorcode = IfsfResult.Success;
             string devtype = "FP";
             string devid = string.Empty;
             
@@ -2294,7 +2272,7 @@ namespace TelroLia
             }
             catch
             {
-                errorcode = "MissingMandatoryData";
+                errorcode = IfsfResult.MissingMandatoryData;
             }
 
             object RESdata =
@@ -2323,9 +2301,7 @@ namespace TelroLia
                     }
                 };
 
-            string retString = Utils.XMLFromObject(RESdata);
-
-            return retString;
+            return Utils.XMLFromObject(RESdata);
         }
         #endregion
 

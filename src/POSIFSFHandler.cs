@@ -72,7 +72,7 @@ namespace TelroLia
 
         private static string BuildFDCMessage(string messagetype, GeneralDispenser d, int msgId, object deviceclass)
         {
-            object FDCdata =
+            object fdcmessage =
                 new
                 {
                     FDCMessage = new
@@ -88,7 +88,7 @@ namespace TelroLia
                         }
                     }
                 };
-            return Utils.XMLFromObject(FDCdata);
+            return Utils.XMLFromObject(fdcmessage);
         }
     }
 }
