@@ -9,11 +9,6 @@ namespace TelroLia
     {
         private void ActivateSoftKeys(ref TerminalData tData, bool functionOnly = false)
         {
-            var stream = tData.stream;
-                var IP = tData.IP;
-                var port = tData.port;
-                int cont = tData.TerminalID;
-
                 string xmlstr = "<EnableFunctionKeysCommand ClearOnSoftKeyPress=\"false\" SequenceNumber=\"" + tData.sq.ToString() + "\">";
                 if (!functionOnly)
                 {
@@ -34,7 +29,7 @@ namespace TelroLia
                     }
                 }
                 xmlstr += "</EnableFunctionKeysCommand>";
-                TerminalCommand(xmlstr, ref tData, cont);
+                TerminalCommand(xmlstr, ref tData, tData.TerminalID);
         }
 
         private void DeactivateSoftKeys(ref TerminalData tData)
@@ -45,8 +40,7 @@ namespace TelroLia
 
         private char GetSoftKeyMapped(ref TerminalData tData, char softKeyID)
         {
-            char ret = (char)((int)'a' + ((int)softKeyID - (int)'0' - 1));
-            return ret;
+            return (char)('a' + (softKeyID - '0' - 1));
         }
 
         private void EnableBarcodeReader(ref TerminalData tData, bool doEnable)
@@ -137,7 +131,6 @@ namespace TelroLia
         {
             bool is_failed = false;
             string xmlstr = "<CompleteOnlineTransactionCommand SequenceNumber=\""+tData.sq.ToString()+"\">";
-            bool we_get_7 = false;
             foreach (string tag in SeperateEMVTags(emvtags))
             {
                 if (tData.model == CNX_ModelType.BENNETT)
@@ -156,7 +149,6 @@ namespace TelroLia
 
                     if (tag.ToUpper() == "8A025A33")
                     {
-                        we_get_7 = true;
                         is_failed = true;
                         break;
                     }
@@ -332,8 +324,8 @@ namespace TelroLia
         private static int HexToInt(char ch)
         {
             ch = Char.ToUpper(ch);
-            if (ch >= (char)'0' && ch <= (char)'9') return ch - (char)'0';
-            else if (ch >= (char)'A' && ch <= (char)'F') return 10 + (ch - (char)'A');
+            if (ch >= '0' && ch <= '9') return ch - '0';
+            else if (ch >= 'A' && ch <= 'F') return 10 + (ch - 'A');
             else return -1;
         }
         

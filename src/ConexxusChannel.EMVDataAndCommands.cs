@@ -26,7 +26,7 @@ namespace TelroLia
                 bool found = false;
                 for (int i = 0; i < LoadedAppData.Count; i++)
                 {
-                    EMVApplicationData eAD = (EMVApplicationData)LoadedAppData[i];
+                    EMVApplicationData eAD = LoadedAppData[i];
                     if (eAD.ReaderID == 0 && Ptr.Matches(eAD))
                     {
                         found = true;  //since ReaderID is 0 any existing record by that name can grab us out early
@@ -76,7 +76,7 @@ namespace TelroLia
                 bool found = false;
                 for (int i = 0; i < LoadedPubKeys.Count; i++)
                 {
-                    EMVApplicationData pK = (EMVApplicationData)LoadedPubKeys[i];
+                    EMVApplicationData pK = LoadedPubKeys[i];
                     if ((pK.ReaderID == 0 || pK.ReaderID == Ptr.ReaderID) && Ptr.Matches(pK))
                     {
                         found = true;
@@ -315,7 +315,7 @@ namespace TelroLia
                                 bool found = false;
                                 for (int i = 0; i < LoadedAppData.Count; i++)
                                 {
-                                    EMVApplicationData eAD1 = (EMVApplicationData)LoadedAppData[i];
+                                    EMVApplicationData eAD1 = LoadedAppData[i];
                                     if (eAD1.Rid == eAD.Rid && eAD1.Pix == eAD.Pix)
                                     {
                                         if (eAD1.ReaderID == 0)
@@ -343,7 +343,7 @@ namespace TelroLia
                                 EMVApplicationData ePK = GetPublicKeysFromNode(eNode);
                                 for (int i = 0; i < LoadedPubKeys.Count; i++)
                                 {
-                                    EMVApplicationData ePK1 = (EMVApplicationData)LoadedPubKeys[i];
+                                    EMVApplicationData ePK1 = LoadedPubKeys[i];
                                     if ((ePK1.ReaderID == 0 || ePK1.ReaderID == ePK.ReaderID) && ePK1.Matches(ePK)) break;
                                 }
 
@@ -461,7 +461,7 @@ namespace TelroLia
                                 EMVApplicationData eAD = GetApplicationDataFromNode(eNode);
                                 for (int i = 0; i < SentApplicationData.Count; i++)
                                 {
-                                    EMVApplicationData eAD1 = (EMVApplicationData)SentApplicationData[i];
+                                    EMVApplicationData eAD1 = SentApplicationData[i];
                                     if (eAD1.Rid == eAD.Rid && eAD1.Pix == eAD.Pix && eAD1.ReaderID == eAD.ReaderID) break;
                                 }
 
@@ -478,7 +478,7 @@ namespace TelroLia
                                 EMVApplicationData ePK = GetPublicKeysFromNode(eNode);
                                 for (int i = 0; i < SentPublicKeys.Count; i++)
                                 {
-                                    EMVApplicationData ePK1 = (EMVApplicationData)SentPublicKeys[i];
+                                    EMVApplicationData ePK1 = SentPublicKeys[i];
                                     if (ePK1.ReaderID == ePK.ReaderID && ePK1.Matches(ePK)) break;
                                 }
 

@@ -15,9 +15,9 @@ namespace TelroLia
 			{
 				XmlDocument xml = new XmlDocument();
 				xml.LoadXml(xmlmessage);
-				String t = Regex.Replace(xmlmessage, "(TrackData|PINBlock|KSN)=\"[^\"]*\"", "$1=\"***\"");
+				String maskedmessage = Regex.Replace(xmlmessage, "(TrackData|PINBlock|KSN)=\"[^\"]*\"", "$1=\"***\"");
 
-                LogComm(tData.TerminalID, "R <- " + t);
+                LogComm(tData.TerminalID, "R <- " + maskedmessage);
 
                 foreach (XmlNode x in xml["TerminalMessage"].ChildNodes)
 				{	int device = 0;
@@ -119,7 +119,7 @@ namespace TelroLia
                                                     string truncStr = General.TruncateStringIfNeeded(tData.TrackData[0], 80);
                                                     int i;
                                                     for (i = 0; i < truncStr.Length; i++) ctes.Track1[i] = (byte)truncStr[i];
-                                                    ctes.Track1[i] = (byte)0;
+                                                    ctes.Track1[i] = 0;
                                                     trackFlag = true;
                                                 }
                                                 if (tData.TrackData[1] != null)
@@ -127,7 +127,7 @@ namespace TelroLia
                                                     string truncStr = General.TruncateStringIfNeeded(tData.TrackData[1], 40);
                                                     int i;
                                                     for (i = 0; i < truncStr.Length; i++) ctes.Track2[i] = (byte)truncStr[i];
-                                                    ctes.Track2[i] = (byte)0;
+                                                    ctes.Track2[i] = 0;
                                                     trackFlag = true;
                                                 }
                                                 if (tData.TrackData[2] != null)
@@ -135,7 +135,7 @@ namespace TelroLia
                                                     string truncStr = General.TruncateStringIfNeeded(tData.TrackData[2], 108);
                                                     int i;
                                                     for (i = 0; i < truncStr.Length; i++) ctes.Track3[i] = (byte)truncStr[i];
-                                                    ctes.Track3[i] = (byte)0;
+                                                    ctes.Track3[i] = 0;
                                                     trackFlag = true;
                                                 }
                                                 ctes.DeviceNumber = device;
@@ -743,7 +743,7 @@ namespace TelroLia
                                             {
                                                 if(z.Attributes["TerminalId"] != null)
                                                 {
-                                                    tData.SupportedTerminals.Add((int)Convert.ToInt16(z.Attributes["TerminalId"].Value));
+                                                    tData.SupportedTerminals.Add(Convert.ToInt16(z.Attributes["TerminalId"].Value));
                                                 }
                                             }
                                         }

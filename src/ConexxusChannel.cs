@@ -382,8 +382,8 @@ namespace TelroLia
                                 if (!td.waitingOnHeartbeat)
                                 {
                                     DateTime cNow = DateTime.Now;
-                                    long nowTicksMS = cNow.Ticks / 10000;
-                                    long lastnetworkactivityTicksMS = td.lastnetworkactivity.Ticks / 10000;
+                                    long nowTicksMS = cNow.Ticks / TimeSpan.TicksPerMillisecond;
+                                    long lastnetworkactivityTicksMS = td.lastnetworkactivity.Ticks / TimeSpan.TicksPerMillisecond;
                                     if (lastnetworkactivityTicksMS + HEARTBEAT_TIMEOUT_MS < nowTicksMS)
                                     {
                                         if (td.TerminalID > 0 && td.TerminalID <= 17)
@@ -460,7 +460,6 @@ namespace TelroLia
                                     ReaderDataLock.WaitOne();
                                     if (ReaderData[td.TerminalID - 1].TerminalID != 0)
                                     {
-                                        string errtxt = "Duplicate ID Error";
                                         td.TerminalID = 0;   //the slot stays with the terminal that has it; this connection ends
                                         keepGoing = false;
                                     }
@@ -797,17 +796,14 @@ namespace TelroLia
                             switch (grc.type)
                             {
                                 case GeneralReaderCommand.commandtype.beepercontrol:
-                                    int readerid = gr.readerid;
-                                    SendBeep(3, ref tData, readerid);
+                                    SendBeep(3, ref tData, gr.readerid);
                                     break;
 
                                 case GeneralReaderCommand.commandtype.displaydata:
-                                    string tempstr = grc.settings.displayString;
-                                    DisplayMessage(ref tData, tempstr);
+                                    DisplayMessage(ref tData, grc.settings.displayString);
                                     break;
 
                                 case GeneralReaderCommand.commandtype.keyentrytype:
-                                    int readerid2 = gr.readerid;
                                     int keyEnt_type = grc.settings.keyEntry_type;
                                     if (keyEnt_type == (int)GeneralReader.keyType.KEYTYPE_MINIMAL_ENCRYPTION || keyEnt_type == (int)GeneralReader.keyType.KEYTYPE_TRIPLE_DES_ENCRYPTION)
                                     {
@@ -818,7 +814,7 @@ namespace TelroLia
                                         bool hide = false;
                                         if (keyEnt_type == (int)GeneralReader.keyType.KEYTYPE_TRIPLE_DES_ENCRYPTION) hide = true;
                                         securePromptID = TranslateSecurePromptID(securePromptID, tData.model);
-                                        SendSecurePrompt(ref tData, readerid2, securePromptID, echo, spMin, spMax, hide, "000000000000");
+                                        SendSecurePrompt(ref tData, gr.readerid, securePromptID, echo, spMin, spMax, hide, "000000000000");
                                     }
                                     else if (keyEnt_type == 3)
                                     {
@@ -827,7 +823,6 @@ namespace TelroLia
                                     break;
                                 
                                 case GeneralReaderCommand.commandtype.printoutput:
-                                    int readerid4 = gr.readerid;
                                     string printData = grc.settings.printBuffer;
                                     char printType = (char)grc.settings.printJob;
                                     switch (printType)
@@ -835,7 +830,7 @@ namespace TelroLia
                                         case 'R':
                                             //GeneralReader.PRINT_JOB_RECEIPT
                                             tData.PrintBody = printData;
-                                            PerformPrint(ref tData, readerid4, tData.PrintHeader, tData.PrintFooter, tData.PrintBody);
+                                            PerformPrint(ref tData, gr.readerid, tData.PrintHeader, tData.PrintFooter, tData.PrintBody);
                                             break;
 
                                         case 'H':
@@ -886,13 +881,11 @@ namespace TelroLia
                                     break;
 
                                case GeneralReaderCommand.commandtype.apdurequest:
-                                    string cApdu = grc.settings.CAPDU;
-                                    ProcessAPDU(ref tData, cApdu);
+                                    ProcessAPDU(ref tData, grc.settings.CAPDU);
                                     break;
 
                                 case GeneralReaderCommand.commandtype.validatepinblock:
-                                    string pinBlock = grc.settings.PINBlock;
-                                    ValidatePINBlock(ref tData, pinBlock);
+                                    ValidatePINBlock(ref tData, grc.settings.PINBlock);
                                     break;
 
                                 case GeneralReaderCommand.commandtype.preloaddisplaymessage:
@@ -913,15 +906,9 @@ namespace TelroLia
                                     break;
                                 
                                 case GeneralReaderCommand.commandtype.pinprompt:
-                                    int readerid5 = gr.readerid;
-                                    int keyEnt_type2 = grc.settings.keyEntry_type;
-                                    bool echo2 = grc.settings.keyEntry_echo == 1;
-                                    int spMin2 = grc.settings.keyEntry_spMin;
-                                    int spMax2 = grc.settings.keyEntry_spMax;
-                                    bool hide2 = false;
-                                    if (keyEnt_type2 == (int)GeneralReader.keyType.KEYTYPE_TRIPLE_DES_ENCRYPTION) hide2 = true;
-                                    int securePromptID2 = TranslateSecurePromptID(44, tData.model);
-                                    SendSecurePrompt(ref tData, readerid5, securePromptID2, echo2, spMin2, spMax2, hide2, grc.settings.PANforPIN);
+                                    bool hidePIN = grc.settings.keyEntry_type == (int)GeneralReader.keyType.KEYTYPE_TRIPLE_DES_ENCRYPTION;
+                                    SendSecurePrompt(ref tData, gr.readerid, TranslateSecurePromptID(44, tData.model), grc.settings.keyEntry_echo == 1,
+                                        grc.settings.keyEntry_spMin, grc.settings.keyEntry_spMax, hidePIN, grc.settings.PANforPIN);
                                     break;
 
                                 case GeneralReaderCommand.commandtype.sendemvdata:

@@ -33,7 +33,7 @@ namespace TelroLia
 
         public string startupKeyConfig;
 
-        public System.Collections.Generic.Queue<TelroLia.GeneralReaderCommand> commands;
+        public System.Collections.Generic.Queue<GeneralReaderCommand> commands;
 
         public GeneralReader(int readerid)
         {
@@ -49,25 +49,25 @@ namespace TelroLia
             this.CustomerMadeSelection = 0;
             this.LoggedOn = 0;
             this.startupKeyConfig = "";
-            this.commands = new System.Collections.Generic.Queue<TelroLia.GeneralReaderCommand>();
+            this.commands = new System.Collections.Generic.Queue<GeneralReaderCommand>();
         }
 
-        public TelroLia.ReaderChannel.reader_status_struct GetStatus() //Get status of the reader then puts it in a struct. 
+        public ReaderChannel.reader_status_struct GetStatus() //Get status of the reader then puts it in a struct. 
         {
-            TelroLia.ReaderChannel.reader_status_struct reader_status_struct2 = default(TelroLia.ReaderChannel.reader_status_struct);
+            ReaderChannel.reader_status_struct status = new ReaderChannel.reader_status_struct();
 
             this.StatusLock.WaitOne();
-            reader_status_struct2.customer_made_selection = (byte)this.CustomerMadeSelection; // sets the struct contents from the individual value of the classes.
-            reader_status_struct2.reader_exists = (byte)this.exists;
-            reader_status_struct2.key_entry_echo = (byte)this.KeyEntryEcho;
-            reader_status_struct2.key_entry_type = (byte)this.KeyEntryType;
-            reader_status_struct2.logged_on = (byte)this.LoggedOn;
-            reader_status_struct2.printer_error = (byte)this.PrinterError;
-            reader_status_struct2.printer_idle = (byte)this.PrinterIdle;
-            reader_status_struct2.printer_paper_low = (byte)this.PrinterPaperLow;
-            reader_status_struct2.printer_paper_out = (byte)this.PrinterPaperOut;
+            status.customer_made_selection = (byte)this.CustomerMadeSelection; // sets the struct contents from the individual value of the classes.
+            status.reader_exists = (byte)this.exists;
+            status.key_entry_echo = (byte)this.KeyEntryEcho;
+            status.key_entry_type = (byte)this.KeyEntryType;
+            status.logged_on = (byte)this.LoggedOn;
+            status.printer_error = (byte)this.PrinterError;
+            status.printer_idle = (byte)this.PrinterIdle;
+            status.printer_paper_low = (byte)this.PrinterPaperLow;
+            status.printer_paper_out = (byte)this.PrinterPaperOut;
             this.StatusLock.Release();
-            return reader_status_struct2;
+            return status;
         }
 
     }
