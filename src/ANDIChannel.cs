@@ -10,7 +10,7 @@ namespace TelroLia
 {
     public class ANDIChannel
     {
-        #region Variable deflation
+        #region Variable declaration
 
         TcpListener tcpListener;
         Thread listenThread;
@@ -133,7 +133,7 @@ namespace TelroLia
                 step = "001";
                 TcpClient tcpClient = pm.client;
                 byte[] message = new byte[4096];
-                byte[] clientGoodMessMsg = null;
+                byte[] receivedbytes = null;
                 Queue<string> replytosend = new Queue<string>();
                 int bytesRead;
                 DateTime timestamp = DateTime.Now;
@@ -157,8 +157,8 @@ namespace TelroLia
                         if (clientStream.DataAvailable)   //to avoid stream read loop unless there is something to read
                         {
                             bytesRead = clientStream.Read(message, 0, 4096);
-                            clientGoodMessMsg = new byte[bytesRead];
-                            Array.Copy(message, clientGoodMessMsg, bytesRead);
+                            receivedbytes = new byte[bytesRead];
+                            Array.Copy(message, receivedbytes, bytesRead);
                             lastreceived = DateTime.Now;
 
                         }

@@ -204,11 +204,11 @@ namespace TelroLia
                     try
                     {
 
-                        string todisplay = string.Empty;
-                        string todisplay2 = string.Empty;
-                        todisplay = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
-                        todisplay2 = ((IPEndPoint)client.Client.RemoteEndPoint).Port.ToString();
-                        General.LogMsg("Client Connected " + todisplay + ":" + todisplay2, logfile, null);
+                        string clientip = string.Empty;
+                        string clientport = string.Empty;
+                        clientip = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString();
+                        clientport = ((IPEndPoint)client.Client.RemoteEndPoint).Port.ToString();
+                        General.LogMsg("Client Connected " + clientip + ":" + clientport, logfile, null);
                     }
                     catch (Exception)
                     { }
@@ -298,7 +298,7 @@ namespace TelroLia
 
                         UTF8Encoding encoder = new UTF8Encoding();
 
-                        string messagein = encoder.GetString(message, 0, totalbytesread).ToString();
+                        string messagein = encoder.GetString(message, 0, totalbytesread);
 
                         General.LogMsg("POS (" + host + ":" + port + ") ->" + messagein, logfile, null);
 
@@ -548,7 +548,7 @@ namespace TelroLia
 
                     ASCIIEncoding encoder = new ASCIIEncoding();
 
-                    string messagein = encoder.GetString(message_bytes, 0, message_size).ToString();
+                    string messagein = encoder.GetString(message_bytes, 0, message_size);
 
                     General.LogMsg("POS -> " + messagein, logfile, null);
 
@@ -563,9 +563,7 @@ namespace TelroLia
 
                     POSPort.Write(retb, 0, retb.Length);
 
-                    string sout = ret;
-
-                    General.LogMsg("POS <-" + sout, logfile, null);
+                    General.LogMsg("POS <-" + ret, logfile, null);
 
                 }
 
@@ -586,7 +584,7 @@ namespace TelroLia
         {
 
 
-            Task tsk = Task.Run(() =>
+            Task.Run(() =>
             {
 
 
@@ -637,9 +635,7 @@ namespace TelroLia
             {
 
 
-                int n = SP.ReadByte();
-
-                return n;
+                return SP.ReadByte();
 
 
             }

@@ -187,7 +187,7 @@ namespace TelroLia
                             {
                                 pricedecimals = disp.pricedecimals;
                             }
-                            sellamount = ((decimal)General.parseint(msg.Substring(7, 4)))/(decimal)Math.Pow(10,pricedecimals);
+                            sellamount = General.parseint(msg.Substring(7, 4))/(decimal)Math.Pow(10,pricedecimals);
                             if (GDM.SetPrice(fuelgrade, sellamount, tieroverride, 0))
                             {
                                 return Convert.ToChar(6).ToString();
@@ -260,7 +260,7 @@ namespace TelroLia
                         if (totaldisp != null)
                         {
                             int gradeindex = -1;
-                            for (int i = 0; i < 8; i++)
+                            for (int i = 0; i < General.MAX_HOSES; i++)
                             {
                                 if (totaldisp.assignedgrades[i] == fuelgrade)
                                 {
@@ -390,8 +390,8 @@ namespace TelroLia
                     return "@022";
                 }
                 int dispenserid = General.parseint(message.Substring(4, 2));
-                int type = (int)message[6] - 48;
-                int limit = (int)message[7] - 48;
+                int type = message[6] - '0';
+                int limit = message[7] - '0';
                 int amount = General.parseint(message.Substring(8, 6));
                 int grade = 0;
                 byte next = 1;
@@ -584,10 +584,10 @@ namespace TelroLia
                     GDM.SetDiscountPrice(dispid, i, finalcredit, 0);
 
                 }
-                bool temp = true;
+                bool onlyforonesale = true;
                 if (decimalplaces == 2)
-                    temp = false;
-                if (GDM.EnableDiscountPrices(dispid, true, temp))
+                    onlyforonesale = false;
+                if (GDM.EnableDiscountPrices(dispid, true, onlyforonesale))
                 {
                     return "@080";
                 }
@@ -641,7 +641,7 @@ namespace TelroLia
 
                 int cntr = 0;
 
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < General.MAX_HOSES; i++)
                 {
                     
                     uint credit = (uint)(disp.creditprices[i] * (decimal)Math.Pow(10, disp.pricedecimals));
@@ -913,7 +913,6 @@ namespace TelroLia
                 else
                 {
                     LRC ^= b;
-                    LRC = (byte)LRC;
                 }
             }
 
