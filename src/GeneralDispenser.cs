@@ -35,23 +35,23 @@ namespace TelroLia
        public int TotalsType = 48;
 
        //Grade Data
-       public char[] assignedgrades = new char[8];
-       public decimal[] cashprices = new decimal[8];
-       public decimal[] creditprices = new decimal[8];
-       public decimal[] cashdiscountprices = new decimal[8];
-       public decimal[] creditdiscountprices = new decimal[8];
-       public decimal[] cashtotal = new decimal[8];
-       public decimal[] credittotal = new decimal[8];
-       public decimal[] volumetotal = new decimal[8];
-       public decimal[] cashtotal_received = new decimal[8];
-       public decimal[] credittotal_received = new decimal[8];
-       public decimal[] volumetotal_received = new decimal[8];
+       public char[] assignedgrades = new char[General.MAX_HOSES];
+       public decimal[] cashprices = new decimal[General.MAX_HOSES];
+       public decimal[] creditprices = new decimal[General.MAX_HOSES];
+       public decimal[] cashdiscountprices = new decimal[General.MAX_HOSES];
+       public decimal[] creditdiscountprices = new decimal[General.MAX_HOSES];
+       public decimal[] cashtotal = new decimal[General.MAX_HOSES];
+       public decimal[] credittotal = new decimal[General.MAX_HOSES];
+       public decimal[] volumetotal = new decimal[General.MAX_HOSES];
+       public decimal[] cashtotal_received = new decimal[General.MAX_HOSES];
+       public decimal[] credittotal_received = new decimal[General.MAX_HOSES];
+       public decimal[] volumetotal_received = new decimal[General.MAX_HOSES];
        public bool waitingOnTotals = false;
-       public bool[] gotNewTotals = new bool[8];
+       public bool[] gotNewTotals = new bool[General.MAX_HOSES];
 
        public decimal stateofcharge = 0;
 
-       public int[] blend = new int[8];
+       public int[] blend = new int[General.MAX_HOSES];
 
        //Misc
        public int volumedecimals = 3;
@@ -84,7 +84,7 @@ namespace TelroLia
         public GeneralDispenser(int dispenserid)
         {
            this.dispenserid = dispenserid;
-           for (int i = 0; i < 8; i++)
+           for (int i = 0; i < General.MAX_HOSES; i++)
            {
                assignedgrades[i] = '0';
                gotNewTotals[i] = false;

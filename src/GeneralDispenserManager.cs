@@ -452,10 +452,10 @@ namespace TelroLia
                 string[] files = Directory.GetFiles(".");
                 foreach (string file in files)
                 {
-                    string file2 = file.Substring(2);
-                    if (file2.Contains(".disp") && file2.Substring(0, 1).ToUpper() == "D" && !file2.Contains(".prev"))
+                    string filename = file.Substring(2);
+                    if (filename.Contains(".disp") && filename.Substring(0, 1).ToUpper() == "D" && !filename.Contains(".prev"))
                     {
-                        int dispenserid = General.parseint(file2.Substring(1, file2.IndexOf(".disp") - 1));
+                        int dispenserid = General.parseint(filename.Substring(1, filename.IndexOf(".disp") - 1));
                         if (dispenserid > 0)
                         {
                             if (File.Exists("D" + dispenserid.ToString("00") + ".disp"))
@@ -682,8 +682,6 @@ namespace TelroLia
                     {
                         foreach (XmlNode nodechild in node.ChildNodes)
                         {
-                            bool changed = false;
-                            bool priceschanged = false;
                             d.slowdown = GetDefaultSlowdown(dispenserid);
                             if (nodechild.Name.Trim().ToUpper() == "CURRENTHOSE")
                             {
@@ -1094,8 +1092,8 @@ namespace TelroLia
                 }
                 if (g != null)
                 {
-                    decimal cashpr = ((decimal)cashprice / (decimal)Math.Pow(10, g.pricedecimals));
-                    decimal creditpr = ((decimal)creditprice / (decimal)Math.Pow(10, g.pricedecimals));
+                    decimal cashpr = (cashprice / (decimal)Math.Pow(10, g.pricedecimals));
+                    decimal creditpr = (creditprice / (decimal)Math.Pow(10, g.pricedecimals));
                     g.cashprices[hoseid - 1] = cashpr;
                     g.creditprices[hoseid - 1] = creditpr;
                     g.sendprices = true;
@@ -1683,7 +1681,7 @@ namespace TelroLia
                     mainNode = newDisp.CreateElement("Status");
                     mainNode.InnerText = "0000";
                     node.AppendChild(mainNode);
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < General.MAX_HOSES; i++)
                     {
                         XmlElement newHose = newDisp.CreateElement("Hose");
                         mainNode = newDisp.CreateElement("HoseID");

@@ -141,12 +141,12 @@ namespace TelroLia
                             if (Answer == null || Answer.Length == 0)
                             {
                                 generalDispenser.LoggedOn = 0;
-                                foreach (GeneralDispenser generalDispenser1 in this.DC.generalDispensers.ToList())
+                                foreach (GeneralDispenser otherDispenser in this.DC.generalDispensers.ToList())
                                 {
                                     //Get the DispenserChannel Id
-                                    currenttempchannel = generalDispenser1.dispenserid / 16 + 1;
+                                    currenttempchannel = otherDispenser.dispenserid / 16 + 1;
                                     //Get the DispenserChannelid
-                                    currentdispenserchannelid = generalDispenser1.dispenserid % 16;
+                                    currentdispenserchannelid = otherDispenser.dispenserid % 16;
                                     //Determine the ChannelDispenser ID
                                     if (currentdispenserchannelid == 0)
                                     {
@@ -155,7 +155,7 @@ namespace TelroLia
                                     }
                                     if (currenttempchannel == DC.channelid)
                                     {
-                                        generalDispenser1.sendprices = true;
+                                        otherDispenser.sendprices = true;
                                     }
                                 }
                             }
@@ -185,13 +185,13 @@ namespace TelroLia
                                 //Check to see if there are messages to be handled by the pump
                                 while (generalDispenser.commands.Count > 0)
                                 {
-                                    GeneralDispenserCommand o = generalDispenser.commands.Dequeue();
-                                    switch (o.type)
+                                    GeneralDispenserCommand command = generalDispenser.commands.Dequeue();
+                                    switch (command.type)
                                     {
                                         case GeneralDispenserCommand.commandtype.authorize:
                                             if (generalDispenser.SaleReady == 0)
                                             {
-                                                generalDispenser.PresetDollar = (decimal)o.authorizeamount / 100;
+                                                generalDispenser.PresetDollar = (decimal)command.authorizeamount / 100;
                                                 generalDispenser.Armed = generalDispenser.Authorized = 1;
                                                 generalDispenser.Stopped = 0;
                                             }
@@ -318,7 +318,7 @@ namespace TelroLia
         {
             try
             {
-                var a = SetPrice(dispenser, channeldispenserid, dispenser.cashprices[0]);
+                SetPrice(dispenser, channeldispenserid, dispenser.cashprices[0]);
                 double pp = Math.Pow(10, dispenser.amountdecimals);
                 Double pv = Math.Pow(10, dispenser.volumedecimals);
                 //This will hold the bytes for the 
@@ -558,16 +558,16 @@ namespace TelroLia
                         amou += string.Format("{0}", (answerarray[i].ToString("X")));
                     }
                 }
-                double a = 0;
-                if (!double.TryParse(volu, out a)) { return false; }
+                double volume = 0;
+                if (!double.TryParse(volu, out volume)) { return false; }
 
-                Double pp = Math.Pow(10, d.volumedecimals);
-                d.volumetotal[0] = (decimal)(a / pp);
-                double b = 0;
-                if (!double.TryParse(amou, out b)) { return false; }
+                Double pv = Math.Pow(10, d.volumedecimals);
+                d.volumetotal[0] = (decimal)(volume / pv);
+                double amount = 0;
+                if (!double.TryParse(amou, out amount)) { return false; }
 
-                Double pv = Math.Pow(10, d.amountdecimals);
-                d.cashtotal[0] = (decimal)(b / pv);
+                Double pp = Math.Pow(10, d.amountdecimals);
+                d.cashtotal[0] = (decimal)(amount / pp);
                 return true;
             }
             return false;

@@ -127,7 +127,7 @@ namespace TelroLia
             public int comNumber;
             public int connectionType;
             public int should_log;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = PUMPSIDE_LOG_FILENAME_LEN)]
             public char[] log_filename;
         }
         private struct blend_ratio_struct
@@ -169,12 +169,12 @@ namespace TelroLia
         private struct pump_info_struct
         {
             public int pumpNumber;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 420)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = INFO_STREAM_DATA_SIZE)]
             public char[] infoString;
         }
         private struct pump_startup_config_struct
         {
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = LOCAL_PUMP_QUANTITY)]
             public pump_config_struct[] startup_configs;
         }
         public struct pump_status_struct
@@ -328,7 +328,7 @@ namespace TelroLia
             {
                 cfg.ethernet_addr = General.ParseIPAddr( ethernetaddress);
                 cfg.comNumber = 0;
-                cfg.connectionType = 100;
+                cfg.connectionType = (int)PortType_t.PT_ETH_DBOX;
             }
             else if (commtype == "SERIAL")
             {
@@ -344,7 +344,7 @@ namespace TelroLia
                 if (comPortNumber > 0)
                 {
                     cfg.comNumber = comPortNumber;
-                    cfg.connectionType = 83;
+                    cfg.connectionType = (int)PortType_t.PT_SERIAL;
                 }
                 else
                 {
@@ -366,21 +366,21 @@ namespace TelroLia
                 cfg.log_filename[ind] = '\0';
             pump_cfgs.startup_configs = new pump_config_struct[LOCAL_PUMP_QUANTITY];
 
-            for (int i2 = 0; i2 < LOCAL_PUMP_QUANTITY; i2++)
+            for (int i = 0; i < LOCAL_PUMP_QUANTITY; i++)
             {
-                InitializeConfig(ref pump_cfgs.startup_configs[i2]);
-                pump_cfgs.startup_configs[i2].DeviceNumber = (byte)(i2 + 1);
-                pump_cfgs.startup_configs[i2].DollarDP = 2;
-                pump_cfgs.startup_configs[i2].VolumeDP = 3;
-                pump_cfgs.startup_configs[i2].PPUDP = 3;
-                pump_cfgs.startup_configs[i2].NumOfDisplays = 1;
-                pump_cfgs.startup_configs[i2].Deer_4DigitPreset = 1;
-                pump_cfgs.startup_configs[i2].Gilbarco_SFC = 0;
-                pump_cfgs.startup_configs[i2].Gilbarco_5_6_digit = 0;
-                pump_cfgs.startup_configs[i2].Gilbacro_No_Hose_Auth = 0;
-                pump_cfgs.startup_configs[i2].Wayne_BCD = 0;
-                pump_cfgs.startup_configs[i2].PMC_VolumePreset = 0;
-                pump_cfgs.startup_configs[i2].Slowdown=15;
+                InitializeConfig(ref pump_cfgs.startup_configs[i]);
+                pump_cfgs.startup_configs[i].DeviceNumber = (byte)(i + 1);
+                pump_cfgs.startup_configs[i].DollarDP = 2;
+                pump_cfgs.startup_configs[i].VolumeDP = 3;
+                pump_cfgs.startup_configs[i].PPUDP = 3;
+                pump_cfgs.startup_configs[i].NumOfDisplays = 1;
+                pump_cfgs.startup_configs[i].Deer_4DigitPreset = 1;
+                pump_cfgs.startup_configs[i].Gilbarco_SFC = 0;
+                pump_cfgs.startup_configs[i].Gilbarco_5_6_digit = 0;
+                pump_cfgs.startup_configs[i].Gilbacro_No_Hose_Auth = 0;
+                pump_cfgs.startup_configs[i].Wayne_BCD = 0;
+                pump_cfgs.startup_configs[i].PMC_VolumePreset = 0;
+                pump_cfgs.startup_configs[i].Slowdown=15;
             }
 
             if (pumpsettings != null)
@@ -1133,10 +1133,10 @@ namespace TelroLia
                         {
                             if (f.changed[channelid] == true)
                             {
-                                foreach (GeneralDispenser ans in generalDispensers)
+                                foreach (GeneralDispenser disp in generalDispensers)
                                 {
-                                    int tempchannel = (ans.dispenserid / LOCAL_PUMP_QUANTITY) + 1;
-                                    int tempdispenserid = ans.dispenserid % LOCAL_PUMP_QUANTITY;
+                                    int tempchannel = (disp.dispenserid / LOCAL_PUMP_QUANTITY) + 1;
+                                    int tempdispenserid = disp.dispenserid % LOCAL_PUMP_QUANTITY;
                                     if (tempdispenserid == 0)
                                     {
                                         tempdispenserid = LOCAL_PUMP_QUANTITY;
@@ -1144,13 +1144,13 @@ namespace TelroLia
                                     }
                                     if (tempchannel == channelid)
                                     {
-                                        for (int i = 1; i <= 8; i++)
+                                        for (int i = 1; i <= General.MAX_HOSES; i++)
                                         {
-                                            if (ans.assignedgrades[i - 1] == f.grade)
+                                            if (disp.assignedgrades[i - 1] == f.grade)
                                             {
-                                                ans.cashprices[i - 1] = f.cashprice[0];
-                                                ans.creditprices[i - 1] = f.creditprice[0];
-                                                ans.sendprices = true;
+                                                disp.cashprices[i - 1] = f.cashprice[0];
+                                                disp.creditprices[i - 1] = f.creditprice[0];
+                                                disp.sendprices = true;
                                             }
                                         }
                                     }
@@ -1172,25 +1172,25 @@ namespace TelroLia
                             {
                                 if (g.sendprices)
                                 {
-                                    for (int i = 1; i <= 8; i++)
+                                    for (int i = 1; i <= General.MAX_HOSES; i++)
                                     {
                                         price_struct price = new price_struct();
                                         price.pumpNum = ((channelid - 1) * LOCAL_PUMP_QUANTITY) + tempdispenserid;
                                         price.hoseNum = i;
-                                        int lets = (int)(g.cashprices[i - 1] * 1000);
-                                        int lets2 = (int)(g.creditprices[i - 1] * 1000);
+                                        int cashppg = (int)(g.cashprices[i - 1] * 1000);
+                                        int creditppg = (int)(g.creditprices[i - 1] * 1000);
                                         if (g.isDiscountEnabled)
                                         {
-                                            lets = (int)(g.cashdiscountprices[i - 1] * 1000);
-                                            lets2 = (int)(g.creditdiscountprices[i - 1] * 1000);
+                                            cashppg = (int)(g.cashdiscountprices[i - 1] * 1000);
+                                            creditppg = (int)(g.creditdiscountprices[i - 1] * 1000);
                                         }
                                         if (g.ppux10 == 1)
                                         {
-                                            lets = lets / 10;
-                                            lets2 = lets2 / 10;
+                                            cashppg = cashppg / 10;
+                                            creditppg = creditppg / 10;
                                         }
-                                        price.CashPPG = lets;
-                                        price.CreditPPG = lets2;
+                                        price.CashPPG = cashppg;
+                                        price.CreditPPG = creditppg;
                                         price.slowdown = g.slowdown;
                                         if (price.CashPPG > 0 || price.CreditPPG > 0)
                                         {
@@ -1224,20 +1224,20 @@ namespace TelroLia
                                         g.waitingOnTotals = true;
                                         g.ask_for_totals_flag = 1;
                                     }
-                                    bool changed1 = false;
-                                    if (g.OffHook != status.off_hook) changed1 = true;
+                                    bool offhookchanged = false;
+                                    if (g.OffHook != status.off_hook) offhookchanged = true;
                                     g.OffHook = status.off_hook;
-                                    bool changed2 = false;
-                                    if (g.Armed != status.armed) changed2 = true;
+                                    bool armedchanged = false;
+                                    if (g.Armed != status.armed) armedchanged = true;
                                     g.Armed = status.armed;
-                                    bool changed3 = false;
-                                    if (g.FuelFlowing != status.flowing) changed3 = true;
+                                    bool flowingchanged = false;
+                                    if (g.FuelFlowing != status.flowing) flowingchanged = true;
                                     g.FuelFlowing = status.flowing;
-                                    bool changed4 = false;
-                                    if (g.Authorized != status.auth_sent) changed4 = true;
+                                    bool authorizedchanged = false;
+                                    if (g.Authorized != status.auth_sent) authorizedchanged = true;
                                     g.Authorized = status.auth_sent;
-                                    bool changed5 = false;
-                                    if (g.Stopped != status.stopped) changed5 = true;
+                                    bool stoppedchanged = false;
+                                    if (g.Stopped != status.stopped) stoppedchanged = true;
                                     g.Stopped = status.stopped;
                                     g.DriveAway = status.drive_away;
                                     g.CustomerMadeSelection = status.customer_made_selection;
@@ -1327,10 +1327,10 @@ namespace TelroLia
                                     }
                                     if (g.ask_for_totals_flag == 1)
                                     {
-                                        int t2_count = 0;
-                                        t2:
-                                        t2_count++;
-                                        for (int j = 1; j <= 8; j++)
+                                        int totalsreads = 0;
+                                        READTOTALS:
+                                        totalsreads++;
+                                        for (int j = 1; j <= General.MAX_HOSES; j++)
                                         {
                                             pump_totals_struct total = new pump_totals_struct();
                                             total.pumpNumber = ((channelid - 1) * LOCAL_PUMP_QUANTITY) + tempdispenserid;
@@ -1350,7 +1350,7 @@ namespace TelroLia
                                                     if (j != 1 && c_vol == 0 && c_cre == 0 && g.cashtotal[0] == 0)
                                                     {
                                                         g.ask_for_totals_flag = 3;
-                                                        goto t2;
+                                                        goto READTOTALS;
                                                     }
                                                 }
                                                 g.ask_for_totals_flag = 2;
@@ -1425,18 +1425,18 @@ namespace TelroLia
 
                                             g.TotalsType = total.totalsType;
                                         }
-                                        for (int abc = 0; abc < 8; abc++)
+                                        for (int hose = 0; hose < General.MAX_HOSES; hose++)
                                         {
-                                            if (g.creditprices[abc] > 0 && g.cashprices[abc] > 0 && g.volumetotal[abc] == 0)
+                                            if (g.creditprices[hose] > 0 && g.cashprices[hose] > 0 && g.volumetotal[hose] == 0)
                                             {
-                                                t2_count++;
-                                                if (t2_count < 5) goto t2;
+                                                totalsreads++;
+                                                if (totalsreads < 5) goto READTOTALS;
                                             }
                                         }
                                     }
-                                    if (changed1 || changed2 || changed3 || changed4 || changed5)
+                                    if (offhookchanged || armedchanged || flowingchanged || authorizedchanged || stoppedchanged)
                                     {
-                                        if (changed5)
+                                        if (stoppedchanged)
                                         {
                                             if (g.Stopped != 0) g.IFSF_FPState = "FDC_SUSPENDED_FUELLING";
                                             else g.IFSF_FPState = "FDC_SUSPENDED_STARTED";

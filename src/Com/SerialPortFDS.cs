@@ -142,7 +142,6 @@ namespace TelroLia.Com
         public bool WriteBuffer(byte[] entrada)
         {
             bool res = true;
-            byte[] m = new byte[1];
 
             if (!serialPort.IsOpen)
             {
