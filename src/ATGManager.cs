@@ -154,15 +154,15 @@ namespace TelroLia
 
         public ATGChannel.ATG_report_struct GetReport(uint id_token)
         {
-            ATGChannel.ATG_report_struct a = new ATGChannel.ATG_report_struct();
+            ATGChannel.ATG_report_struct report = new ATGChannel.ATG_report_struct();
 
             foreach (ATGChannel channel in ATGChannels)
             {
-                channel.ATGGetReport(ref a, id_token);
+                channel.ATGGetReport(ref report, id_token);
                 break;
             }
 
-            return a;
+            return report;
         }
 
         //*****************************************************************************

@@ -152,14 +152,13 @@ namespace TelroLia
 
         public GeneralPriceSignManager.PriceSignDataStruct ReturnPriceData(int channelID) // function to return price data for the given channel ID 
         {
-            GeneralPriceSignManager.PriceSignDataStruct empty = default(GeneralPriceSignManager.PriceSignDataStruct);
             foreach( PriceSignChannel psc in PSChannels)
             {
                 if (psc.channelid == channelID)
                     return psc.ReturnPriceData();
 
             }
-            return empty;
+            return default(GeneralPriceSignManager.PriceSignDataStruct);
              
              
         }

@@ -18,14 +18,14 @@ namespace TelroLia
         {
             switch (Func)
             {
-                case 1004:
+                case PIEUtilities.SECTION_START:
                     SetupPort();
                     return (GetDeviceStatus(ref Ptr));
-                case 11:
+                case PriceSignChannel.PSD_GET_STATUS:
                     return (GetDeviceStatus(ref Ptr));
-                case 12:
+                case PriceSignChannel.PSD_DISPLAY_CTRL:
                     return (SendDisplayControl(ref Ptr));
-                case 13:
+                case PriceSignChannel.PSD_SET_PRICES:
                     return (SendPrices(ref Ptr));
             }
             return (0);
@@ -33,7 +33,7 @@ namespace TelroLia
 
         private int GetDeviceStatus(ref GeneralPriceSignManager.PriceSignDataStruct psPtr)
         {
-            int e = EverBriteInterface(11, ref psPtr);
+            int e = EverBriteInterface(PriceSignChannel.PSD_GET_STATUS, ref psPtr);
             if (e == 0 && receive_count_ >= 5)
             {
                 psPtr.DimMode = receive_buffer_[2] - '0';

@@ -14,9 +14,9 @@ namespace TelroLia
             transmit_count_ = 0;
             com_error_counter_ = 0;
             e_receive_flag_ = 0;
-            command_buffer_ = new char[255];
-            receive_buffer_ = new char[255];
-            transmit_buffer_ = new byte[255];
+            command_buffer_ = new char[PriceSignChannel.MAX_PS_DRIVER_BUFFER_LEN];
+            receive_buffer_ = new char[PriceSignChannel.MAX_PS_DRIVER_BUFFER_LEN];
+            transmit_buffer_ = new byte[PriceSignChannel.MAX_PS_DRIVER_BUFFER_LEN];
         }
 
         private const int EB_STX = 0x02;
@@ -60,13 +60,13 @@ namespace TelroLia
         {
             switch (Func)
             {
-                case 1004:
+                case PIEUtilities.SECTION_START:
                     return (SectionStart(ref Ptr));
-                case 11:
+                case PriceSignChannel.PSD_GET_STATUS:
                     return (GetDeviceStatus(ref Ptr));
-                case 12:
+                case PriceSignChannel.PSD_DISPLAY_CTRL:
                     return (SendDisplayControl(ref Ptr));
-                case 13:
+                case PriceSignChannel.PSD_SET_PRICES:
                     return (SendPrices(ref Ptr));
             }
             return (0);
@@ -100,7 +100,7 @@ namespace TelroLia
                 {
                     com_error_counter_++;
                     command_count_ = 0;
-                    return (504);
+                    return (PIEUtilities.SYSTEM_SERIAL_COM_ERROR);
                 }
                 com_retry_counter_++;
                 retry_count--;
@@ -109,7 +109,7 @@ namespace TelroLia
 
         private int SendString()
         {
-            byte chk_sum = (byte)0;
+            byte chk_sum = 0;
             transmit_count_ = 0;
             transmit_buffer_[transmit_count_++] = EB_STX;       // at front of string
             chk_sum = EB_STX;
@@ -120,14 +120,14 @@ namespace TelroLia
             }
             transmit_buffer_[transmit_count_++] = EB_ETX;
             chk_sum ^= EB_ETX;
-            transmit_buffer_[transmit_count_++] = (byte)(chk_sum & (byte)0xff);
+            transmit_buffer_[transmit_count_++] = (byte)(chk_sum & 0xff);
             try
             {
                 ComPort.Write(transmit_buffer_, 0, transmit_count_);
             }
             catch (Exception)
             {
-                return (504);
+                return (PIEUtilities.SYSTEM_SERIAL_COM_ERROR);
             }
             return (0);
         }
@@ -135,10 +135,10 @@ namespace TelroLia
         private int GetString()
         {
             int e;
-            byte ch = (byte)0;
+            byte ch = 0;
             byte chk_sum;
             for (int i = 0; i < receive_buffer_.Length; i++)
-                receive_buffer_[i] = (char)'\0';
+                receive_buffer_[i] = '\0';
             receive_count_ = 0;
             while (true)
             {
@@ -146,7 +146,7 @@ namespace TelroLia
                 if ((e = GetReceiveByte(ref ch)) != 0)
                     return (e);
                 if (ch == EB_NAK)	// device responded with a checksum or problem with string
-                    return (504);
+                    return (PIEUtilities.SYSTEM_SERIAL_COM_ERROR);
                 if (ch == EB_ACK)
                 {
                     if (e_receive_flag_ == 0)
@@ -156,7 +156,7 @@ namespace TelroLia
                     continue;
                 else
                 {
-                    receive_buffer_[0] = (char)'\0';
+                    receive_buffer_[0] = '\0';
                     receive_count_ = 0;
                     chk_sum = EB_STX;
                     break;
@@ -176,9 +176,9 @@ namespace TelroLia
                     {
                         break;
                     }
-                    if ((ch ^= (byte)(chk_sum & (byte)0xff)) > 0)
+                    if ((ch ^= (byte)(chk_sum & 0xff)) > 0)
                     {
-                        e = 501;
+                        e = PIEUtilities.SYSTEM_SERIAL_CHECK_DIGIT_ERROR;
                         break;
                     }
                     else
@@ -190,7 +190,7 @@ namespace TelroLia
                 receive_count_++;
                 if (receive_count_ >= receive_buffer_.Length)
                 {
-                    e = 504;
+                    e = PIEUtilities.SYSTEM_SERIAL_COM_ERROR;
                     break;
                 }
             }
@@ -207,12 +207,12 @@ namespace TelroLia
             catch (System.TimeoutException)
             {  // something has gone wrong.. retrigger port
                 SetupPort();
-                return (-1);
+                return (PIEUtilities.SYSTEM_NO_IO_DATA);
             }
             catch (System.Exception)
             {
                 ComPort.DiscardOutBuffer();
-                return (504);
+                return (PIEUtilities.SYSTEM_SERIAL_COM_ERROR);
             }
         }
 
@@ -283,7 +283,7 @@ namespace TelroLia
                     {
                         if (retry_count-- < 0)
                         {
-                            return (502);	// failed to program once
+                            return (PIEUtilities.SYSTEM_SERIAL_INVALID_DATA_ERROR);	// failed to program once
                         }
                         cmnd = string.Format("{0}{1:D1}{2:D4}", EB_SET_NEW_PRICE, i + 1, data[i]);
                         PIEUtilities.sprintf(ref command_buffer_, cmnd);
@@ -294,19 +294,19 @@ namespace TelroLia
                             return (e);
                         Thread.Sleep(250);   // give the sign some thinking time
                         command_buffer_[0] = EB_READ_PRICE;
-                        command_buffer_[1] = (char)(i + 0x31);
+                        command_buffer_[1] = (char)(i + '1');
                         command_count_ = 2;
                         e_receive_flag_ = 1;
                         e = RunIO();
                         if (e != 0 || receive_count_ == 0)
-                            return (502);
+                            return (PIEUtilities.SYSTEM_SERIAL_INVALID_DATA_ERROR);
                         tst_data = 0;
                         for (int j = 0; j < 4; j++)
                         {
                             if (receive_buffer_[2 + j] == EB_ETX)
                                 break;
                             tst_data *= 10;
-                            tst_data += receive_buffer_[2 + j] - 0x30;
+                            tst_data += receive_buffer_[2 + j] - '0';
                         }
                     } while (tst_data != data[i]);  // failed to program, so try again
                 }

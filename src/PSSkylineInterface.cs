@@ -17,9 +17,9 @@ namespace TelroLia
             s_status_ = 0;
             s_commodity_count = 0;
             s_status_flags_ = 0;
-            command_buffer_ = new char[255];
-            receive_buffer_ = new char[255];
-            transmit_buffer_ = new byte[255];
+            command_buffer_ = new char[PriceSignChannel.MAX_PS_DRIVER_BUFFER_LEN];
+            receive_buffer_ = new char[PriceSignChannel.MAX_PS_DRIVER_BUFFER_LEN];
+            transmit_buffer_ = new byte[PriceSignChannel.MAX_PS_DRIVER_BUFFER_LEN];
             s_commodity_list_ = new int[10];
             s_version_ = new int[25];
             s_description_ = new int[25];
@@ -71,13 +71,13 @@ namespace TelroLia
         {
             switch (Func)
             {
-                case 1004:
+                case PIEUtilities.SECTION_START:
                     return (SectionStart(ref Ptr));
-                case 11:
+                case PriceSignChannel.PSD_GET_STATUS:
                     return (GetDeviceStatus(ref Ptr));
-                case 12:
+                case PriceSignChannel.PSD_DISPLAY_CTRL:
                     return (SendDisplayControl(ref Ptr));
-                case 13:
+                case PriceSignChannel.PSD_SET_PRICES:
                     return (SendPrices(ref Ptr));
             }
             return (0);
@@ -111,7 +111,7 @@ namespace TelroLia
                 {
                     com_error_counter_++;
                     command_count_ = 0;
-                    return (504);
+                    return (PIEUtilities.SYSTEM_SERIAL_COM_ERROR);
                 }
                 com_retry_counter_++;
                 retry_count--;
@@ -120,7 +120,7 @@ namespace TelroLia
 
         private int SendString()
         {
-            byte chk_sum = (byte)0;
+            byte chk_sum = 0;
             transmit_count_ = 0;
             transmit_buffer_[transmit_count_++] = SKLN_STX;       // at front of string
             transmit_buffer_[transmit_count_++] = (byte)(command_count_ + 3);
@@ -139,7 +139,7 @@ namespace TelroLia
             }
             catch (Exception)
             {
-                return (504);
+                return (PIEUtilities.SYSTEM_SERIAL_COM_ERROR);
             }
             return (0);
         }
@@ -147,7 +147,7 @@ namespace TelroLia
         private int GetString()
         {
             int e;
-            byte ch = (byte)0;
+            byte ch = 0;
             byte chk_sum;
             int bytes_to_get;
             uint cal_chk_sum;
@@ -162,14 +162,14 @@ namespace TelroLia
                 else
                 {
                     for (int i = 0; i < receive_buffer_.Length; i++)
-                        receive_buffer_[i] = (char)'\0';
+                        receive_buffer_[i] = '\0';
                     receive_count_ = 0;
                     // get buffer length
                     if ((e = GetReceiveByte(ref ch)) != 0)
                         return (e);
                     bytes_to_get = ch;
 
-                    chk_sum = (byte)0;
+                    chk_sum = 0;
                     receive_count_ = 0;
                     bytes_to_get -= 3;  // remove three bytes from expected length
                     break;
@@ -198,23 +198,23 @@ namespace TelroLia
                     }
                     if (ch != SKLN_ETX)
                     {
-                        e = 504;
+                        e = PIEUtilities.SYSTEM_SERIAL_COM_ERROR;
                         break;
                     }
                     if (cal_chk_sum != chk_sum)
                     {
-                        e = 501;
+                        e = PIEUtilities.SYSTEM_SERIAL_CHECK_DIGIT_ERROR;
                         break;
                     }
                     for (int i = 0; i < command_buffer_.Length; i++)
                     {
-                        command_buffer_[i] = (char)'\0';
+                        command_buffer_[i] = '\0';
                     }
                     return (0);
                 }
                 else if (receive_count_ >= receive_buffer_.Length)
                 {
-                    e = 504;
+                    e = PIEUtilities.SYSTEM_SERIAL_COM_ERROR;
                     break;
                 }
                 bytes_to_get--;
@@ -232,31 +232,31 @@ namespace TelroLia
             catch (System.TimeoutException)
             {  // something has gone wrong.. retrigger port
                 SetupPort();
-                return (-1);
+                return (PIEUtilities.SYSTEM_NO_IO_DATA);
             }
             catch (System.Exception)
             {
                 ComPort.DiscardOutBuffer();
-                return (504);
+                return (PIEUtilities.SYSTEM_SERIAL_COM_ERROR);
             }
         }
 
         private int GetDeviceStatus(ref GeneralPriceSignManager.PriceSignDataStruct psPtr)
         {
-            int eb_status = 0;
+            int skln_status = 0;
             psPtr.COMStatus = 1;
             psPtr.DimMode = 3;
             psPtr.Intensity = 5;
             command_buffer_[command_count_++] = SKLN_REQUEST_STATUS;
             command_buffer_[command_count_++] = (char)1;
             command_count_ = 2;
-            eb_status = RunIO();
-            if (eb_status == 0)
+            skln_status = RunIO();
+            if (skln_status == 0)
             {
                 int i = 2;
-                s_status_ = receive_buffer_[i++] - 0x30;
-                s_status_ = s_status_ * 10 + receive_buffer_[i++] - 0x30;
-                s_status_ = s_status_ * 10 + receive_buffer_[i++] - 0x30;
+                s_status_ = receive_buffer_[i++] - '0';
+                s_status_ = s_status_ * 10 + receive_buffer_[i++] - '0';
+                s_status_ = s_status_ * 10 + receive_buffer_[i++] - '0';
                 s_commodity_count = receive_buffer_[i++];
                 s_status_flags_ = receive_buffer_[i++];
                 switch (s_status_)
@@ -288,7 +288,7 @@ namespace TelroLia
             {
                 psPtr.PriceStatus = 0;
             }
-            return (eb_status);
+            return (skln_status);
         }
 
         private int SendDisplayControl(ref GeneralPriceSignManager.PriceSignDataStruct psPtr)
@@ -318,7 +318,7 @@ namespace TelroLia
             {
                 if (retry_count-- < 0)
                 {
-                    return (502);	// failed to program once
+                    return (PIEUtilities.SYSTEM_SERIAL_INVALID_DATA_ERROR);	// failed to program once
                 }
                 i = 0;
                 for (; i < SKLN_MAX_DISPLAYS; i++)
@@ -326,7 +326,7 @@ namespace TelroLia
                     if (data[i] == 0) continue;
                     if (retry_count < 0)
                     {
-                        return (502);	// failed to program once
+                        return (PIEUtilities.SYSTEM_SERIAL_INVALID_DATA_ERROR);	// failed to program once
                     }
                     cmnd = string.Format("{0}{1:D2}{2:D4}", SKLN_SET_PRICE, s_commodity_list_[i], data[i]);
                     PIEUtilities.sprintf(ref command_buffer_, cmnd);
@@ -335,7 +335,7 @@ namespace TelroLia
                     if (e != 0)
                         return (e);
                     if (receive_buffer_[2] != SKLN_ACK)
-                        return (504);
+                        return (PIEUtilities.SYSTEM_SERIAL_COM_ERROR);
 
                     Thread.Sleep(250);   // give the sign some thinking time
                 }

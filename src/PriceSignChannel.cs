@@ -112,7 +112,7 @@ namespace TelroLia
         }
         public void StorePrices(int [] prices)
         {
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < GeneralPriceSignManager.MAX_PS_PRICES; i++)
                 PSDataPtr.Price[i] = prices[i];
             Interlocked.Or(ref CommandFlag, PS_PRICES_READY);        // send the prices to price sign when you can.
         }
