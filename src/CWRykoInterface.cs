@@ -210,7 +210,7 @@ namespace TelroLia
                         RykoSendDEOT();
                     }
                     ComErrorCounter++;
-                    return (504);
+                    return (GeneralCarwashCommand.ERR_PORT);
                 }
                 else
                 {
@@ -256,7 +256,7 @@ namespace TelroLia
             }
             catch (Exception)
             {
-                return (504);
+                return (GeneralCarwashCommand.ERR_PORT);
             }
             return (0);
 
@@ -270,7 +270,7 @@ namespace TelroLia
             }
             catch (Exception)
             {
-                return (504);
+                return (GeneralCarwashCommand.ERR_PORT);
             }
             return (0);
         }
@@ -336,7 +336,7 @@ namespace TelroLia
                         }
                         if (ch != j)
                         {
-                            return 501;
+                            return GeneralCarwashCommand.ERR_CRC32;
                         }
 
                         if (AckFlag == 0)
@@ -386,12 +386,12 @@ namespace TelroLia
             catch(System.TimeoutException)
             {
                 SetupPort();
-                return (-1);
+                return (PIEUtilities.SYSTEM_NO_IO_DATA);
             }
             catch (System.Exception)
             {
                 try { ComPort.DiscardOutBuffer(); } catch (System.Exception) { }
-                return (504);
+                return (GeneralCarwashCommand.ERR_PORT);
             }
         }
         /*************************************************
@@ -550,7 +550,7 @@ namespace TelroLia
             SendRawBytes(cmdChars, 1);
             retVal = GetReceiveByte(ref ch);
             if (retVal != 0) return retVal;
-            if (ch != RYKO_EOT) return 504;
+            if (ch != RYKO_EOT) return GeneralCarwashCommand.ERR_PORT;
             return 0;
         }
 
@@ -643,7 +643,7 @@ Description:
                     val = 0;
                     while ((p1[i] >= '0') && (p1[i] <= '9'))
                     {
-                        val = (val * 10) + (uint)((p1[i++] - 0x30));
+                        val = (val * 10) + (uint)((p1[i++] - '0'));
                     }
                     val--;      // change from 1 - 12 to 0 - 11
                     if (p1[i++] != '-')
@@ -659,14 +659,14 @@ Description:
                         i--;
                     }
                     p1[i] = '\0';
-                    var val2 = (uint)0;
+                    uint price = 0;
                     i++;
                     while (p1[i] != '\0')
                     {
-                        val2 *= 10;
-                        val2 += (uint)(p1[i++] - 0x30);
+                        price *= 10;
+                        price += (uint)(p1[i++] - '0');
                     }
-                    RykoCarWashData[val].Price = val2;
+                    RykoCarWashData[val].Price = price;
                     while (p1[i] != '-')
                     {
                         i--;
@@ -892,9 +892,9 @@ Returns: 0 on success, otherwise an error code.
         while (ReceivePtr[bufferIdx] != 0x20)
             bufferIdx--;
         cwPtr.CarWashCodeData.CodeValue = (uint)GetNumber(ReceivePtr, StrLen - bufferIdx, bufferIdx);
-        var newText = string.Format("{0}={1:D10}\n", "CarWashCode", cwPtr.CarWashCodeData.CarWashCode);
+        var newText = string.Format("{0}={1:D10}\n", GeneralCarwashCommand.szCarWashCode, cwPtr.CarWashCodeData.CarWashCode);
         PIEUtilities.strcpy(ref cwPtr.ReportData, newText);
-        newText = string.Format("{0}={1:D5}\n", "CodeValue", cwPtr.CarWashCodeData.CodeValue);
+        newText = string.Format("{0}={1:D5}\n", GeneralCarwashCommand.szCodeValue, cwPtr.CarWashCodeData.CodeValue);
         PIEUtilities.strcat(ref cwPtr.ReportData, newText);
         RykoSendEOT();
         return (0);
@@ -925,7 +925,7 @@ Returns: 0 on success, otherwise an error code.
             return (retVal);
         }
 
-        newText = string.Format("{0}=", "Wash Code Status");
+        newText = string.Format("{0}=", GeneralCarwashCommand.szWashCodeStatus);
         PIEUtilities.sprintf(ref cwPtr.ReportData, newText);
         if ((ReceivePtr[0] == '0') &&
               (ReceivePtr[1] == '0') &&
@@ -1033,8 +1033,8 @@ Returns: 0
         for (Cnt = 0; Cnt < Count; Cnt++)
         {
             result *= 10;
-            if (Ptr[idx] != 0x20)
-                result += (ulong)(Ptr[idx]-0x30);
+            if (Ptr[idx] != ' ')
+                result += (ulong)(Ptr[idx]-'0');
             idx++;
         }
         return result;
@@ -1082,7 +1082,7 @@ Returns: 0 on success, otherwise an error code.
             NumberValue = (int)GetNumber(ReceivePtr, 6, Idx);
             Idx += 6;
 
-            CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+            CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
             CurrencyValue = CurrencyValue / 100;
             Idx += 8;
 
@@ -1096,37 +1096,37 @@ Returns: 0 on success, otherwise an error code.
 
         PIEUtilities.strcat(ref Ptr, "\n");
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nGross Sales = {0:000000.00}", CurrencyValue);
         Idx += 8;
         PIEUtilities.strcat(ref Ptr, Text);
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nDiscount 1 amount = {0:000000.00}", CurrencyValue);
         Idx += 8;
         PIEUtilities.strcat(ref Ptr, Text);
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nDiscount 2 amount = {0:000000.00}", CurrencyValue);
         Idx += 8;
         PIEUtilities.strcat(ref Ptr, Text);
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nNet Sales = {0:000000.00}", CurrencyValue);
         Idx += 8;
         PIEUtilities.strcat(ref Ptr, Text);
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nCash Sales = {0:000000.00}", CurrencyValue);
         Idx += 8;
         PIEUtilities.strcat(ref Ptr, Text);
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nCredit Sales = {0:000000.00}", CurrencyValue);
         Idx += 8;
@@ -1147,13 +1147,13 @@ Returns: 0 on success, otherwise an error code.
         Idx += 6;
         PIEUtilities.strcat(ref Ptr, Text);
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nCoin Revenue = {0:000000.00}", CurrencyValue);
         Idx += 8;
         PIEUtilities.strcat(ref Ptr, Text);
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nToken Revenue = {0:000000.00}", CurrencyValue);
         Idx += 8;
@@ -1174,7 +1174,7 @@ Returns: 0 on success, otherwise an error code.
         Idx += 4;
         PIEUtilities.strcat(ref Ptr, Text);
 
-        CurrencyValue = (double)GetNumber(ReceivePtr, 8, Idx);
+        CurrencyValue = GetNumber(ReceivePtr, 8, Idx);
         CurrencyValue = CurrencyValue / 100;
         Text = string.Format("\nSales Total = {0:000000.00}", CurrencyValue);
         Idx += 8;

@@ -97,7 +97,7 @@ namespace TelroLia
                         lock (CWDataLock)
                         {
                             CWCommandReady = false;
-                            CWIOStatus = 1;
+                            CWIOStatus = GeneralCarwashCommand.CW_IO_BUSY;
                             CWIOStatus = (ushort)CWInterface(CAR_WASH_SEND_COMMAND_FUNC, ref CarWashData);
                         }
                     }
@@ -191,7 +191,7 @@ namespace TelroLia
                     GeneralCarwashCommand.CarWashDataStruct.Copy(ref CarWashData, Ptr);
                 }
 
-                CWIOStatus = 1;
+                CWIOStatus = GeneralCarwashCommand.CW_IO_BUSY;
                 CWCommandReady = true;
 
                 return 0;
@@ -205,29 +205,29 @@ namespace TelroLia
                 {
                     case General.CarWashProtocols.UNITECPOS4000:
 
-                        Ptr.CarWashTypePtr = "UniTec POS 4000";
+                        Ptr.CarWashTypePtr = GeneralCarwashCommand.szUNITEC_POS4000;
 
                         break;
 
                     case General.CarWashProtocols.UNITECE3000:
 
-                        Ptr.CarWashTypePtr = "UniTec E3000";
+                        Ptr.CarWashTypePtr = GeneralCarwashCommand.szUNITEC_E3000;
 
                         break;
 
                     case General.CarWashProtocols.UNITECE4000:
 
-                        Ptr.CarWashTypePtr = "UniTec E4000";
+                        Ptr.CarWashTypePtr = GeneralCarwashCommand.szUNITEC_E4000;
                         break;
 
                     case General.CarWashProtocols.UNITECENTERLINK:
 
-                        Ptr.CarWashTypePtr = "UniTec Enterlink";
+                        Ptr.CarWashTypePtr = GeneralCarwashCommand.szUNITEC_ENTERLINK;
                         break;
 
                     case General.CarWashProtocols.RYKO:
 
-                        Ptr.CarWashTypePtr = "RYKO";
+                        Ptr.CarWashTypePtr = GeneralCarwashCommand.szRYKO;
                         break;
 
                     default:
@@ -239,7 +239,7 @@ namespace TelroLia
                 for (int i = 0; i < CW_REPORT_BUFFER_SIZE; i++)
                     Ptr.ReportData[i] = CarWashData.ReportData[i];
 
-                CWIOStatus = 0;
+                CWIOStatus = GeneralCarwashCommand.CW_IO_IDLE;
 
                 return 0;
             }

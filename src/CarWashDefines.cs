@@ -10,13 +10,13 @@ namespace TelroLia
        public const int MAX_CAR_WASH_MODELS = 10;
        public const string szNoCWModel = "NONE";
        public const int CAR_WASH_DEVICE_BASE = 200;
-       public const int CW_MODEL_NONE = (200 + 0);
-       public const int UNITEC_POS4000 = (200 + 1);
-       public const int UNITEC_E3000 = (200 + 2);
-       public const int UNITEC_E4000 = (200 + 3);
-       public const int UNITEC_ENTERLINK = (200 + 4);
-       public const int RYKO_CARWASH = (200 + 5);
-       public const int EXACT_CARWASH = (200 + 6);
+       public const int CW_MODEL_NONE = (CAR_WASH_DEVICE_BASE + 0);
+       public const int UNITEC_POS4000 = (CAR_WASH_DEVICE_BASE + 1);
+       public const int UNITEC_E3000 = (CAR_WASH_DEVICE_BASE + 2);
+       public const int UNITEC_E4000 = (CAR_WASH_DEVICE_BASE + 3);
+       public const int UNITEC_ENTERLINK = (CAR_WASH_DEVICE_BASE + 4);
+       public const int RYKO_CARWASH = (CAR_WASH_DEVICE_BASE + 5);
+       public const int EXACT_CARWASH = (CAR_WASH_DEVICE_BASE + 6);
 
        public const int CW_RESPONSE_TIME_OUT = 50;
        public const int CW_INTERFACE_BASE = 500;
@@ -56,8 +56,8 @@ namespace TelroLia
        public const int CW_COMMAND_BASE = 400;
        public const int CW_GET_STATUS = CW_COMMAND_BASE + 0;
        public const int CW_PROCESS_COMMAND = CW_COMMAND_BASE + 1;
-       public const int CW_PROCESS_COMMANDS = 400;
-       public const int CW_RETURN_STATUS = 400;
+       public const int CW_PROCESS_COMMANDS = CW_COMMAND_BASE + 0;
+       public const int CW_RETURN_STATUS = CW_COMMAND_BASE + 0;
 
        public const int CW_GET_CODE = CW_COMMAND_BASE + 10;
        public const int CW_CANCEL_CODE = CW_COMMAND_BASE + 11;
@@ -122,8 +122,8 @@ namespace TelroLia
        public const int ERR_NO_ERROR = 0;
        public const int ERR_IGNORE = 0;
        public const int ERR_COMMAND_NOT_SUPPORTED = 1;
-       public const int ERR_CRC32 = 0x1F5;
-       public const int ERR_PORT = 0x1F8;
+       public const int ERR_CRC32 = PIEUtilities.SYSTEM_SERIAL_CHECK_DIGIT_ERROR;
+       public const int ERR_PORT = PIEUtilities.SYSTEM_SERIAL_COM_ERROR;
        public const int ERR_GENERAL = -1;
 
        public const int NULL = 0;

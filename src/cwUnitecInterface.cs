@@ -720,9 +720,9 @@ namespace TelroLia
                 Ptr.CarWashCodeData.CarWashCode = GeneralCarwashCommand.NULL;
                 Ptr.CarWashCodeData.CodeValue = GeneralCarwashCommand.NULL;
             }
-            PIEUtilities.sprintf(ref buffer, String.Format("{0}={1:D10}\n", "CarWashCode", Ptr.CarWashCodeData.CarWashCode));
+            PIEUtilities.sprintf(ref buffer, String.Format("{0}={1:D10}\n", GeneralCarwashCommand.szCarWashCode, Ptr.CarWashCodeData.CarWashCode));
             PIEUtilities.strcat(ref Ptr.ReportData, buffer);
-            PIEUtilities.sprintf(ref buffer, String.Format("{0}={1:D5}\n", "CodeValue", Ptr.CarWashCodeData.CodeValue));
+            PIEUtilities.sprintf(ref buffer, String.Format("{0}={1:D5}\n", GeneralCarwashCommand.szCodeValue, Ptr.CarWashCodeData.CodeValue));
             PIEUtilities.strcat(ref Ptr.ReportData, buffer);
 
             return UnitecACKReceive();
@@ -958,9 +958,9 @@ namespace TelroLia
             for (i = 0; i < pCount; i++)
             {
                 PIEUtilities.strcpy(ref Ptr.CarWashConfig.ItemInfo[j].ItemName, "");
-                Ptr.CarWashConfig.ItemInfo[j].FullPrice = (uint)GeneralCarwashCommand.NULL;
-                Ptr.CarWashConfig.ItemInfo[j].Discount1Price = (uint)GeneralCarwashCommand.NULL;
-                Ptr.CarWashConfig.ItemInfo[j].Discount2Price = (uint)GeneralCarwashCommand.NULL;
+                Ptr.CarWashConfig.ItemInfo[j].FullPrice = GeneralCarwashCommand.NULL;
+                Ptr.CarWashConfig.ItemInfo[j].Discount1Price = GeneralCarwashCommand.NULL;
+                Ptr.CarWashConfig.ItemInfo[j].Discount2Price = GeneralCarwashCommand.NULL;
                 j++;
             }
             return (GeneralCarwashCommand.ERR_NO_ERROR);
@@ -1003,8 +1003,8 @@ namespace TelroLia
         {
             int i;
             int pPtr;
-            int Count1;
-            int Count2;
+            int IssuedCount;
+            int UsedCount;
             char[] auditString = new char[500];
 
             pPtr = 1;
@@ -1013,30 +1013,30 @@ namespace TelroLia
 
             for (i = 0; i < UnitecFeatureInfo.ProgramCount; i++)
             {
-                Count1 = (int)GetNumber(ReceivePtr, 10, pPtr);
+                IssuedCount = (int)GetNumber(ReceivePtr, 10, pPtr);
                 pPtr = pPtr + 10;
-                Count2 = (int)GetNumber(ReceivePtr, 10, pPtr);
+                UsedCount = (int)GetNumber(ReceivePtr, 10, pPtr);
                 pPtr = pPtr + 10;
-                PIEUtilities.strcat(ref Ptr, String.Format("\nProgram # {0} Issued = {1}", i + 1, Count1));
-                PIEUtilities.strcat(ref Ptr, String.Format("\nProgram # {0} Used = {1}", i + 1, Count2));
+                PIEUtilities.strcat(ref Ptr, String.Format("\nProgram # {0} Issued = {1}", i + 1, IssuedCount));
+                PIEUtilities.strcat(ref Ptr, String.Format("\nProgram # {0} Used = {1}", i + 1, UsedCount));
             }
             for (i = 0; i < UnitecFeatureInfo.OptionCount; i++)
             {
-                Count1 = (int)GetNumber(ReceivePtr, 10, pPtr);
+                IssuedCount = (int)GetNumber(ReceivePtr, 10, pPtr);
                 pPtr = pPtr + 10;
-                Count2 = (int)GetNumber(ReceivePtr, 10, pPtr);
+                UsedCount = (int)GetNumber(ReceivePtr, 10, pPtr);
                 pPtr = pPtr + 10;
-                PIEUtilities.strcat(ref Ptr, String.Format("\nOption # {0} Issued = {1}", i + 1, Count1));
-                PIEUtilities.strcat(ref Ptr, String.Format("\nOption # {0} Used = {1}", i + 1, Count2));
+                PIEUtilities.strcat(ref Ptr, String.Format("\nOption # {0} Issued = {1}", i + 1, IssuedCount));
+                PIEUtilities.strcat(ref Ptr, String.Format("\nOption # {0} Used = {1}", i + 1, UsedCount));
             }
             for (i = 0; i < UnitecFeatureInfo.GroupCount; i++)
             {
-                Count1 = (int)GetNumber(ReceivePtr, 10, pPtr);
+                IssuedCount = (int)GetNumber(ReceivePtr, 10, pPtr);
                 pPtr = pPtr + 10;
-                Count2 = (int)GetNumber(ReceivePtr, 10, pPtr);
+                UsedCount = (int)GetNumber(ReceivePtr, 10, pPtr);
                 pPtr = pPtr + 10;
-                PIEUtilities.strcat(ref Ptr, String.Format("\nGroup # {0} Issued = {1}", i + 1, Count1));
-                PIEUtilities.strcat(ref Ptr, String.Format("\nGroup # {0} Used = {1}", i + 1, Count2));
+                PIEUtilities.strcat(ref Ptr, String.Format("\nGroup # {0} Issued = {1}", i + 1, IssuedCount));
+                PIEUtilities.strcat(ref Ptr, String.Format("\nGroup # {0} Used = {1}", i + 1, UsedCount));
             }
 
             int j = UnitecFeatureInfo.ProgramCount;
@@ -1048,12 +1048,12 @@ namespace TelroLia
                 j = (UNITEC_MAX_FEATURES - j);
                 for (i = 0; i < j; i++)
                 {
-                    Count1 = (int)GetNumber(ReceivePtr, 10, pPtr);
+                    IssuedCount = (int)GetNumber(ReceivePtr, 10, pPtr);
                     pPtr = pPtr + 10;
-                    Count2 = (int)GetNumber(ReceivePtr, 10, pPtr);
+                    UsedCount = (int)GetNumber(ReceivePtr, 10, pPtr);
                     pPtr = pPtr + 10;
-                    PIEUtilities.strcat(ref Ptr, String.Format("\nUNUSED # {0} Issued = {1}", i + 1, Count1));
-                    PIEUtilities.strcat(ref Ptr, String.Format("\nUNUSED # {0} Used = {1}", i + 1, Count2));
+                    PIEUtilities.strcat(ref Ptr, String.Format("\nUNUSED # {0} Issued = {1}", i + 1, IssuedCount));
+                    PIEUtilities.strcat(ref Ptr, String.Format("\nUNUSED # {0} Used = {1}", i + 1, UsedCount));
                 }
             }
             PIEUtilities.strcat(ref Ptr, "\n");
