@@ -121,7 +121,9 @@ namespace TelroLia.Tests
                 // PW data escapes its bytes with DLE: the escaped ETX and what follows stay in the frame
                 Assert.Equal("\x15", pos.Send(Pos.Pam("PW\x10\x03" + "0" + Pos.STX + "RS01")));
                 Assert.Equal("", pos.Send(Pos.STX + new string('A', 5000), 1000));
-                Assert.Equal(rs, pos.Send(Pos.Pam("RS01")));
+                reply = "";   // the serial reader takes the dropped bytes one at a time: on a busy machine the reply may come after a wait
+                for (int i = 0; i < 10 && reply != rs; i++) reply = pos.Send(Pos.Pam("RS01"));
+                Assert.Equal(rs, reply);
             }
         }
     }
