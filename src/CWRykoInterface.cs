@@ -107,9 +107,9 @@ namespace TelroLia
         {
             switch (Func)
             {
-                case 400:
+                case GeneralCarwashCommand.CWC_COMMAND_GET_STATUS:
                     return RykoGetCarWashStatus(ref Ptr);
-                case 401:
+                case GeneralCarwashCommand.CWC_COMMAND_PROCESS:
                     return (RykoProcessCommand(ref Ptr));
                 default:
                     break;
@@ -400,11 +400,9 @@ namespace TelroLia
          **************************************************/
         private void LoadCommandBuffer(string str)
         {
-            string ptr = str;
-
-            for (int x=0; x<ptr.Length;x++)
+            for (int x=0; x<str.Length;x++)
             {
-                char ch = ptr[x];
+                char ch = str[x];
                 if (TXCnt < TRANSMIT_BUFFER_SIZE)
                     CommandBuffer[TXCnt++] = ch;
                 else
@@ -614,7 +612,7 @@ Description:
         if (retVal != 0)
         {
             if (ModelType == RykoModelTypes.Exacta)
-                local_car_wash_status = 2;
+                local_car_wash_status = GeneralCarwashCommand.CW_WASH_OUT_OF_SERVICE;
             return retVal;
         }
 
@@ -643,7 +641,7 @@ Description:
                     val = 0;
                     while ((p1[i] >= '0') && (p1[i] <= '9'))
                     {
-                        val = (val * 10) + (uint)((p1[i++] - '0'));
+                        val = (val * 10) + (uint)((p1[i++] - GeneralCarwashCommand.DECIMAL));
                     }
                     val--;      // change from 1 - 12 to 0 - 11
                     if (p1[i++] != '-')
@@ -664,7 +662,7 @@ Description:
                     while (p1[i] != '\0')
                     {
                         price *= 10;
-                        price += (uint)(p1[i++] - '0');
+                        price += (uint)(p1[i++] - GeneralCarwashCommand.DECIMAL);
                     }
                     RykoCarWashData[val].Price = price;
                     while (p1[i] != '-')
@@ -701,7 +699,7 @@ Returns: 0 on success, otherwise an error code.
             if (retVal != 0)
             {
                 if (ModelType == RykoModelTypes.Exacta)
-                    local_car_wash_status = 2;
+                    local_car_wash_status = GeneralCarwashCommand.CW_WASH_OUT_OF_SERVICE;
                 return retVal;
             }
         }
@@ -717,11 +715,11 @@ Returns: 0 on success, otherwise an error code.
                 cwPtr.WashStatus = local_car_wash_status;
                 return(0);
             }
-            PIEUtilities.passive_timer_set_ms(ref ping_timer, 30000);
+            PIEUtilities.passive_timer_set_ms(ref ping_timer, RYKO_PING_DELAY);
             local_car_wash_status = 0;
             if (Ryko_ping() != 0)
             {
-                local_car_wash_status = 2;
+                local_car_wash_status = GeneralCarwashCommand.CW_WASH_OUT_OF_SERVICE;
             }
             cwPtr.WashStatus = local_car_wash_status;
         }
@@ -742,7 +740,7 @@ Returns: 0 on success, otherwise an error code.
             cwPtr.WashStatus = 0;
             if ((ReceivePtr[0] & 0x7) != RYKO_WASH_ON)
             {
-                cwPtr.WashStatus = 2;
+                cwPtr.WashStatus = GeneralCarwashCommand.CW_WASH_OUT_OF_SERVICE;
             }
             for (int i = 0; i < RYKO_RETRY_COUNT; i++)
             {
@@ -778,22 +776,22 @@ Returns: 0 or 2 on success, 1 for message not supported,
 
         switch (cwPtr.Command)
         {
-            case 410:
+            case GeneralCarwashCommand.CWC_COMMAND_PROCESS_WASH_CODE_SALE:
                 retVal = RykoGetCarWashCode(ref cwPtr);
                 if (retVal != 0)
                 {
                     return (retVal);
                 }
-                return (2);
+                return (GeneralCarwashCommand.CWC_RETURN_ACK_NAA);
 
-            case 412:
+            case GeneralCarwashCommand.CWC_COMMAND_PROCESS_WASH_CODE_IN_STATUS:
                 retVal = RykoGetCarWashCodeStatus(ref cwPtr);
                 if (retVal != 0)
                 {
                     return (retVal);
                 }
-                return (2);
-            case 411:
+                return (GeneralCarwashCommand.CWC_RETURN_ACK_NAA);
+            case GeneralCarwashCommand.CWC_COMMAND_PROCESS_WASH_CODE_VOID:
                 retVal = RykoCarWashCancelCode(ref cwPtr);
                 if (retVal != 0)
                 {
@@ -801,27 +799,27 @@ Returns: 0 or 2 on success, 1 for message not supported,
                 }
                 return (0);
 
-            case 425:
-                return (1);
+            case GeneralCarwashCommand.CWC_COMMAND_UPDATE_PRICE_DATA:
+                return (GeneralCarwashCommand.ERR_COMMAND_NOT_SUPPORTED);
 
-            case 424:
+            case GeneralCarwashCommand.CWC_COMMAND_LOAD_PRICE_DATA:
                 retVal = RykoGetPriceData(ref cwPtr);
                 if (retVal != 0)
                 {
                     return (retVal);
                 }
-                return (2);
+                return (GeneralCarwashCommand.CWC_RETURN_ACK_NAA);
 
-            case 450:
+            case GeneralCarwashCommand.CWC_COMMAND_LOAD_AUDIT_REPORT:
                 retVal = RykoGetAuditCounts(ref cwPtr);
                 if (retVal != 0)
                 {
                     return (retVal);
                 }
-                return (2);
+                return (GeneralCarwashCommand.CWC_RETURN_ACK_NAA);
 
             default:
-                return(1);
+                return(GeneralCarwashCommand.ERR_COMMAND_NOT_SUPPORTED);
         }
    }
 
@@ -879,7 +877,7 @@ Returns: 0 on success, otherwise an error code.
         if (retVal != 0)
         {
             if (ModelType == RykoModelTypes.Exacta)
-                local_car_wash_status = 2;
+                local_car_wash_status = GeneralCarwashCommand.CW_WASH_OUT_OF_SERVICE;
             return (retVal);
         }
 
@@ -889,7 +887,7 @@ Returns: 0 on success, otherwise an error code.
         bufferIdx--;
         bufferIdx -= 2;
         int StrLen = bufferIdx;
-        while (ReceivePtr[bufferIdx] != 0x20)
+        while (ReceivePtr[bufferIdx] != GeneralCarwashCommand.SPACE)
             bufferIdx--;
         cwPtr.CarWashCodeData.CodeValue = (uint)GetNumber(ReceivePtr, StrLen - bufferIdx, bufferIdx);
         var newText = string.Format("{0}={1:D10}\n", GeneralCarwashCommand.szCarWashCode, cwPtr.CarWashCodeData.CarWashCode);
@@ -921,7 +919,7 @@ Returns: 0 on success, otherwise an error code.
         if (retVal != 0)
         {
             if (ModelType == RykoModelTypes.Exacta)
-                local_car_wash_status = 2;
+                local_car_wash_status = GeneralCarwashCommand.CW_WASH_OUT_OF_SERVICE;
             return (retVal);
         }
 
@@ -967,7 +965,7 @@ Returns: 0 on success, otherwise an error code.
         if (retVal != 0)
         {
             if (ModelType == RykoModelTypes.Exacta)
-                local_car_wash_status = 2;
+                local_car_wash_status = GeneralCarwashCommand.CW_WASH_OUT_OF_SERVICE;
             return (retVal);
         }
 
@@ -1033,8 +1031,8 @@ Returns: 0
         for (Cnt = 0; Cnt < Count; Cnt++)
         {
             result *= 10;
-            if (Ptr[idx] != ' ')
-                result += (ulong)(Ptr[idx]-'0');
+            if (Ptr[idx] != GeneralCarwashCommand.SPACE)
+                result += (ulong)(Ptr[idx]-GeneralCarwashCommand.DECIMAL);
             idx++;
         }
         return result;
@@ -1058,7 +1056,7 @@ Returns: 0 on success, otherwise an error code.
         if (retVal != 0)
         {
             if (ModelType == RykoModelTypes.Exacta)
-                local_car_wash_status = 2;
+                local_car_wash_status = GeneralCarwashCommand.CW_WASH_OUT_OF_SERVICE;
             return (retVal);
         }
 
