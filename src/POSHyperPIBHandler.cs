@@ -43,7 +43,7 @@ namespace TelroLia
                         retval = HandlePumpStopDeauthorize(coremessage, GDM);
                         break;
                     case 'e':
-                        retval = HandleBlendRatiosGrades69(coremessage, GDM);
+                        retval = HandleBlendRatiosGrades6To9(coremessage, GDM);
                         break;
                     case 'F':
                         retval = HandleGradeMapping(coremessage, GDM);
@@ -394,7 +394,7 @@ namespace TelroLia
                 return System.Convert.ToChar(0x15).ToString();
             }
         }
-        private static string HandleBlendRatiosGrades69(string message, GeneralDispenserManager GDM)
+        private static string HandleBlendRatiosGrades6To9(string message, GeneralDispenserManager GDM)
         {
             try
             {
