@@ -442,7 +442,7 @@ namespace TelroLia
                                                 //	Access the sound framework for profile info if possible
                                                 if (Program.IsUsingSoundPayments)
                                                 {
-                                                    string sfr = "";
+                                                    string pan = "";
                                                     string profile = "";
                                                     string nameCode = "";
 
@@ -500,7 +500,7 @@ namespace TelroLia
                                                             continue;
                                                         }
                                                     }
-                                                    General.AddEMVInfoToSPQue(tData.TerminalID, profile, sfr, nameCode);
+                                                    General.AddEMVInfoToSPQue(tData.TerminalID, profile, pan, nameCode);
                                                 }
                                                 LockQueLock();
                                                 EMVTransactionResultQue.Add(eds);

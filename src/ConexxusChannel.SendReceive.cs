@@ -219,9 +219,9 @@ namespace TelroLia
                     Array.Copy(buffer, rxmessage, bytesrecv);
 
                     int rxmsglen = Convert.ToInt32(General.ByteArrayToHexString(rxmessage).Substring(0, 8), 16);
-                    while (rxmsglen > totalrecv - "01ff".Length)
+                    while (rxmsglen > totalrecv - 4)
                     {
-                        byte[] rx0 = rxmessage;
+                        byte[] prevrxmessage = rxmessage;
                         if (USING_SSL_STREAM)
                             bytesrecv = ((SslStream)tData.stream).Read(buffer, 0, RECV_LEN);
                         else
@@ -232,9 +232,9 @@ namespace TelroLia
 
                         totalrecv += bytesrecv;
                         rxmessage = new byte[totalrecv];
-                        Array.Copy(rx0, rxmessage, rx0.Length);
+                        Array.Copy(prevrxmessage, rxmessage, prevrxmessage.Length);
                         int j = 0;
-                        for (int i = rx0.Length; i < totalrecv; i++)
+                        for (int i = prevrxmessage.Length; i < totalrecv; i++)
                             rxmessage[i] = buffer[j++];
                     }
 

@@ -486,7 +486,7 @@ namespace TelroLia
                 doc.LoadXml(xmlmessage);
 
                 string msgtype = string.Empty;
-                string msgtype2 = string.Empty;
+                string posmsgtype = string.Empty;
                 string errorcode = IfsfResult.Success;
 
                 int requesttype = 0;
@@ -503,7 +503,7 @@ namespace TelroLia
                 catch (Exception) { }
                 try
                 {
-                    msgtype2 = doc["POSMessage"].Attributes["MessageType"].InnerXml;
+                    posmsgtype = doc["POSMessage"].Attributes["MessageType"].InnerXml;
                     requesttype = 2;
                 }
                 catch (Exception) { }
