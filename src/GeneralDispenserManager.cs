@@ -1160,7 +1160,7 @@ namespace TelroLia
             }
         }
 
-        public bool SetDiscountPrice(int dispenserid, int gradeid, decimal uintprice, decimal tier)
+        public bool SetDiscountPrice(int dispenserid, int gradeid, decimal unitprice, decimal tier)
         {
             try
             {
@@ -1179,11 +1179,11 @@ namespace TelroLia
                 }
                 if (tier == 1)
                 {
-                    g.cashdiscountprices[gradeid] = uintprice;
+                    g.cashdiscountprices[gradeid] = unitprice;
                 }
                 else
                 {
-                    g.creditdiscountprices[gradeid] = uintprice;
+                    g.creditdiscountprices[gradeid] = unitprice;
                 }
                 return true;
             }
