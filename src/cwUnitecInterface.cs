@@ -785,48 +785,48 @@ namespace TelroLia
         void LoadPriceReport(ref GeneralCarwashCommand.CarWashDataStruct Ptr)
         {
             int i;
-            char[] buffer1 = new char[500];
+            char[] buffer = new char[500];
             Ptr.ReportData[0] = (char)GeneralCarwashCommand.NULL;
 
-            PIEUtilities.sprintf(ref buffer1, "\nItem Prices");
-            PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-            PIEUtilities.sprintf(ref buffer1, String.Format("\nProgram Count={0:D2}", UnitecFeatureInfo.ProgramCount));
-            PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
+            PIEUtilities.sprintf(ref buffer, "\nItem Prices");
+            PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+            PIEUtilities.sprintf(ref buffer, String.Format("\nProgram Count={0:D2}", UnitecFeatureInfo.ProgramCount));
+            PIEUtilities.strcat(ref Ptr.ReportData, buffer);
             int j = 0;
             for (i = 0; i < UnitecFeatureInfo.ProgramCount; i++)
             {
                 
-                PIEUtilities.sprintf(ref buffer1, String.Format("\n\nProgramNumber=#{0:D2}",i+1));
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-                PIEUtilities.sprintf(ref buffer1, "\nProgramName=");
-                PIEUtilities.strcat(ref buffer1, UnitecFeatureInfo.FeatureInfo[j].Name);
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-                PIEUtilities.sprintf(ref buffer1, String.Format("\nFull Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].FullPrice));
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-                PIEUtilities.sprintf(ref buffer1, String.Format("\nDiscount 1 Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].Discount1Price));
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-                PIEUtilities.sprintf(ref buffer1, String.Format("\nDiscount 2 Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].Discount2Price));
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
+                PIEUtilities.sprintf(ref buffer, String.Format("\n\nProgramNumber=#{0:D2}",i+1));
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+                PIEUtilities.sprintf(ref buffer, "\nProgramName=");
+                PIEUtilities.strcat(ref buffer, UnitecFeatureInfo.FeatureInfo[j].Name);
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+                PIEUtilities.sprintf(ref buffer, String.Format("\nFull Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].FullPrice));
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+                PIEUtilities.sprintf(ref buffer, String.Format("\nDiscount 1 Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].Discount1Price));
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+                PIEUtilities.sprintf(ref buffer, String.Format("\nDiscount 2 Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].Discount2Price));
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
                 j++;
             }
 
-            PIEUtilities.sprintf(ref buffer1, String.Format("\n\nOption Count={0:D2}", UnitecFeatureInfo.OptionCount));
-            PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
+            PIEUtilities.sprintf(ref buffer, String.Format("\n\nOption Count={0:D2}", UnitecFeatureInfo.OptionCount));
+            PIEUtilities.strcat(ref Ptr.ReportData, buffer);
             
             j = UnitecFeatureInfo.ProgramCount;
             for (i = 0; i < UnitecFeatureInfo.OptionCount; i++)
             {
-                PIEUtilities.sprintf(ref buffer1, String.Format("\n\nOptionNumber=#{0:D2}",i+1));
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-                PIEUtilities.sprintf(ref buffer1, "\nOptionName=");
-                PIEUtilities.strcat(ref buffer1, UnitecFeatureInfo.FeatureInfo[j].Name);
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-                PIEUtilities.sprintf(ref buffer1, String.Format("\nFull Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].FullPrice));
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-                PIEUtilities.sprintf(ref buffer1, String.Format("\nDiscount 1 Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].Discount1Price));
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
-                PIEUtilities.sprintf(ref buffer1, String.Format("\nDiscount 2 Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].Discount2Price));
-                PIEUtilities.strcat(ref Ptr.ReportData, buffer1);
+                PIEUtilities.sprintf(ref buffer, String.Format("\n\nOptionNumber=#{0:D2}",i+1));
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+                PIEUtilities.sprintf(ref buffer, "\nOptionName=");
+                PIEUtilities.strcat(ref buffer, UnitecFeatureInfo.FeatureInfo[j].Name);
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+                PIEUtilities.sprintf(ref buffer, String.Format("\nFull Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].FullPrice));
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+                PIEUtilities.sprintf(ref buffer, String.Format("\nDiscount 1 Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].Discount1Price));
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
+                PIEUtilities.sprintf(ref buffer, String.Format("\nDiscount 2 Price = {0:D5}", UnitecFeatureInfo.FeatureInfo[j].Discount2Price));
+                PIEUtilities.strcat(ref Ptr.ReportData, buffer);
                 j++;
             }
         }
